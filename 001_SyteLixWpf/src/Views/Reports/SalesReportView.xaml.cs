@@ -1,0 +1,23 @@
+using SyteLix.Data.Context;
+using SyteLix.Data.Entities;
+using SyteLix.Wpf.Base;
+using SyteLix.Wpf.Events;
+using SyteLix.WPF.Services;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace SyteLix.WPF.Views.Reports
+{
+    /// <summary>
+    /// Interaction logic for SalesReportView.xaml
+    /// </summary>
+    public partial class SalesReportView : ModuleViewBase
+    {
+        public SalesReportView()
+        {
+            // Builds the visual tree declared in SalesReportView.xaml; the markup declares no
+            // child elements, so only the base view's content applies.
+            InitializeComponent();
+        }
+    }
+}

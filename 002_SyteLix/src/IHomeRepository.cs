@@ -1,0 +1,9 @@
+using SyteLix.Data.Dto;
+
+public interface IHomeRepository
+{
+    /// <summary>
+    /// Returns the figures shown on the home dashboard.
+    /// </summary>
+    Task<DashboardStatsDto> GetDashboardAsync();
+}
