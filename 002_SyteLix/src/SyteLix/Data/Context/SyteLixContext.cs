@@ -70,6 +70,8 @@ namespace SyteLix.Data.Context
         public DbSet<ShiftSessions> ShiftSessions { get; set; }
         public DbSet<Permission> Permissions { get; set; }
         public DbSet<EmployeePermission> EmployeePermissions { get; set; }
+        public DbSet<StockHistoryEntry> StockMovements { get; set; }
+        public DbSet<ItemAddition> ItemAddition { get; set; }
 
     }
 }

@@ -11,7 +11,7 @@ namespace SyteLix.Data.Dto
         /// <summary>
         /// فلتر الودجت — حسب الكاشير والتاريخ
         /// </summary>
-        public class SalesReportFilterDto
+        public class SalesWidgetFilterDto
         {
             /// <summary>
             /// The time part of FromDate and ToDate is ignored by the repository, which widens to

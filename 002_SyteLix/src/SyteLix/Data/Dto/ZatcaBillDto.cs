@@ -2,14 +2,6 @@ using GalaSoft.MvvmLight;
 
 namespace SyteLix.Data.Dto;
 
-// نوع الفاتورة
-public enum ZatcaInvoiceType
-{
-    Simplified = 1,
-    Standard = 2,
-    SimplifiedReturn = 3,
-    StandardReturn = 4
-}
 /// <summary>
 /// Observable so a bound grid refreshes when a bill's selection, status, result, UUID or send date
 /// changes during posting.

@@ -17,6 +17,9 @@ public enum StockMoveType
     ManualAdjust = 3,
     ItemDeleted = 4,
 
+    /// <summary>تعديل سعر أو بيانات الصنف بدون تغيير الكمية</summary>
+    CostChange = 5,
+
     /// <summary>بيع — منصرف (direction = −qty)</summary>
     Sale = 10,
 

@@ -1,6 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using SyteLix.Data.Context;
-using SyteLix.Data.Models;
+using SyteLix.Data.Entities;
 
 namespace SyteLix.Data.Helpers;
 
@@ -11,7 +11,7 @@ public sealed record StockMovementLine(
 
 /// <summary>
 /// محرّك الحركة: يجمّع السطور حسب الصنف ويسجّل لكل صنف حركة واحدة،
-/// ثم يعيد حساب الجاري من كل حركات الصنف ويحفظ الكل مرة وحدة.
+/// ويعدّل الرصيد الجاري للصنف بكمية الحركة ويحفظ الكل مرة وحدة.
 /// وفي الحركة الخارجة يمنع سحب ما يخلي الجاري محلياً سالباً.
 /// </summary>
 public static class StockMover
@@ -25,8 +25,8 @@ public static class StockMover
         string? modifiedBy = null)
     {
         // Lines with item id 0 or below, or zero quantity, are dropped; duplicates of one item
-        // merge into one movement, e.g. 3 at 2.0 and 2 at 5.0 give Qty 5 and Cost 16 (a total, not
-        // a unit price).
+        // merge into one movement, e.g. 3 at 2.0 and 2 at 5.0 give Qty 5 and Cost 16 (a total,
+        // written as the unit price 3.2).
         var groups = lines
             .Where(l => l.ItemId > 0 && l.Quantity != 0)
             .GroupBy(l => l.ItemId)
@@ -39,7 +39,7 @@ public static class StockMover
         if (groups.Count == 0) return;
 
         var now = DateTime.Now;
-        var by = modifiedBy ?? LearningHelper.GetActiveUser();
+        var by = modifiedBy ?? "";
         // Quantities are added as given, so a negative line quantity lowers the grouped total of
         // either direction.
         var delta = direction switch
@@ -51,26 +51,27 @@ public static class StockMover
 
         foreach (var g in groups)
         {
-            var movement = new StockMovement
+            // Checks tracked entities first so an item already changed in this context is reused
+            // instead of queried again.
+            var item = context.StockItems.Local.FirstOrDefault(i => i.Id == g.ItemId)
+                       ?? context.StockItems.FirstOrDefault(i => i.Id == g.ItemId);
+            // Service items keep no stock, so their quantities are never moved.
+            if (item is { IsStockRequired: false }) continue;
+
+            // The movement carries the grouped quantity and its average unit price.
+            var movement = new StockHistoryEntry
             {
                 ItemId = g.ItemId,
-                Quantity = g.Qty,
-                UnitPrice = g.Cost,
-                Direction = StockMovement.ToDirectionInt(direction),
-                MoveType = StockMovement.ToMoveTypeInt(moveType),
-                Date = now,
-                CreatedAt = now,
-                ModifiedAt = now,
+                QtyIn = direction == StockDirection.In ? g.Qty : 0,
+                QtyOut = direction == StockDirection.Out ? g.Qty : 0,
+                UnitPrice = g.Qty != 0 ? g.Cost / g.Qty : 0,
+                MoveType = moveType,
+                MoveDate = now,
                 CreatedBy = by,
-                ModifiedBy = by,
             };
             reference?.ApplyTo(movement);
             context.StockMovements.Add(movement);
 
-            // Checks tracked entities first so an item already changed in this context is reused
-            // instead of queried again.
-            var item = context.Items.Local.FirstOrDefault(i => i.Id == g.ItemId)
-                       ?? context.Items.FirstOrDefault(i => i.Id == g.ItemId);
             // An unknown item still gets its movement row, but no stock check and no
             // recalculation.
             if (item == null) continue;
@@ -78,27 +79,21 @@ public static class StockMover
             // الحركة الخارجة ما لها أن تخلي الجاري محلياً سالباً.
             if (direction == StockDirection.Out)
             {
-                // Only locations with a StockLimit are loaded; the outgoing check sums those
-                // limits as the local stock.
-                await context.Entry(item)
-                    .Collection(i => i.Locations)
-                    .Query()
-                    .Where(l => l.StockLimit != null)
-                    .LoadAsync();
-                var current = item.Locations.Sum(l => l.StockLimit ?? 0);
+                var current = item.CurrentQuantity;
                 // Throws before SaveChangesAsync, so movements added for earlier groups stay
                 // unsaved in the context and must be discarded by the caller.
                 if (current - g.Qty < 0)
                     throw new InvalidOperationException(
-                        $"الكمية تسمح بـ {Math.Max(0, current):N0} {item.Unit} فقط، والحركة طلبت {g.Qty:N0}");
+                        $"الكمية تسمح بـ {Math.Max(0, current):N0} {item.PackageName} فقط، والحركة طلبت {g.Qty:N0}");
             }
 
-            // The database sum sees only saved movements, not the one just added; Direction 1
-            // counts as incoming and every other value as outgoing.
-            item.Stock = await context.StockMovements
-                .Where(m => m.ItemId == g.ItemId)
-                .SumAsync(m => m.Quantity * (m.Direction == 1 ? 1 : -1));
-            item.ModifiedAt = now;
+            movement.ItemGId = item.GId;
+            movement.ItemCode = item.ItemCode ?? "";
+            movement.ItemName = item.ItemName ?? "";
+            movement.BalanceBefore = item.CurrentQuantity;
+            item.CurrentQuantity += delta * g.Qty;
+            movement.BalanceAfter = item.CurrentQuantity;
+            item.ModifyDate = now;
         }
 
         // One save for all groups, so either every movement and stock update is stored or none.

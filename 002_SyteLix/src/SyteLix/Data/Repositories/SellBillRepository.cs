@@ -5,7 +5,6 @@ using SyteLix.Data.Dto;
 using SyteLix.Data.Entities;
 using SyteLix.Data.Enums;
 using SyteLix.Data.Helpers;
-using SyteLix.Data.Repositories.Contracts;
 using System.Collections.ObjectModel;
 using System.ComponentModel.DataAnnotations;
 using System.Reflection;

@@ -308,26 +308,7 @@ namespace SyteLix.Data.Repositories
             };
 
             double sell = r.SellPrice;
-            double sellWithTax, sellNoTax;
-            // Tax factor 1.15. If the price includes tax, the net price is derived: 115 → net
-            // 100.0000, tax value 15.0000. If the price excludes tax, the gross price is derived:
-            // 100 → gross 115.0000. With the tax off, both prices equal the entered price and the
-            // tax value is 0. Results are rounded to 4 decimals.
-            if (!o.IsSellTaxApplied)
-            {
-                sellWithTax = sell;
-                sellNoTax = sell;
-            }
-            else if (o.IsSellTaxIncluded)
-            {
-                sellWithTax = sell;
-                sellNoTax = Math.Round(sell / 1.15, 4);
-            }
-            else
-            {
-                sellNoTax = sell;
-                sellWithTax = Math.Round(sell * 1.15, 4);
-            }
+            var (sellWithTax, sellNoTax) = SplitTax(sell, o.IsSellTaxApplied, o.IsSellTaxIncluded);
             // Set by name through SetNum because the entity's numeric properties can differ in CLR
             // type (double, decimal, long). The value is converted to the property's real type.
             SetNum(e, "DisplaySellPrice", sell);
@@ -336,22 +317,7 @@ namespace SyteLix.Data.Repositories
             SetNum(e, "SellPriceTaxVal", Math.Round(sellWithTax - sellNoTax, 4));
 
             double buy = r.LastBuyPrice;
-            double buyWithTax, buyNoTax;
-            if (!o.IsBuyTaxApplied)
-            {
-                buyWithTax = buy;
-                buyNoTax = buy;
-            }
-            else if (o.IsBuyTaxIncluded)
-            {
-                buyWithTax = buy;
-                buyNoTax = Math.Round(buy / 1.15, 4);
-            }
-            else
-            {
-                buyNoTax = buy;
-                buyWithTax = Math.Round(buy * 1.15, 4);
-            }
+            var (buyWithTax, buyNoTax) = SplitTax(buy, o.IsBuyTaxApplied, o.IsBuyTaxIncluded);
             SetNum(e, "DisplayBuyPrice", buy);
             SetNum(e, "BuyPriceWithTax", buyWithTax);
             SetNum(e, "BuyPriceNoTax", buyNoTax);
@@ -368,6 +334,73 @@ namespace SyteLix.Data.Repositories
             SetNum(e, "StoreId", o.StoreId);
             SetNum(e, "Year", o.Year);
             return e;
+        }
+
+        /// <summary>
+        /// Tax factor 1.15. If the price includes tax, the net price is derived: 115 → net
+        /// 100.0000, tax value 15.0000. If the price excludes tax, the gross price is derived:
+        /// 100 → gross 115.0000. With the tax off, both prices equal the entered price and the
+        /// tax value is 0. Results are rounded to 4 decimals.
+        /// </summary>
+        private static (double WithTax, double NoTax) SplitTax(double price, bool applied, bool included)
+        {
+            if (!applied)
+                return (price, price);
+            return included
+                ? (price, Math.Round(price / 1.15, 4))
+                : (Math.Round(price * 1.15, 4), price);
+        }
+
+        /// <summary>
+        /// تعديل جماعي: يطبّق الإجراء على الأصناف المحددة ويعيد احتساب أسعارها مع/بدون ضريبة
+        /// كما في الاستيراد، ويعلّم ما تغيّر منها للمزامنة. يحفظ الكل مرة واحدة، ويرجع عدد ما تغيّر.
+        /// </summary>
+        public async Task<int> BulkUpdateItemsAsync(IReadOnlyCollection<long> ids, BulkItemAction action)
+        {
+            if (ids == null || ids.Count == 0)
+                return 0;
+
+            var idList = ids.Distinct().ToList();
+            var items = await _context.StockItems
+                .Where(x => !x.IsDeleted && idList.Contains(x.Id))
+                .ToListAsync();
+
+            var now = DateTime.Now;
+            int changed = 0;
+            foreach (var item in items)
+            {
+                var before = (item.IsStockRequired, item.IsSellTaxApplied, item.IsSellTaxIncluded,
+                    item.IsBuyTaxApplied, item.IsBuyTaxIncluded);
+                switch (action)
+                {
+                    case BulkItemAction.ToStock: item.IsStockRequired = true; break;
+                    case BulkItemAction.ToService: item.IsStockRequired = false; break;
+                    case BulkItemAction.SellTaxIncluded: (item.IsSellTaxApplied, item.IsSellTaxIncluded) = (true, true); break;
+                    case BulkItemAction.SellTaxExcluded: (item.IsSellTaxApplied, item.IsSellTaxIncluded) = (true, false); break;
+                    case BulkItemAction.SellNotTaxable: (item.IsSellTaxApplied, item.IsSellTaxIncluded) = (false, false); break;
+                    case BulkItemAction.BuyTaxIncluded: (item.IsBuyTaxApplied, item.IsBuyTaxIncluded) = (true, true); break;
+                    case BulkItemAction.BuyTaxExcluded: (item.IsBuyTaxApplied, item.IsBuyTaxIncluded) = (true, false); break;
+                    case BulkItemAction.BuyNotTaxable: (item.IsBuyTaxApplied, item.IsBuyTaxIncluded) = (false, false); break;
+                }
+                if (before == (item.IsStockRequired, item.IsSellTaxApplied, item.IsSellTaxIncluded,
+                        item.IsBuyTaxApplied, item.IsBuyTaxIncluded))
+                    continue;
+
+                var (sellWithTax, sellNoTax) = SplitTax(item.DisplaySellPrice, item.IsSellTaxApplied, item.IsSellTaxIncluded);
+                item.SellPriceWithTax = sellWithTax;
+                item.SellPriceNoTax = sellNoTax;
+                item.SellPriceTaxVal = Math.Round(sellWithTax - sellNoTax, 4);
+                (item.BuyPriceWithTax, item.BuyPriceNoTax) = SplitTax(item.DisplayBuyPrice, item.IsBuyTaxApplied, item.IsBuyTaxIncluded);
+
+                item.Issync = false;
+                item.IsUpdated = true;
+                item.Localinserted = true;
+                item.ModifyDate = now;
+                changed++;
+            }
+
+            await _context.SaveChangesAsync();
+            return changed;
         }
 
         /// <summary>يضبط خاصية رقمية بالاسم ويحوّل القيمة لنوع الخاصية الفعلي</summary>

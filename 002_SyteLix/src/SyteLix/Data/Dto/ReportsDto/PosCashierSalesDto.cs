@@ -1,20 +1,6 @@
 namespace SyteLix.Data.Dto.ReportsDto;
 
 /// <summary>
-/// Per-cashier totals; CashAmount and MadaAmount hold the split by payment method.
-/// </summary>
-public class PosCashierSalesDto
-{
-    public string CashierName { get; set; } = "";
-    public long EmpId { get; set; }
-    public int BillCount { get; set; }
-    public double Total { get; set; }
-    public double Discount { get; set; }
-    public double Tax { get; set; }
-    public double CashAmount { get; set; }
-    public double MadaAmount { get; set; }
-}
-/// <summary>
 /// Percent is stored, not computed, so whoever fills this must set it against the period total.
 /// </summary>
 public class PosCategorySalesDto
@@ -23,6 +9,10 @@ public class PosCategorySalesDto
     public string CategoryName { get; set; } = "";
     public int BillCount { get; set; }
     public double Quantity { get; set; }
+    /// <summary>
+    /// A sum of quantities, so it may be fractional.
+    /// </summary>
+    public decimal Count { get; set; }
     public double Total { get; set; }
     public double Percent { get; set; }
 }

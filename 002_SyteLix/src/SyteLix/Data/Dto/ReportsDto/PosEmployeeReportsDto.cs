@@ -10,7 +10,7 @@ namespace SyteLix.Data.Dto.ReportsDto
     /// <summary>
     /// ملخص أداء موظف واحد
     /// </summary>
-    public class PosEmployeeSalesDto
+    public class PosEmployeeReturnSummaryDto
     {
         public long EmpId { get; set; }
         public string EmployeeName { get; set; } = null!;
@@ -36,8 +36,39 @@ namespace SyteLix.Data.Dto.ReportsDto
         public List<EmployeeSalesItemDto> Items { get; set; } = new();
     }
 
+    /// <summary>
+    /// حضور الموظف خلال الفترة؛ لا يملؤه أي تقرير بعد.
+    /// </summary>
+    public class PosAvailabilitySummaryDto
+    {
+    }
+
+    /// <summary>
+    /// سطر صنف واحد في تفاصيل موظف
+    /// </summary>
+    public class EmployeeSalesItemDto
+    {
+        public string ItemName { get; set; } = null!;
+        public decimal Quantity { get; set; }
+        public decimal Price { get; set; }
+        public decimal Total { get; set; }
+        public decimal DiscountAmount { get; set; }
+        public int BillId { get; set; }
+        public DateTime BillDate { get; set; }
+    }
+
     namespace SyteLix.Data.Dto.Reports
     {
+        /// <summary>
+        /// مبيعات مجموعة واحدة (كاشير أو موظف) في لوحة اليوم
+        /// </summary>
+        public class SalesCategoryGroupDto
+        {
+            public string GroupName { get; set; } = null!;
+            public int SalesCount { get; set; }
+            public double Amount { get; set; }
+        }
+
         public class PaymentTypeAmountsDto
         {
             public double Cash { get; set; }

@@ -24,20 +24,6 @@ namespace SyteLix.Data.Dto.ReportsDto
     }
 
     /// <summary>
-    /// مبيعات حسب القسم في وردية معينة
-    /// </summary>
-    public class PosCategorySalesDto
-    {
-        public long CategoryId { get; set; }
-        public string CategoryName { get; set; } = null!;
-        /// <summary>
-        /// A sum of quantities, so it may be fractional.
-        /// </summary>
-        public decimal Count { get; set; }
-        public double Total { get; set; }
-    }
-
-    /// <summary>
     /// ملخص مرتجعات كاشير
     /// </summary>
     public class PosReturnBillSummaryDto

@@ -2,7 +2,7 @@ using SyteLix.Data.Context;
 using System;
 using System.Linq;
 
-namespace SyteLix.Wpf.Helpers
+namespace SyteLix.Data.Helpers
 {
     public static class DbContextExtensions
     {
@@ -49,7 +49,7 @@ namespace SyteLix.Wpf.Helpers
         /// defaults use the local clock at the moment of saving. Non-nullable value types never
         /// reach this method because they cannot hold null.
         /// </summary>
-        private static object GetDefaultValue(Type type)
+        internal static object GetDefaultValue(Type type)
         {
             if (type == typeof(string)) return "";
             if (type == typeof(int?)) return 0;
