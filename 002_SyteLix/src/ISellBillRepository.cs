@@ -11,6 +11,10 @@ public interface ISellBillRepository
     /// bill DTO.
     /// </summary>
     Task<long> SaveNewBillAsync(SellBillDto bill, long loggedInEmpId);
+    /// <summary>
+    /// Saves the bill as its own employee.
+    /// </summary>
+    Task<long> SaveNewBillAsync(SellBillDto bill) => SaveNewBillAsync(bill, bill.EmpId);
     Task<List<SellBillDto>> GetSellbillNumbersAsync();
     Task<List<SellBillDto>> GetReturnSellbillNumbersAsync();
     Task<SellBillDto> GetByBillNumberAsync(long billNumber);

@@ -54,7 +54,7 @@ public interface IStockItemRepository
     Task ClearAsync();
 
     // Get package item data by barcode/code
-    Task<ItemDto?> GetItemPackageByCodeAsync(string code, bool weightItems, int weightBarcodeType);
+    Task<ItemDto?> GetItemPackageByCodeAsync(string code, bool weightItems, int weightBarcodeType = 0);
 
     // Search items by code or name for cashier UI
     Task<List<ItemDto>> SearchByCodeOrNameAsync(string keyword, int take = 50);

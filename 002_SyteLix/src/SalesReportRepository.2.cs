@@ -2,6 +2,8 @@ using Microsoft.EntityFrameworkCore;
 using SyteLix.Data.Dto.ReportsDto;
 using SyteLix.Data.Repositories.@interface.ReportInterface;
 
+namespace SyteLix.Data.Repositories;
+
 public partial class SalesReportRepository : ISalesReportRepository
 {
     /// <summary>

@@ -9,6 +9,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 
+namespace SyteLix.Data.Repositories;
+
 public partial class SalesReportRepository : ISalesReportRepository
 {
     public async Task<List<SalesReportSummaryDto>> GetSummary(SalesReportFilterDto filter)
@@ -27,13 +29,14 @@ public partial class SalesReportRepository : ISalesReportRepository
                 .AsNoTracking()
                 .Where(x => !x.IsDeleted);
 
-            // CashierId 0 means all cashiers, and only returns are filtered by cashier; sales
-            // always cover every cashier.
+            // A null or 0 CashierId means all cashiers, and only returns are filtered by cashier;
+            // sales always cover every cashier.
+            var cashierId = filter.CashierId ?? 0;
             var returns = _context.ReturnSellBills
                 .AsNoTracking()
                 .Where(x => !x.IsDeleted &&
-                           (filter.CashierId == 0 ||
-                            x.EmpId == (long?)filter.CashierId));
+                           (cashierId == 0 ||
+                            x.EmpId == cashierId));
 
             // Despite its name, a true IsClosed keeps only bills whose IsClosed is false, applied
             // to sales and returns alike.

@@ -8,6 +8,8 @@ using SyteLix.Data.Entities;
 using SyteLix.Data.Repositories;
 using SyteLix.Data.Repositories.@interface.ReportInterface;
 
+namespace SyteLix.Data.Repositories;
+
 /// <summary>
 /// تقرير المبيعات للفترة المحددة (POS).
 /// يقرأ الفواتير والمرتجعات بـ LINQ مباشر على DbContext،
@@ -16,7 +18,7 @@ using SyteLix.Data.Repositories.@interface.ReportInterface;
 /// </summary>
 public partial class SalesReportRepository : ISalesReportRepository
 {
-    public async Task<PosPeriodReportDto> LoadAsync(PosPeriodReportFilterDto filter)
+    public async Task<PosPeriodReportDto> LoadAsync(PosPeriodFilterDto filter)
     {
         var dto = new PosPeriodReportDto();
         // A null filter returns an empty report without querying.
@@ -179,4 +181,10 @@ public partial class SalesReportRepository : ISalesReportRepository
 
         return dto;
     }
+
+    /// <summary>
+    /// The Arabic pay-method label of a return, from the kinds resolved for the same list.
+    /// </summary>
+    private static string ResolveReturnKind(ReturnSellBills r, Dictionary<long, PayKind> kinds)
+        => ShiftCashCalculator.ToArabic(kinds[r.Id]);
 }

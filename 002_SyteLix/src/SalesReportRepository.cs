@@ -5,11 +5,15 @@ using SyteLix.Data.Dto.SyteLix.Data.Dto.Reports;
 using SyteLix.Data.Dto.SyteLix.Data.Dto.ReportsDto;
 using SyteLix.Data.Dto.SyteLix.Data.Dto.ResultViewModel;
 using SyteLix.Data.Entities;
+using SyteLix.Data.Enums;
+using SyteLix.Wpf.Helpers;
 using SyteLix.Data.Repositories.@interface.ReportInterface;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+
+namespace SyteLix.Data.Repositories;
 
 public partial class SalesReportRepository : ISalesReportRepository
 {
@@ -46,39 +50,10 @@ public partial class SalesReportRepository : ISalesReportRepository
             .OrderByDescending(x => x.Total)
             .ToListAsync();
     }
-    /// <summary>
-    /// Deleted bills are excluded, but suspended bills in the shift are not, unlike the date-range
-    /// reports.
-    /// </summary>
-    public async Task<List<PosCategorySalesDto>> GetPosSalesByCategoryAsync(long shiftSessionId)
-    {
-        // Loads whole bills with their details into memory and groups on the client. Deleted
-        // detail lines are filtered after loading, so they are still fetched.
-        var bills = await _context.SellBills
-            .AsNoTracking()
-            .Include(x => x.SellBillDetails)
-            .Where(x => x.IsDeleted == false && x.ShiftsMasterId == shiftSessionId)
-            .ToListAsync();
-
-        // Count adds quantities, not lines, so it can be fractional. Total multiplies quantity by
-        // the per-unit price after discount, for example 2.5 × 4.00 = 10.00.
-        var groups = bills
-            .SelectMany(x => x.SellBillDetails.Where(d => d.IsDeleted == false))
-            .GroupBy(d => new { d.CategoryId, d.CategoryName })
-            .Select(g => new PosCategorySalesDto
-            {
-                CategoryId = g.Key.CategoryId,
-                CategoryName = g.Key.CategoryName ?? "غير محدد",
-                Count = g.Sum(d => d.Quantity),
-                Total = g.Sum(d => d.Quantity * d.AfterDiscountPrice),
-            })
-            .OrderByDescending(x => x.Total)
-            .ToList();
-
-        return groups;
-    }
+    public Task<List<PosCategorySalesDto>> GetPosSalesByCategoryAsync(long shiftSessionId)
+        => GetPosCategorySalesReportAsync(shiftSessionId);
     // ── Return Bills Report ───────────────────────────────────
-    public async Task<List<PosEmployeeSalesDto>> GetPosReturnBillsAsync(
+    public async Task<List<PosEmployeeReturnSummaryDto>> GetPosReturnBillsAsync(
         DateTime fromDate, DateTime toDate)
     {
         // Same half-open whole-day range as the cashier report.
@@ -90,9 +65,8 @@ public partial class SalesReportRepository : ISalesReportRepository
         var allBills = await _context.ReturnSellBills
             .AsNoTracking()
             .AsSplitQuery()
-            .Include(x => x.ReturnSellBillDetails)
+            .Include(x => x.Details)
             .Where(x => x.IsDeleted == false &&
-                        x.IsSusbend == false &&
                         x.BillDate >= from &&
                         x.BillDate < to)
             .ToListAsync();
@@ -106,17 +80,17 @@ public partial class SalesReportRepository : ISalesReportRepository
             {
                 EmpName = g.Key,
                 EmpId   = g.Select(x => x.EmpId).Distinct().FirstOrDefault(),
-                AllItems = g.SelectMany(x => x.ReturnSellBillDetails)
+                AllItems = g.SelectMany(x => x.Details)
                             .Where(d => d.IsDeleted == false)
                             .ToList(),
             })
-            .Select(g => new PosEmployeeSalesDto
+            .Select(g => new PosEmployeeReturnSummaryDto
             {
                 EmpId       = g.EmpId,
                 EmployeeName = g.EmpName,
-                BillsCount  = g.AllItems.Select(d => d.RetSellBillId).Distinct().Count(),
-                ItemsCount  = g.AllItems.Sum(d => d.Quantity),
-                Total       = g.AllItems.Sum(d => (decimal)d.Total),
+                BillsCount  = g.AllItems.Select(d => d.ReturnSellBillId).Distinct().Count(),
+                ItemsCount  = g.AllItems.Sum(d => (decimal)d.Quantity),
+                Total       = g.AllItems.Sum(d => (decimal)d.SubTotal),
             })
             .OrderByDescending(x => x.Total)
             .ToList();
@@ -140,9 +114,8 @@ public partial class SalesReportRepository : ISalesReportRepository
         var returnBills = await _context.ReturnSellBills
             .AsNoTracking()
             .AsSplitQuery()
-            .Include(x => x.ReturnSellBillDetails)
+            .Include(x => x.Details)
             .Where(x => x.IsDeleted == false &&
-                        x.IsSusbend == false &&
                         x.BillDate >= from &&
                         x.BillDate < to)
             .ToListAsync();
@@ -154,17 +127,17 @@ public partial class SalesReportRepository : ISalesReportRepository
             .Select(g => new EmployeeSalesDetailDto
             {
                 EmployeeName = g.Key,
-                Items = g.SelectMany(x => x.ReturnSellBillDetails)
+                Items = g.SelectMany(x => x.Details)
                     .Where(d => d.IsDeleted == false)
                     .Select(d => new EmployeeSalesItemDto
                     {
                         ItemName       = d.ItemName ?? "غير محدد",
-                        Quantity       = d.Quantity,
-                        Price          = (decimal)d.AfterDiscountPrice,
-                        Total          = (decimal)d.Quantity * (decimal)d.AfterDiscountPrice,
-                        DiscountAmount = (decimal)d.DiscountPrice * d.Quantity,
-                        BillId         = (int)d.RetSellBillId,
-                        BillDate       = d.CreatedAt,
+                        Quantity       = (decimal)d.Quantity,
+                        Price          = (decimal)d.priceAfterDiscount,
+                        Total          = (decimal)d.Quantity * (decimal)d.priceAfterDiscount,
+                        DiscountAmount = (decimal)d.Discount * (decimal)d.Quantity,
+                        BillId         = (int)d.ReturnSellBillId,
+                        BillDate       = d.AddDate,
                     })
                     .ToList()
             })
@@ -190,7 +163,6 @@ public partial class SalesReportRepository : ISalesReportRepository
             .AsNoTracking()
             .AsSplitQuery()
             .Where(x => x.IsDeleted == false &&
-                        x.IsSusbend == false &&
                         x.BillDate >= from &&
                         x.BillDate < to);
 
@@ -199,13 +171,13 @@ public partial class SalesReportRepository : ISalesReportRepository
         // database collation.
         if (!string.IsNullOrWhiteSpace(searchText))
             billsQuery = billsQuery.Where(x =>
-                (x.BillSerial != null && x.BillSerial.Contains(searchText)) ||
-                (x.ClientName != null && x.ClientName.Contains(searchText)) ||
+                x.BillNumber.ToString().Contains(searchText) ||
+                (x.CustomerName != null && x.CustomerName.Contains(searchText)) ||
                 (x.EmpName != null && x.EmpName.Contains(searchText)));
 
         // جلب الفواتير مع تفاصيلها — AsSplitQuery تحلها بـ queries منفصلة
         var returnBills = await billsQuery
-            .Include(x => x.ReturnSellBillDetails.Where(d => d.IsDeleted == false))
+            .Include(x => x.Details.Where(d => d.IsDeleted == false))
             .ToListAsync();
 
         // الترقيم بعد الجلب (لأن الترقيم يعتمد على الفواتير لا الأصناف)
@@ -225,14 +197,14 @@ public partial class SalesReportRepository : ISalesReportRepository
         // which they were loaded.
         foreach (var bill in pagedBills)
         {
-            foreach (var item in bill.ReturnSellBillDetails.Where(d => d.IsDeleted == false))
+            foreach (var item in bill.Details.Where(d => d.IsDeleted == false))
             {
                 // The per-unit discount is the list price minus the discounted price, rounded to 2
                 // places. For example 10.00 − 8.755 gives 1.25, and with quantity 3 the total is
                 // 3.75.
-                var discountPerUnit = Math.Round(item.ItemPrice - item.AfterDiscountPrice, 2);
-                var discountTotal = discountPerUnit * item.Quantity;
-                var GrandTotal = item.ItemPrice * item.Quantity;
+                var discountPerUnit = (decimal)Math.Round(item.ItemDisplayPrice - item.priceAfterDiscount, 2);
+                var discountTotal = discountPerUnit * (decimal)item.Quantity;
+                var GrandTotal = (decimal)(item.ItemDisplayPrice * item.Quantity);
 
                 // Vat is the whole bill's tax, repeated on every line of that bill, so summing Vat
                 // across rows overcounts.
@@ -240,18 +212,18 @@ public partial class SalesReportRepository : ISalesReportRepository
                 {
                     Id = item.Id,
                     ReturnSellBillId = bill.Id,
-                    BillSerial = bill.BillSerial ?? "",
-                    ClientName = bill.ClientName ?? "بدون عميل",
+                    BillSerial = bill.BillNumber.ToString(),
+                    ClientName = bill.CustomerName ?? "بدون عميل",
                     EmployeeName = bill.EmpName ?? "غير محدد",
                     ItemName = item.ItemName ?? "غير محدد",
-                    Quantity = item.Quantity,
-                    Price = item.ItemPrice,
+                    Quantity = (decimal)item.Quantity,
+                    Price = (decimal)item.ItemDisplayPrice,
                     DiscountAmount = discountPerUnit,
                     DiscountTotal = Math.Round(discountTotal, 2),
                     BeforeDiscount = Math.Round(GrandTotal, 2),
-                    AfterDiscount = Math.Round(item.Total, 2),
-                    Vat = bill.Tax,
-                    BillDate = item.CreatedAt,
+                    AfterDiscount = (decimal)Math.Round(item.SubTotal, 2),
+                    Vat = (decimal)bill.Tax,
+                    BillDate = item.AddDate,
                 });
             }
         }
@@ -267,8 +239,7 @@ public partial class SalesReportRepository : ISalesReportRepository
     }
 
     /// <summary>
-    /// Covers one calendar day, from midnight to midnight. The Include loads detail lines even
-    /// though nothing below reads them.
+    /// Covers one calendar day, from midnight to midnight.
     /// </summary>
     public async Task<DashboardSummaryDto> GetPosSalesDashboardAsync(DateTime date)
     {
@@ -276,16 +247,15 @@ public partial class SalesReportRepository : ISalesReportRepository
         var dayEnd = dayStart.AddDays(1);
 
         var bills = await _context.SellBills
-            .Include(x => x.SellBillDetails)
             .AsNoTracking()
             .Where(x => x.IsDeleted == false && x.IsSusbend == false
                      && x.BillDate >= dayStart && x.BillDate < dayEnd)
             .ToListAsync();
 
-        // Cashier groups use CashierName, with a placeholder for null. The employee groups below
-        // drop bills that have no EmpName instead.
+        // Cashier groups use the bill's employee, with a placeholder for null. The employee groups
+        // below drop bills that have no EmpName instead.
         var byCashier = bills
-            .GroupBy(x => x.CashierName ?? "غير محدد")
+            .GroupBy(x => x.EmpName ?? "غير محدد")
             .Select(g => new SalesCategoryGroupDto
             {
                 GroupName = g.Key,
@@ -307,13 +277,13 @@ public partial class SalesReportRepository : ISalesReportRepository
             .OrderByDescending(x => x.Amount)
             .ToList();
 
-        // Only cash, Mada and bank are filled in, so BankTransfer, Wallet, Other and Credit
-        // amounts stay 0.
+        // Only cash and Mada are filled in (a bill keeps no bank-paid amount), so Visa,
+        // BankTransfer, Wallet, Other and Credit amounts stay 0.
         var paymentAmounts = new PaymentTypeAmountsDto
         {
             Cash = bills.Sum(x => x.CashPayed),
             MadaNetwork = bills.Sum(x => x.Madapayed),
-            Visa = bills.Sum(x => x.BankPayed),
+            Visa = 0,
         };
 
         // A bill paid by several methods is counted under each one, so the count Total can exceed
@@ -322,8 +292,8 @@ public partial class SalesReportRepository : ISalesReportRepository
         {
             Cash = bills.Count(x => x.CashPayed > 0),
             MadaNetwork = bills.Count(x => x.Madapayed > 0),
-            Visa = bills.Count(x => x.BankPayed > 0),
-            Credit = bills.Count(x => x.ReminingAmount > 0),
+            Visa = 0,
+            Credit = bills.Count(x => x.RemainAmount > 0),
         };
 
         return new DashboardSummaryDto
@@ -344,14 +314,13 @@ public partial class SalesReportRepository : ISalesReportRepository
         var to = toDate.Date.AddDays(1);
 
         var bills = await _context.SellBills
-            .Include(x => x.SellBillDetails)
             .AsNoTracking()
             .Where(x => x.IsDeleted == false && x.IsSusbend == false
                      && x.BillDate >= fromd && x.BillDate < to)
             .ToListAsync();
 
         var byCashier = bills
-            .GroupBy(x => x.CashierName ?? "غير محدد")
+            .GroupBy(x => x.EmpName ?? "غير محدد")
             .Select(g => new SalesCategoryGroupDto
             {
                 GroupName = g.Key,
@@ -377,15 +346,15 @@ public partial class SalesReportRepository : ISalesReportRepository
         {
             Cash = bills.Sum(x => x.CashPayed),
             MadaNetwork = bills.Sum(x => x.Madapayed),
-            Visa = bills.Sum(x => x.BankPayed),
+            Visa = 0,
         };
 
         var paymentCounts = new PaymentTypeCountsDto
         {
             Cash = bills.Count(x => x.CashPayed > 0),
             MadaNetwork = bills.Count(x => x.Madapayed > 0),
-            Visa = bills.Count(x => x.BankPayed > 0),
-            Credit = bills.Count(x => x.ReminingAmount > 0),
+            Visa = 0,
+            Credit = bills.Count(x => x.RemainAmount > 0),
         };
 
         return new DashboardSummaryDto
@@ -411,80 +380,69 @@ public partial class SalesReportRepository : ISalesReportRepository
         var dtFrom = filter.FromDate.Date;
         var dtTo = filter.ToDate.Date.AddDays(1);
 
-        // Left join to Employees on the id as text, so bills with no matching employee stay in.
-        // When a country, company or branch filter is set, those bills drop out because sm is
-        // null.
+        // The cashier of a bill is its employee, so the cashier id is the employee id as text.
+        // The branch filter reads the bill's own branch.
         var query = from sb in _context.SellBills
-                    join sm in _context.Employees on sb.EmpId.ToString() equals sm.Id into got
-                    from sm in got.DefaultIfEmpty()
                     where sb.IsDeleted == false
                        && sb.BillDate >= dtFrom && sb.BillDate < dtTo
                        && (empId == -1 || sb.EmpId == empId)
-                       && (effectiveCashierId == "-1" || sb.CashierId == effectiveCashierId)
-                       && (shiftId == -1 || sb.ShiftsMasterId == shiftId)
-                       && (!filter.PaymentMethodId.HasValue || sb.PaymentMethodId == filter.PaymentMethodId!.Value)
-                       && (!filter.CountryId.HasValue || sm.CountryId == filter.CountryId)
-                       && (!filter.CompanyId.HasValue || sm.CompanyId == filter.CompanyId)
-                       && (!filter.BranchId.HasValue || sm.BranchId == filter.BranchId)
+                       && (effectiveCashierId == "-1" || sb.EmpId.ToString() == effectiveCashierId)
+                       && (shiftId == -1 || sb.ShiftSessionId == shiftId)
+                       && (!filter.PaymentMethodId.HasValue || sb.PaymentTypeID == filter.PaymentMethodId!.Value)
+                       && (!filter.BranchId.HasValue || sb.BranchId == filter.BranchId)
                     select new SalesInvoiceHistoryItemDto
                     {
                         BillId = sb.Id,
-                        BillSerial = sb.BillSerial ?? "",
+                        BillSerial = sb.BillNumber.ToString(),
                         BillDate = sb.BillDate,
-                        ClientId = sb.ClientId,
-                        ClientName = sb.ClientName,
-                        CashierId = sb.CashierId,
-                        CashierName = sb.CashierName ?? (sb.CashierId != null ? sb.CashierId : null),
+                        ClientId = sb.CustomerId,
+                        ClientName = sb.CustomerName,
+                        CashierId = sb.EmpId.ToString(),
+                        CashierName = sb.EmpName,
                         EmployeeName = sb.EmpName ?? "غير محدد",
-                        PaymentMethodId = sb.PaymentMethodId,
+                        PaymentMethodId = sb.PaymentTypeID,
                         Total = sb.Total,
                         Discount = sb.Discount,
                         Tax = sb.Tax,
                         CashPayed = sb.CashPayed,
-                        Remaining = sb.ReminingAmount,
+                        Remaining = sb.RemainAmount,
                         IsReturn = false,
-                        IsPostedInSalesInvoice = sb.JournalTransID.HasValue,
-                        SalesInvoiceId = sb.JournalTransID,
-                        ShiftSessionId = sb.ShiftsMasterId,
+                        ShiftSessionId = sb.ShiftSessionId,
+                        OriginalBillId = null,
                     };
 
         // Return bills take the payment method from the original sale through a left join. A
         // return with no original has a null method and fails any payment-method filter.
+        // A return keeps no paid or remaining amount of its own, so both are 0.
         var returnQuery = from r in _context.ReturnSellBills
-                          join orig in _context.SellBills on r.OriginalSellBillId equals orig.Id into og
+                          join orig in _context.SellBills on r.SellBillId equals orig.Id into og
                           from orig in og.DefaultIfEmpty()
-                          join sm in _context.Employees on r.EmpId.ToString() equals sm.Id into got
-                          from sm in got.DefaultIfEmpty()
                           where r.IsDeleted == false
                              && r.BillDate >= dtFrom && r.BillDate < dtTo
                              && (empId == -1 || r.EmpId == empId)
-                             && (effectiveCashierId == "-1" || r.CashierId == effectiveCashierId)
-                             && (shiftId == -1 || r.ShiftsMasterId == shiftId)
-                             && (!filter.PaymentMethodId.HasValue || orig.PaymentMethodId == filter.PaymentMethodId!.Value)
-                             && (!filter.CountryId.HasValue || sm.CountryId == filter.CountryId)
-                             && (!filter.CompanyId.HasValue || sm.CompanyId == filter.CompanyId)
-                             && (!filter.BranchId.HasValue || sm.BranchId == filter.BranchId)
+                             && (effectiveCashierId == "-1" || r.EmpId.ToString() == effectiveCashierId)
+                             && (shiftId == -1 || r.ShiftSessionId == shiftId)
+                             && (!filter.PaymentMethodId.HasValue || orig.PaymentTypeID == filter.PaymentMethodId!.Value)
+                             && (!filter.BranchId.HasValue || r.BranchId == filter.BranchId)
                           select new SalesInvoiceHistoryItemDto
                           {
                               BillId = r.Id,
-                              BillSerial = r.BillSerial ?? "",
+                              BillSerial = r.BillNumber.ToString(),
                               BillDate = r.BillDate,
-                              ClientId = r.ClientId,
-                              ClientName = r.ClientName,
-                              CashierId = r.CashierId,
-                              CashierName = r.CashierName ?? (r.CashierId != null ? r.CashierId : null),
+                              ClientId = r.CustomerId,
+                              ClientName = r.CustomerName,
+                              CashierId = r.EmpId.ToString(),
+                              CashierName = r.EmpName,
                               EmployeeName = r.EmpName ?? "غير محدد",
-                              PaymentMethodId = orig.PaymentMethodId,
+                              PaymentMethodId = orig.PaymentTypeID,
                               Total = r.Total,
                               Discount = r.Discount,
                               Tax = r.Tax,
-                              CashPayed = r.CashPayed,
-                              Remaining = r.ReminingAmount,
+                              CashPayed = 0,
+                              Remaining = 0,
                               IsReturn = true,
-                              IsPostedInSalesInvoice = r.JournalTransID.HasValue,
-                              SalesInvoiceId = r.JournalTransID,
-                              ShiftSessionId = r.ShiftsMasterId,
-                              OriginalBillId = r.OriginalSellBillId,
+                              ShiftSessionId = r.ShiftSessionId,
+                              OriginalBillId = r.SellBillId,
                           };
 
         // Union removes rows that are identical in every projected field. Sales and returns differ
@@ -501,15 +459,13 @@ public partial class SalesReportRepository : ISalesReportRepository
         var totalRemaining = allItems.Sum(x => x.Remaining);
         var cashTotal = allItems.Sum(x => x.CashPayed);
 
-        // Count by payment method name from PaymentMethodSetting table
-        var payTotals = await _context.PaymentMethodSettings
-            .Where(x => x.IsDeleted == false)
-            .Select(x => new { x.Id, x.PaymentName })
-            .ToListAsync();
+        // Count by payment method name from the PayMethods list
+        var payTotals = Enum.GetValues<PayMethods>()
+            .Select(x => new { Id = (int)x, PaymentName = x.GetDisplayName() })
+            .ToList();
 
-        // Only active payment methods used at least once are listed, most used first. Rows whose
-        // method is missing or deleted are left out of this breakdown but still count in
-        // TotalCount.
+        // Only payment methods used at least once are listed, most used first. Rows whose method
+        // is missing are left out of this breakdown but still count in TotalCount.
         var totalByPaymentType = payTotals
             .Select(pt => new PaymentTypeCountDto
             {

@@ -13,20 +13,6 @@ namespace SyteLix.Tests;
 /// </summary>
 public class StockFlowTests
 {
-    private static SellBillDto SaleOf(long itemId, double qty, bool suspended = false) => new()
-    {
-        PaymentTypeID = 1,
-        EmpId = 1,
-        EmpName = "admin",
-        IsSusbend = suspended,
-        Total = Math.Round(qty * 11.5, 2),
-        SellBillDetailDtos = new ObservableCollection<SellBillDetailDto>
-        {
-            new() { ItemId = itemId, ItemName = "صنف", Quantity = qty, PriceNoTax = 10, ItemDisplayPrice = 11.5,
-                    IsSellTaxApplied = true, IsSellTaxIncluded = true }
-        }
-    };
-
     [Fact]
     public async Task SellBill_is_numbered_moves_stock_out_and_logs_the_movement()
     {
@@ -34,7 +20,7 @@ public class StockFlowTests
         var item = t.AddItem("00001", 10);
         using var db = t.Open();
 
-        var bill = SaleOf(item.Id, 2);
+        var bill = TestDb.Sale(item.Id, 2);
         var id = await new SellBillRepository(db).SaveNewBillAsync(bill, 1);
 
         Assert.True(id > 0);
@@ -56,7 +42,7 @@ public class StockFlowTests
         var item = t.AddItem("00001", 10);
         using var db = t.Open();
 
-        await new SellBillRepository(db).SaveNewBillAsync(SaleOf(item.Id, 3, suspended: true), 1);
+        await new SellBillRepository(db).SaveNewBillAsync(TestDb.Sale(item.Id, 3, suspended: true), 1);
 
         Assert.True((await db.SellBills.AsNoTracking().SingleAsync()).IsSusbend);
         Assert.Equal(10, (await db.StockItems.AsNoTracking().SingleAsync()).CurrentQuantity);
@@ -69,7 +55,7 @@ public class StockFlowTests
         using var t = new TestDb();
         var item = t.AddItem("00001", 10);
         using var db = t.Open();
-        var sale = SaleOf(item.Id, 4);
+        var sale = TestDb.Sale(item.Id, 4);
         await new SellBillRepository(db).SaveNewBillAsync(sale, 1);
 
         var ret = new ReturnSellBillDto

@@ -1,6 +1,8 @@
+using System.Collections.ObjectModel;
 using Microsoft.Data.Sqlite;
 using SyteLix.Data.Context;
 using SyteLix.Data.Database;
+using SyteLix.Data.Dto;
 using SyteLix.Data.Entities;
 
 namespace SyteLix.Tests;
@@ -51,6 +53,26 @@ public sealed class TestDb : IDisposable
         db.SaveChangesAsync().GetAwaiter().GetResult();
         return item;
     }
+
+    /// <summary>
+    /// A sale of one line at 11.50 a unit (10.00 + 15% tax) as the sale screen sends it; payType
+    /// is the PayMethods number (1 cash, 2 on account, 3 card).
+    /// </summary>
+    public static SellBillDto Sale(long itemId, double qty, int payType = 1, bool suspended = false, long? shiftId = null) => new()
+    {
+        PaymentTypeID = payType,
+        EmpId = 1,
+        EmpName = "admin",
+        IsSusbend = suspended,
+        ShiftSessionId = shiftId,
+        Total = Math.Round(qty * 11.5, 2),
+        RemainAmount = payType == 2 ? Math.Round(qty * 11.5, 2) : 0,
+        SellBillDetailDtos = new ObservableCollection<SellBillDetailDto>
+        {
+            new() { ItemId = itemId, ItemName = "صنف", Quantity = qty, PriceNoTax = 10, ItemDisplayPrice = 11.5,
+                    IsSellTaxApplied = true, IsSellTaxIncluded = true }
+        }
+    };
 
     public void Dispose()
     {

@@ -22,10 +22,10 @@ namespace SyteLix.Data.Repositories
         /// <summary>
         /// Both dates are nullable; null leaves that end of the range open.
         /// </summary>
-        Task<List<Voucher>> GetVouchersAsync(VoucherType type, DateTime? fromDate, DateTime? toDate);
+        Task<List<Voucher>> GetVouchersAsync(VoucherType type, DateTime? fromDate = null, DateTime? toDate = null);
 
         /// <summary>قائمة المصروفات مع فلترة التاريخ.</summary>
-        Task<List<Voucher>> GetExpensesAsync(DateTime? fromDate, DateTime? toDate);
+        Task<List<Voucher>> GetExpensesAsync(DateTime? fromDate = null, DateTime? toDate = null);
 
         /// <summary>
         /// كشف حساب عميل.

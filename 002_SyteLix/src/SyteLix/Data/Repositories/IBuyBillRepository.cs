@@ -11,7 +11,7 @@ public interface IBuyBillRepository
     /// <summary>
     /// serverLastNumber is nullable and can be absent when there is no known server number.
     /// </summary>
-    Task<long> SaveNewBillAsync(BuyBillDto bill, long id, long? serverLastNumber);
+    Task<long> SaveNewBillAsync(BuyBillDto bill, long id, long? serverLastNumber = null);
 
     Task<BuyBill?> GetByBillIdAsync(long billId);
 

@@ -8,13 +8,13 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 
-namespace SyteLix.Data.Repositories.Implementations
+namespace SyteLix.Data.Repositories
 {
     /// <summary>
     /// Reads stored bills without tracking and builds report DTOs; every date range here includes
     /// all of the last day.
     /// </summary>
-    public class SalesReportRepository : ISalesReportRepository
+    public partial class SalesReportRepository : ISalesReportRepository
     {
         private readonly SyteLixContext _context;
 
@@ -203,65 +203,10 @@ namespace SyteLix.Data.Repositories.Implementations
                 TotalPages = totalPages
             };
         }
-        public async Task<List<SyteLix.Data.Dto.SyteLix.Data.Dto.Reports.SalesReportSummaryDto>> GetOrderOutBillsShortAsync(SyteLix.Data.Dto.SyteLix.Data.Dto.Reports.SalesReportFilterDto filter)
-        {
-            var from = filter.DateFrom.Date;
-            var to = filter.DateTo.Date.AddDays(1);
-
-            var query = _context.OrderOutBills
-                .AsNoTracking()
-                .Where(x => x.BillDate >= from && x.BillDate < to);
-
-            if (!string.IsNullOrWhiteSpace(filter.SearchText))
-            {
-                var search = filter.SearchText.Trim();
-
-                query = query.Where(x =>
-                    x.BillNumber.ToString().Contains(search) ||
-                    (x.DelegateBehalf != null && x.DelegateBehalf.Contains(search)) ||
-                    (x.EmpName != null && x.EmpName.Contains(search)));
-            }
-
-            return await query
-                .OrderByDescending(x => x.BillDate)
-                .Select(x => new SyteLix.Data.Dto.SyteLix.Data.Dto.Reports.SalesReportSummaryDto
-                {
-                })
-                .ToListAsync();
-        }
-        /// <summary>
-        /// Unlike GetSalesReportAsync, this method and the daily and payment reports also leave out
-        /// suspended bills.
-        /// </summary>
-        public async Task<List<SyteLix.Data.Dto.ReportsDto.PosCashierSalesDto>> GetCashierSalesReportAsync(DateTime fromDate, DateTime toDate)
-        {
-            var from = fromDate.Date;
-            var to = toDate.Date.AddDays(1);
-
-            var query = _context.SellBills
-                .AsNoTracking()
-                .Where(x =>
-                    !x.IsDeleted &&
-                    !x.IsSusbend &&
-                    x.BillDate >= from &&
-                    x.BillDate < to);
-
-            // Grouping on both id and name means one employee id stored with two different names
-            // gives two rows.
-            return await query
-                .GroupBy(x => new { x.EmpId, x.EmpName })
-                .Select(g => new SyteLix.Data.Dto.ReportsDto.PosCashierSalesDto
-                {
-                    EmpId = g.Key.EmpId == null ? 0 : (int)g.Key.EmpId,
-                    EmpName = g.Key.EmpName ?? "",
-                    TotalSales = g.Sum(x => x.Total),
-                    TotalDiscount = g.Sum(x => x.Discount),
-                    TotalTax = g.Sum(x => x.Tax),
-                    InvoiceCount = g.Count()
-                })
-                .OrderByDescending(x => x.TotalSales)
-                .ToListAsync();
-        }
+        public Task<List<SyteLix.Data.Dto.SyteLix.Data.Dto.Reports.SalesReportSummaryDto>> GetOrderOutBillsShortAsync(SyteLix.Data.Dto.SyteLix.Data.Dto.Reports.SalesReportFilterDto filter)
+            => GetSummary(filter);
+        public Task<List<SyteLix.Data.Dto.ReportsDto.PosCashierSalesDto>> GetCashierSalesReportAsync(DateTime fromDate, DateTime toDate)
+            => GetPosSalesByCashierAsync(fromDate, toDate);
         public async Task<List<SyteLix.Data.Dto.ReportsDto.PosShiftSaleDto>> GetCurrentShiftSalesAsync(long? shiftSessionId)
         {
             // A missing or non-positive session id returns an empty list without querying the

@@ -1,10 +1,10 @@
 namespace SyteLix.Data.Repositories.@interface.ReportInterface
 {
     /// <summary>
-    /// Declares no members, so callers through this interface cannot reach
-    /// GetSalesByMainCategoryAsync.
+    /// Declares no members of its own; callers reach GetSalesByMainCategoryAsync through
+    /// GetCategorySalesReportAsync.
     /// </summary>
-    public  interface ISalesReportRepository
+    public partial interface ISalesReportRepository
     {
     }
 }

@@ -4,7 +4,7 @@ using SyteLix.Data.Dto.ReportsDto;
 
 namespace SyteLix.Data.Repositories.@interface.ReportInterface
 {
-    public interface ISalesReportRepository
+    public partial interface ISalesReportRepository
     {
         Task<SalesReportResultDto> GetSalesReportAsync(SalesReportFilterDto filter);
 

@@ -3,7 +3,6 @@ using SyteLix.Data.Dto.ReportsDto.SyteLix.Data.Dto.Reports;
 using SyteLix.Data.Dto.SyteLix.Data.Dto.Reports;
 using SyteLix.Data.Dto.SyteLix.Data.Dto.ReportsDto;
 using SyteLix.Data.Dto.SyteLix.Data.Dto.ResultViewModel;
-using SyteLix.Data.Generic.Interface;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -14,13 +13,13 @@ namespace SyteLix.Data.Repositories.@interface.ReportInterface
     /// Reporting queries over sales and return bills. Date ranges are inclusive of whole calendar
     /// days.
     /// </summary>
-    public interface ISalesReportRepository
+    public partial interface ISalesReportRepository
     {
         Task<List<PosCashierSalesDto>> GetPosSalesByCashierAsync(DateTime fromDate, DateTime toDate);
         Task<List<PosCategorySalesDto>> GetPosSalesByCategoryAsync(long shiftSessionId);
 
         // ✅ تقارير خفيفة
-        Task<List<PosEmployeeSalesDto>> GetPosReturnBillsAsync(DateTime fromDate, DateTime toDate);
+        Task<List<PosEmployeeReturnSummaryDto>> GetPosReturnBillsAsync(DateTime fromDate, DateTime toDate);
 
         // ✅ تفاصيل ثقيلة عند الحاجة
         Task<List<EmployeeSalesDetailDto>> GetPosReturnBillsDetailsAsync(

@@ -1,4 +1,4 @@
-namespace SyteLix.Data.Dto.SyteLix.Data.Dto;
+namespace SyteLix.Data.Dto;
 
 /// <summary>
 /// Carries only an id, a name and an active flag; new instances start active until a caller clears
