@@ -19,7 +19,8 @@ public class BranchSyncService : IDownloadSyncService
     {
         var branch = await _storeProxy.GetBranchAsync(serverUrl, branchId);
 
-        if (branch == null)
+        // An empty answer comes back as a blank branch with no id: nothing came back.
+        if (branch == null || branch.Id <= 0)
             return 0;
 
         // Clearing happens only after a branch came back, so a failed download leaves the old row

@@ -62,6 +62,18 @@ public class SyncJobTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Branch_unknown_to_the_server_keeps_the_local_branch()
+    {
+        using var t = new TestDb();
+        using var db = t.Open();
+
+        int n = await new BranchSyncService(new BranchRepository(db), ProxyOf(db)).SyncAsync(Url, 99);
+
+        Assert.Equal(0, n);
+        Assert.Equal("الفرع الرئيسي", (await db.Branches.AsNoTracking().SingleAsync()).BranchName);
+    }
+
+    [Fact]
     public async Task Employee_download_fills_the_employees_who_can_then_log_in()
     {
         using var t = new TestDb(withBranch: false);
@@ -256,9 +268,11 @@ public class SyncJobTests : IAsyncLifetime
             new BranchSyncService(new BranchRepository(db), ProxyOf(db)).SyncAsync(downUrl, BranchId));
 
         // SyncWindow's catch. The refused connection makes the classifier probe public hosts
-        // first; this machine has no internet, so the kind is NoInternet, which is not retried.
+        // first: without internet (as here) the kind is NoInternet, which is not retried; with
+        // internet it is ServerUnreachable, retried before it fails.
         var error = SyncErrorClassifier.FromException(ex, "الفروع");
-        Assert.Equal((SyncErrorKind.NoInternet, "تنزيل بيانات الفرع"), (error.Kind, error.Operation));
+        Assert.Contains(error.Kind, new[] { SyncErrorKind.NoInternet, SyncErrorKind.ServerUnreachable });
+        Assert.Equal("تنزيل بيانات الفرع", error.Operation);
         Assert.Equal(downUrl + "api/ApiItems/GetBranchData?BranchId=7", error.Url);
         Assert.Equal(7, (await db.Branches.AsNoTracking().SingleAsync()).Id);
     }
