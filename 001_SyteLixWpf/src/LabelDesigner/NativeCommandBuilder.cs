@@ -17,7 +17,7 @@ internal static class NativeCommandBuilder
     /// Each item becomes one complete label job appended to the same stream, so the result holds
     /// items.Count jobs, each printed copies times. An empty items list yields an empty array.
     /// </summary>
-    public static byte[] Build(PrinterLanguage lang, LabelTemplateData tpl,
+    public static byte[] Build(PrinterLanguage lang, DesignDocument tpl,
         List<Dictionary<string, string>> items, int copies, int dpi, LabelPrintOptions o)
     {
         using var ms = new MemoryStream();
@@ -99,7 +99,7 @@ internal static class NativeCommandBuilder
 
     // ---------- TSPL ----------
     private static void WriteTspl(Stream s, System.Drawing.Bitmap bmp, List<BarcodePlan> barcodes,
-        LabelTemplateData tpl, int copies, LabelPrintOptions o)
+        DesignDocument tpl, int copies, LabelPrintOptions o)
     {
         Ascii(s, Inv($"SIZE {tpl.WidthMm} mm,{tpl.HeightMm} mm\r\n"));
         Ascii(s, Inv($"GAP {o.GapMm} mm,0 mm\r\n"));

@@ -911,7 +911,7 @@ namespace SyteLix.Wpf.ViewModel
         #region [Graceful UX] طلب الدفع عبر جهاز مدى (محاكاة إن لم يوجد الجهاز)
 
         // خدمة جهاز المدى الخارجية (قد تكون null)
-        private readonly ICardPaymentService _terminalService;
+        private readonly ITerminalPaymentService _terminalService;
 
         /// <summary>
         /// طلب الدفع من جهاز مدى بانتظار قرار العميل.

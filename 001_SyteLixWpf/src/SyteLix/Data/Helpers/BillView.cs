@@ -35,10 +35,10 @@ public class BillView
         => Issues.Count == 0 ? AuditLevel.Ok : Issues.Max(i => i.Level);
 
     /// <summary>
-    /// Every kind other than Sales is labelled as a purchase bill.
+    /// Every kind other than Sale is labelled as a purchase bill.
     /// </summary>
-    public string KindText => Kind == BillKind.Sales ? "فاتورة بيع" : "فاتورة شراء";
-    public string PartyLabel => Kind == BillKind.Sales ? "العميل" : "المورد";
+    public string KindText => Kind == BillKind.Sale ? "فاتورة بيع" : "فاتورة شراء";
+    public string PartyLabel => Kind == BillKind.Sale ? "العميل" : "المورد";
     public string PartyDisplay => string.IsNullOrWhiteSpace(PartyName) ? "—" : PartyName;
     public string SyncText => IsSync ? "مرحّلة للسحابة" : "غير مرحّلة";
     /// <summary>

@@ -6,7 +6,7 @@ namespace SyteLix.Data.Enums;
 public enum PrintTypes
 {
     /// <summary>
-    /// Values run from 1 to 26 and are likely persisted; add new templates at the end and never
+    /// Values run from 1 to 50 and are likely persisted; add new templates at the end and never
     /// renumber existing ones.
     /// </summary>
     [Display(Name = "نقطة بيع"), Description("Point of Sale")]
@@ -100,6 +100,32 @@ public enum PrintTypes
     [Display(Name = "مطاعم Fdx"), Description("Restaurant Fdx")]
     ResturantFdx = 25,
     [Display(Name = "فاتورة ليبيا"), Description("Libya Invoice")]
-    LibyaA4Bill = 26
-    
+    LibyaA4Bill = 26,
+    /// <summary>
+    /// Templates named by the print-template map (PrintTemplates); only A4 has a report yet.
+    /// </summary>
+    ThermalPrinter = 27,
+    Lace = 28,
+    LaceB2B = 29,
+    LaceContracting = 30,
+    LaceGovernment = 31,
+    A4GovernmentNOFooter2 = 32,
+    Thermal = 33,
+    Lace384 = 34,
+    LaceTakhasos = 35,
+    LaceTakhasosB2B = 36,
+    Lace384B2B = 37,
+    A4GovernmentNOFooter = 38,
+    Lace384ContractingGroup = 39,
+    Lace384Contracting = 40,
+    A4ContractingGroup = 41,
+    A4Contracting = 42,
+    A4Government = 43,
+    A5 = 44,
+    LaceTropic = 45,
+    A4B2B = 46,
+    Lace2Copies = 47,
+    A4Dock = 48,
+    ThermalB2B = 49,
+    A4DockB2B = 50
 }
