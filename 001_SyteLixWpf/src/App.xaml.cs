@@ -105,7 +105,7 @@ namespace SyteLix.WPF
                 using var tx = conn.BeginTransaction();
                 int executed = 0, skipped = 0;
 
-                foreach (var sql in SplitSqlScript(File.ReadAllText(scriptPath)))
+                foreach (var sql in SyteLix.Wpf.Services.SqliteScriptRunner.SplitSqlScript(File.ReadAllText(scriptPath)))
                 {
                     using var cmd = conn.CreateCommand();
                     cmd.Transaction = tx;
@@ -115,7 +115,7 @@ namespace SyteLix.WPF
                         cmd.ExecuteNonQuery();
                         executed++;
                     }
-                    catch (Exception ex) when (IsIgnorableSqliteError(ex))
+                    catch (Exception ex) when (SyteLix.Wpf.Services.SqliteScriptRunner.IsIgnorableSqliteError(ex))
                     {
                         // Column/table already exists — already at this level.
                         skipped++;
@@ -150,37 +150,6 @@ namespace SyteLix.WPF
                 catch { }
                 return 1;
             }
-        }
-
-        /// <summary>
-        /// Splits a SQL script into individual statements: strips -- comments,
-        /// drops blank chunks, trims each statement. Statements end with ';'.
-        /// </summary>
-        private static string[] SplitSqlScript(string script)
-        {
-            // A "--" inside a string literal is also cut, as is the rest of that line. Splitting
-            // on ';' likewise breaks any statement containing a semicolon in a literal or trigger
-            // body.
-            string noComments = string.Join("\n", script.Replace("\r", "")
-                .Split('\n')
-                .Select(line =>
-                {
-                    int i = line.IndexOf("--", StringComparison.Ordinal);
-                    return i < 0 ? line : line.Substring(0, i);
-                }));
-
-            return noComments.Split(';')
-                .Select(s => s.Trim())
-                .Where(s => s.Length > 0)
-                .ToArray();
-        }
-
-        private static bool IsIgnorableSqliteError(Exception ex)
-        {
-            // Matched by message text, so the check depends on the wording of the SQLite error
-            // messages.
-            return ex.Message.Contains("duplicate column name", StringComparison.OrdinalIgnoreCase)
-                || ex.Message.Contains("no such table", StringComparison.OrdinalIgnoreCase);
         }
 
         private static void TryDelete(string path)
