@@ -103,7 +103,12 @@ namespace SyteLix.Wpf.LabelDesigner
             _field.SelectionChanged += (_, _) => Dispatcher.BeginInvoke(new Action(ApplySelected));
             _align.SelectionChanged += (_, _) => ApplySelected();
             _bold.Click += (_, _) => ApplySelected();
-            _list.SelectionChanged += (_, _) => { FillElementBoxes(); Redraw(); };
+            _list.SelectionChanged += (_, _) =>
+            {
+                if (_filling) return;
+                FillElementBoxes();
+                Redraw();
+            };
 
             var paper = new Border
             {
@@ -233,7 +238,11 @@ namespace SyteLix.Wpf.LabelDesigner
             e.FontFamilyName = string.IsNullOrWhiteSpace(_fontFamily.Text) ? null : _fontFamily.Text.Trim();
             if (_align.SelectedIndex >= 0) e.TextAlign = _align.SelectedIndex;
             e.Bold = _bold.IsChecked == true;
+            // Refresh the list's text without refilling the boxes being typed in.
+            _filling = true;
             _list.Items.Refresh();
+            _list.SelectedItem = e;
+            _filling = false;
             Redraw();
         }
 
