@@ -918,7 +918,7 @@ namespace SyteLix.WPF
                     deviceCode,
                     commercialRegister: branchInfo?.CommercialRegister ?? "",
                     vatNo: branchInfo?.VatNo ?? "",
-                    detectedCountry: country,
+                    country: country,
                     branchName: branchInfo?.BranchName);
 
                 window.ShowDialog();

@@ -1,10 +1,9 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using SyteLix.Data.Helpers;
+using SyteLix.Data.Repositories;
 using SyteLix.WPF.Helpers;
 using SyteLix.WPF.Services;
-using SyteLix.WPF.Services.Sync;
-using SyteLix.WPF.ViewModels.Pages;
 using System;
 using System.ComponentModel;
 using System.IO;

@@ -1,7 +1,6 @@
 using SyteLix.Data.Context;
 using SyteLix.Data.Entities;
 using SyteLix.Wpf.Base;
-using SyteLix.Wpf.Events;
 using SyteLix.WPF.Services;
 using System.Windows;
 using System.Windows.Controls;

@@ -22,7 +22,7 @@ using SyteLix.Data.Dto;
 using SyteLix.Data.Entities;
 using SyteLix.Wpf.Base;
 using SyteLix.Wpf.Helpers;
-using SyteLix.Wpf.Helpers.PH;
+using static SyteLix.Wpf.Helpers.PH;
 using SyteLix.Wpf.ViewModel;
 using SyteLix.Wpf.Windows;
 

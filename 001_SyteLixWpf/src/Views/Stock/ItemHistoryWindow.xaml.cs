@@ -212,17 +212,17 @@ namespace SyteLix.Wpf.Views.Stock
         private static (Brush bg, Brush fg) TypeColors(StockMoveType type) =>
             type switch
             {
-                StockMoveType.BillSell or StockMoveType.ReturnBuy or StockMoveType.Transfer
-                    => (Hex("#D7F4EE"), Hex("#0F766E")), // مبيعات/مرتجع شراء/نقل → خروج للصنف
-                StockMoveType.BillBuy or StockMoveType.ReturnSell
+                StockMoveType.Sale
+                    => (Hex("#D7F4EE"), Hex("#0F766E")), // مبيعات → خروج للصنف
+                StockMoveType.Purchase or StockMoveType.SaleReturn
                     => (Hex("#FFE2E2"), Hex("#B91C1C")), // شراء/مرتجع مبيعات → دخول للصنف
-                StockMoveType.FirstBalance or StockMoveType.AddBalance
+                StockMoveType.HistoryStart or StockMoveType.ItemCreated
                     => (Hex("#DCEBFF"), Hex("#0B3D7A")), // رصيد أول/إضافة رصيد
-                StockMoveType.Inventory
+                StockMoveType.ManualAdjust
                     => (Hex("#FFF1CC"), Hex("#B45309")), // جرد
-                StockMoveType.ModifiedBalance
+                StockMoveType.ItemEdited or StockMoveType.CostChange
                     => (Hex("#EEF2F6"), Hex("#475569")), // تعديل رصيد
-                StockMoveType.Cancelled
+                StockMoveType.SaleEditReverse or StockMoveType.PurchaseEditReverse or StockMoveType.ItemDeleted
                     => (Hex("#7F1D1D"), Brushes.White), // إلغاء الحركة
                 _ => (Hex("#EEF2F6"), Hex("#475569"))
             };
