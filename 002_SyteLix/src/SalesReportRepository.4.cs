@@ -29,6 +29,18 @@ public partial class SalesReportRepository : ISalesReportRepository
         var empId  = filter.EmpId ?? 0;
         var shiftId = filter.ShiftId ?? 0;
         var payMethod = string.IsNullOrWhiteSpace(filter.PayMethod) ? null : filter.PayMethod.Trim();
+        // The filter may name a sale's own label ("نقدي") or the short label a return gets
+        // ("نقد"); both are read as their pay kind, and a sale of that kind is found by the code
+        // the sale stores.
+        var payKind = payMethod == null ? PayKind.Unknown : ShiftCashCalculator.Classify(payMethod);
+        var payCode = payKind switch
+        {
+            PayKind.Cash => "Cash",
+            PayKind.Mada => "Mada",
+            PayKind.Ajel => "Installments",
+            PayKind.CashMada => "CashMada",
+            _ => payMethod
+        };
 
         // ====== Base: الفواتير المكتملة خلال الفترة ======
         var bills = _context.SellBills.AsNoTracking()
@@ -41,9 +53,9 @@ public partial class SalesReportRepository : ISalesReportRepository
         if (shiftId > 0)
             bills = bills.Where(x => x.ShiftSessionId == shiftId);
         // Compared against the Arabic name first, falling back to PayMethod, the same key the
-        // payment grouping below uses.
+        // payment grouping below uses, or against the stored code of the filter's pay kind.
         if (payMethod != null)
-            bills = bills.Where(x => (x.PayMethodAr ?? x.PayMethod) == payMethod);
+            bills = bills.Where(x => (x.PayMethodAr ?? x.PayMethod) == payMethod || x.PayMethod == payCode);
 
         // ===== المبيعات =====
         dto.Sales = await bills.OrderByDescending(x => x.BillDate)
@@ -136,7 +148,8 @@ public partial class SalesReportRepository : ISalesReportRepository
         // the payMethod filter is applied here rather than in the returns query.
         var returnsWithMethod = retBills
             .Select(r => new { Bill = r, Method = ResolveReturnKind(r, kinds) })
-            .Where(x => payMethod == null || x.Method == payMethod)
+            .Where(x => payMethod == null || x.Method == payMethod
+                        || (payKind != PayKind.Unknown && x.Method == ShiftCashCalculator.ToArabic(payKind)))
             .ToList();
 
         // Id is the position in the filtered, date-descending list, starting at 1, not the stored

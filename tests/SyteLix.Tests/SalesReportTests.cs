@@ -81,8 +81,13 @@ public class SalesReportTests
         var category = Assert.Single(period.Categories);
         Assert.Equal((3, 4d, 100d), (category.BillCount, category.Quantity, category.Percent));
 
-        var byCash = await reports.GetPeriodReportAsync(new PosPeriodFilterDto { From = DateTime.Today, To = DateTime.Today.AddDays(1), PayMethod = "نقدي", EmpId = 1 });
+        // The screen offers the labels returns get ("نقد", "شبكة"); sales store their own names.
+        var byCash = await reports.GetPeriodReportAsync(new PosPeriodFilterDto { From = DateTime.Today, To = DateTime.Today.AddDays(1), PayMethod = "نقد", EmpId = 1 });
         Assert.Equal(23, Assert.Single(byCash.Sales).Total);
+        Assert.Single(byCash.Returns);
+        var byCard = await reports.GetPeriodReportAsync(new PosPeriodFilterDto { From = DateTime.Today, To = DateTime.Today.AddDays(1), PayMethod = "شبكة" });
+        Assert.Equal(11.5, Assert.Single(byCard.Sales).Total);
+        Assert.Empty(byCard.Returns);
     }
 
     [Fact]

@@ -36,6 +36,12 @@ namespace SyteLix.Data.Repositories
             if (!string.IsNullOrWhiteSpace(filter.PayMethod))
                 query = query.Where(x => x.PayMethod == filter.PayMethod);
 
+            // A null branch or cashier (the screen's "all") leaves that filter off.
+            if (filter.BranchId.HasValue)
+                query = query.Where(x => x.BranchId == filter.BranchId.Value);
+            if (filter.CashierId.HasValue)
+                query = query.Where(x => x.EmpId == filter.CashierId.Value);
+
             if (!string.IsNullOrWhiteSpace(filter.SearchText))
             {
                 var search = filter.SearchText.Trim();
