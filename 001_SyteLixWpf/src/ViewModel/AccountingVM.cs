@@ -38,7 +38,7 @@ public class AccountingVM : ViewModelBase
     /// </summary>
     private static List<VoucherPayOption> BuildVoucherPaymentMethods() =>
         Enum.GetValues(typeof(PayMethods)).Cast<PayMethods>()
-            .Where(m => m == PayMethods.Cash || m == PayMethods.BankTransfer)
+            .Where(m => m == PayMethods.Cash || m == PayMethods.Transfer)
             .OrderBy(m => (int)m)
             .Select(m => new VoucherPayOption { Id = ((int)m).ToString(), Name = PayMethodName(m) })
             .ToList();

@@ -10,7 +10,6 @@ using Microsoft.Win32;
 using SyteLix.Data.Dto;
 using SyteLix.Data.Entities;
 using SyteLix.Data.Import;
-using SyteLix.Data.Repositories.Sales;
 using SyteLix.Wpf.LabelDesigner;
 using SyteLix.WPF.Views;
 using SyteLix.Wpf.Views.Stock;
@@ -819,14 +818,14 @@ namespace SyteLix.Wpf.ViewModel
 
         private static string BulkActionTitle(BulkItemAction a) => a switch
         {
-            BulkItemAction.SetAsStock => "تحويل إلى أصناف مخزنية",
-            BulkItemAction.SetAsService => "تحويل إلى أصناف خدمية",
+            BulkItemAction.ToStock => "تحويل إلى أصناف مخزنية",
+            BulkItemAction.ToService => "تحويل إلى أصناف خدمية",
             BulkItemAction.SellTaxIncluded => "البيع شامل الضريبة",
             BulkItemAction.SellTaxExcluded => "البيع غير شامل الضريبة",
-            BulkItemAction.SellTaxExempt => "البيع غير خاضع للضريبة",
+            BulkItemAction.SellNotTaxable => "البيع غير خاضع للضريبة",
             BulkItemAction.BuyTaxIncluded => "الشراء شامل الضريبة",
             BulkItemAction.BuyTaxExcluded => "الشراء غير شامل الضريبة",
-            BulkItemAction.BuyTaxExempt => "الشراء غير خاضع للضريبة",
+            BulkItemAction.BuyNotTaxable => "الشراء غير خاضع للضريبة",
             _ => a.ToString()
         };
 
@@ -849,7 +848,7 @@ namespace SyteLix.Wpf.ViewModel
             var r = MessageBox.Show(
                 $"سيتم تطبيق «{BulkActionTitle(action)}» على {ids.Count:N0} صنف\n"
                 + (filtered ? "(الأصناف المعروضة حسب البحث/الفلتر فقط)" : "(كل الأصناف)")
-                + (action == BulkItemAction.SetAsService ? "\n\nملاحظة: الأصناف الخدمية ما تنخصم كمياتها بالبيع" : "")
+                + (action == BulkItemAction.ToService ? "\n\nملاحظة: الأصناف الخدمية ما تنخصم كمياتها بالبيع" : "")
                 + "\n\nهل تريد المتابعة؟",
                 "تأكيد التعديل الجماعي", MessageBoxButton.YesNo, MessageBoxImage.Question);
             if (r != MessageBoxResult.Yes) return;
@@ -970,7 +969,7 @@ namespace SyteLix.Wpf.ViewModel
 
                 // A copy count of zero or a negative number still prints one label.
                 int copies = Math.Max(1, SelectedItem.CountCopy);
-                PrintOptions opt = settings.ToOptions(labelsAcross: 1);
+                LabelPrintOptions opt = settings.ToOptions(1);
 
                 UniversalLabelPrinter.Print(templatePath, fields, settings.PrinterName, copies, opt);
             }

@@ -1,7 +1,6 @@
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using SyteLix.Wpf.Base;
-using SyteLix.Wpf.Events;
 using SyteLix.Wpf.Helpers;
 using SyteLix.WPF.Services;
 using SyteLix.WPF.Helpers;

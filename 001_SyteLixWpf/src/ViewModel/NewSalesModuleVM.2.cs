@@ -7,7 +7,6 @@ using SyteLix.Data;
 using SyteLix.Data.Dto;
 using SyteLix.Wpf.Views.SalesModules;
 using SyteLix.Data.Enums;
-using SyteLix.Data.Interfaces;
 using SyteLix.Wpf.Helpers;
 using System.Collections.ObjectModel;
 using System.Linq;
@@ -452,7 +451,7 @@ namespace SyteLix.Wpf.ViewModel
             UpdateCustomerDisplay();
         }
 
-        private void FixBill(bool obj)
+        private void FixBill(bool doit)
         {
             // The re-entry guard is needed because setting bill and discount properties inside
             // this method can call it again. The flag is reset in the finally block so an

@@ -19,7 +19,6 @@ using SyteLix.Data.Dto;
 using SyteLix.Data.Entities;
 using SyteLix.Data.Enums;
 using SyteLix.Data.Repositories;
-using SyteLix.Data.Services;
 using SyteLix.Wpf.Helpers;
 
 #endregion
@@ -443,7 +442,8 @@ namespace SyteLix.Wpf.ViewModel {
                         MessengerInstance.Send(true, "GoToCashPayedText");
                         return;
                     }
-                    PrintBill.Execute(null);
+                    // "sanad" prints the maintenance receipt instead of the bill.
+                    PrintBill.Execute("sanad");
 
                 });
             }

@@ -6,7 +6,6 @@ using SyteLix.Data.Entities;
 using SyteLix.Data.Repositories;
 using SyteLix.Wpf.Helpers;
 using SyteLix.Wpf.MadaIntegration;
-using SyteLix.Wpf.Views.AdminModules;
 using SyteLix.Wpf.Views.SalesModules;
 using System;
 using System.Collections.Generic;
@@ -42,8 +41,8 @@ namespace SyteLix.Wpf.ViewModel
             // at MaxItemSearchResults.
             var results = itemDtos
                 .Where(x =>
-                    x.Name != null && x.Name.Contains(keyword, StringComparison.OrdinalIgnoreCase) ||
-                    x.ItemNumber != null && x.ItemNumber.Contains(keyword, StringComparison.OrdinalIgnoreCase) ||
+                    x.ItemName != null && x.ItemName.Contains(keyword, StringComparison.OrdinalIgnoreCase) ||
+                    x.ItemCode != null && x.ItemCode.Contains(keyword, StringComparison.OrdinalIgnoreCase) ||
                     x.Barcode != null && x.Barcode.Contains(keyword, StringComparison.OrdinalIgnoreCase))
                 .Take(MaxItemSearchResults)
                 .ToList();
@@ -215,7 +214,6 @@ namespace SyteLix.Wpf.ViewModel
             }
         }
 
-        private ObservableCollection<SellBillSearchResultDto> _billSearchResults;
         public ObservableCollection<SellBillSearchResultDto> BillSearchResults
         {
             get => _billSearchResults;
@@ -226,7 +224,6 @@ namespace SyteLix.Wpf.ViewModel
             }
         }
 
-        private SellBillSearchResultDto _selectedBillSearchResult;
         public SellBillSearchResultDto SelectedBillSearchResult
         {
             get => _selectedBillSearchResult;
@@ -239,7 +236,6 @@ namespace SyteLix.Wpf.ViewModel
             }
         }
 
-        private string _billSearchDialogKeyword;
         public string BillSearchDialogKeyword
         {
             get => _billSearchDialogKeyword;
@@ -552,7 +548,6 @@ namespace SyteLix.Wpf.ViewModel
         }
 
         /// <summary> هذا الأمر يقوم بحفظ العميل الجديد في قاعدة البيانات، ومن ثم يقوم بتعيين العميل المحفوظ على فاتورة المبيعات مباشرة، كما يقوم بإغلاق الواجهة المنبثقة. </summary>
-        private bool _isSavingNewClient;
 
         public RelayCommand<Window> SaveClientCommand
         {
@@ -630,8 +625,6 @@ namespace SyteLix.Wpf.ViewModel
 
         #region [Graceful UX] إدخال العميل في نافذة الدفع بالبحث الحي برقم الجوال
 
-        // حالة تحقق رقم الجوال في نافذة الدفع
-        private int _payCustomerLookupState;
         /// <summary>
         /// 0 = no note, 1 = customer found and linked, 2 = not found; the two bool properties are
         /// raised together with it.
@@ -832,7 +825,6 @@ namespace SyteLix.Wpf.ViewModel
 
         #region [Graceful UX] تسليم الفاتورة بطريقة العداد
 
-        private int _payLookupVersion;
         public bool IsSearchDialogOpened { get; set; }
 
         public RelayCommand<Window> DeliverBillCommand
@@ -855,8 +847,6 @@ namespace SyteLix.Wpf.ViewModel
             }
         }
 
-        //  تسليم حقيقي
-        private bool _isDeliveringBill;
 
         public RelayCommand<Window> ConfirmDeliveryCommand
         {
@@ -910,8 +900,6 @@ namespace SyteLix.Wpf.ViewModel
 
         #region [Graceful UX] طلب الدفع عبر جهاز مدى (محاكاة إن لم يوجد الجهاز)
 
-        // خدمة جهاز المدى الخارجية (قد تكون null)
-        private readonly ITerminalPaymentService _terminalService;
 
         /// <summary>
         /// طلب الدفع من جهاز مدى بانتظار قرار العميل.
@@ -985,7 +973,6 @@ namespace SyteLix.Wpf.ViewModel
         public SyteLix.Data.Repositories.IShiftSessionRepository ShiftSessionRepository
     => _shiftSessionRepository;
 
-        private List<MainCategories> _categories;
 
         public List<MainCategories> Categories
         {
@@ -997,7 +984,6 @@ namespace SyteLix.Wpf.ViewModel
             }
         }
 
-        private MainCategories _selectedCategory;
 
         public MainCategories SelectedCategory
         {

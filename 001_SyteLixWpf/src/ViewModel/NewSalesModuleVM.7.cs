@@ -11,7 +11,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using ClosedXML.Excel;
-using DevExpress.Printing;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
 using DevExpress.XtraPrinting;
@@ -22,12 +21,8 @@ using DAL;
 using SyteLix.Data.Dto;
 using SyteLix.Data.Entities;
 using SyteLix.Data.Enums;
-using SyteLix.Wpf.Enums;
 using SyteLix.Wpf.Helpers;
-using SyteLix.Wpf.Model;
-using SyteLix.Wpf.Reports.Sales;
 using SyteLix.Wpf.Views;
-using SyteLix.Wpf.Views.Sales;
 using System.Windows.Media.Animation;
 
 namespace SyteLix.Wpf.ViewModel
@@ -195,7 +190,7 @@ namespace SyteLix.Wpf.ViewModel
                     Row("الصنف", LineName(line)),
                     Row("الكمية", Num(line.Quantity)),
                     Row("السعر", line.ItemDisplayPrice.ToString("N2"))
-                }, valueLabel: "قيمة الصنف", valueText: line.SubTotal);
+                }, totalLabel: "قيمة الصنف", total: line.SubTotal);
 
                 // Remove returns false when the line has already left the bill while approval was
                 // pending, and then FixBill is skipped.
@@ -234,7 +229,7 @@ namespace SyteLix.Wpf.ViewModel
                 Row("الصنف", LineName(line)),
                 Row("الكمية الحالية", Num(oldQty)),
                 Row("الكمية الجديدة", Num(newQty))
-            }, valueLabel: "قيمة النقص", valueText: Math.Round((oldQty - newQty) * line.ItemDisplayPrice, 2));
+            }, totalLabel: "قيمة النقص", total: Math.Round((oldQty - newQty) * line.ItemDisplayPrice, 2));
 
         // طلب الاعتماد ثم التطبيق
         public async Task ApplyQuantityWithApprovalAsync(SellBillDetailDto? line, double oldQty, string? newText)

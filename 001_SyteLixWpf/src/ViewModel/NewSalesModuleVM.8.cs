@@ -6,11 +6,8 @@ using SyteLix.Data.Dto;
 using SyteLix.Data.Entities;
 using SyteLix.Data.Enums;
 using SyteLix.Wpf.Helpers;
-using SyteLix.Wpf.Helpers.Messaging;
-using SyteLix.Wpf.Report;
 using SyteLix.Wpf.Reports;
 using SyteLix.Wpf.Services;
-using SyteLix.Wpf.Services.Auth;
 using SyteLix.Wpf.Views;
 using SyteLix.Wpf.Views.Common;
 using System;
@@ -90,7 +87,7 @@ namespace SyteLix.Wpf.ViewModel
         /// needs approval. Payment, credit customer, delivery data and bill rules are checked
         /// before anything is written.
         /// </summary>
-        public async Task Save(bool print, string type, bool IsSusbend = false)
+        public async Task SaveBill(bool print, bool IsSusbend = false, string type = "")
         {
             // Stops a second save from starting while one is still running, for example from a
             // repeated key press or click.

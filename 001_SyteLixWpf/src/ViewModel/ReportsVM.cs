@@ -480,9 +480,8 @@ namespace SyteLix.Wpf.ViewModel
             }
 
             SalesCount = SalesReport.Count;
-            // This counts Mixed and every status declared after it in BillStockStatus, so the
-            // count depends on the enum's declaration order.
-            SalesNeedReviewCount = SalesReport.Count(r => (int)r.StockStatus >= (int)BillStockStatus.Mixed);
+            // This counts Warning and Error, the audit levels that need a review.
+            SalesNeedReviewCount = SalesReport.Count(r => (int)r.StockStatus >= (int)AuditLevel.Warning);
         }
 
         /// <summary>
@@ -502,7 +501,7 @@ namespace SyteLix.Wpf.ViewModel
             }
 
             PurchaseCount = PurchaseReport.Count;
-            PurchaseNeedReviewCount = PurchaseReport.Count(r => (int)r.StockStatus >= (int)BillStockStatus.Mixed);
+            PurchaseNeedReviewCount = PurchaseReport.Count(r => (int)r.StockStatus >= (int)AuditLevel.Warning);
         }
         #endregion
 

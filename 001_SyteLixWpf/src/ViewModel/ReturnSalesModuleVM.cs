@@ -994,7 +994,21 @@ namespace SyteLix.Wpf.ViewModel
                 RefundMethod = GetPayMethodAr(SelectedPaymentTypeId)
             };
 
-            var win = new SyteLix.Wpf.Views.Common.ManagerApprovalWindow(summary, VerifyApproverAsync)
+            var request = new SyteLix.Wpf.Views.Common.ApprovalRequest
+            {
+                Title = "اعتماد مرتجع مبيعات",
+                Rows =
+                {
+                    new("نوع المرتجع", summary.ReturnType ?? ""),
+                    new("عدد الأصناف", summary.ItemsCount.ToString()),
+                    new("الكمية", summary.Quantity.ToString("0.##")),
+                    new("الخصم", summary.Discount.ToString("N2")),
+                    new("طريقة الاسترداد", summary.RefundMethod ?? "")
+                },
+                TotalLabel = "قيمة المرتجع",
+                Total = summary.Total
+            };
+            var win = new SyteLix.Wpf.Views.Common.ManagerApprovalWindow(request, VerifyApproverAsync)
             {
                 Owner = System.Windows.Application.Current.Windows.OfType<System.Windows.Window>().FirstOrDefault(w => w.IsActive)
             };

@@ -135,7 +135,8 @@ namespace SyteLix.Wpf.ViewModel
                 var filter = BuildFilter();
                 var result = await _reportRepo.GetSalesReportAsync(filter);
                 Summary = result.Summary;
-                Bills = result.Bills;
+                _loadedBills = result.Bills.ToList();
+                FilterBills();
                 TopItems = result.TopItems;
                 Cashiers = result.Cashiers;
                 Categories = result.Categories;
@@ -170,6 +171,28 @@ namespace SyteLix.Wpf.ViewModel
             StatusMessage = "جار تحميل التقرير...";
             try
             {
+                var report = await BuildCashierReportAsync();
+                // An empty printer name sends the output to the default printer without showing a
+                // dialog.
+                report.Print("");
+             }
+            catch (System.Exception ex)
+            {
+                StatusMessage = $"خطأ: {ex.Message}"; }
+            finally
+            {
+                IsBusy = false;
+                NextPageCommand.RaiseCanExecuteChanged();
+                PrevPageCommand.RaiseCanExecuteChanged();
+            }
+        }
+
+        /// <summary>
+        /// The short cashier report of paid amounts by payment method, with the screen's filter,
+        /// built and ready to print or export.
+        /// </summary>
+        private async Task<XtraReport> BuildCashierReportAsync()
+        {
                 var filter = BuildFilter();
 
                 var plist = await _reportRepo.GetOrderOutBillsShortAsync(filter);
@@ -227,19 +250,7 @@ namespace SyteLix.Wpf.ViewModel
                 report.DataSource = jsonSource;
 
                 report.CreateDocument();
-                // An empty printer name sends the output to the default printer without showing a
-                // dialog.
-                report.Print("");
-             }
-            catch (System.Exception ex)
-            {
-                StatusMessage = $"خطأ: {ex.Message}"; }
-            finally
-            {
-                IsBusy = false;
-                NextPageCommand.RaiseCanExecuteChanged();
-                PrevPageCommand.RaiseCanExecuteChanged();
-            }
+                return report;
         }
 
         /// <summary>
@@ -250,14 +261,29 @@ namespace SyteLix.Wpf.ViewModel
         {
             DateFrom = DateFrom,
             DateTo = DateTo,
+            BranchId = long.TryParse(SelectedBranch, out var branchId) ? branchId : null,
+            CashierId = long.TryParse(SelectedCashier, out var cashierId) ? cashierId : null,
             PayMethod = SelectedPayMethod,
             SearchText = SearchText,
             PageNumber = CurrentPage,
             PageSize = 20
         };
         
+        // The bills of the loaded page, before the search text narrows them.
+        private List<SalesBillRowDto> _loadedBills = new();
+
+        /// <summary>
+        /// Narrows the loaded bills to those whose number, customer or cashier contains the search
+        /// text.
+        /// </summary>
         private void FilterBills()
         {
+            var text = SearchText?.Trim();
+            Bills = new ObservableCollection<SalesBillRowDto>(string.IsNullOrEmpty(text)
+                ? _loadedBills
+                : _loadedBills.Where(b => (b.BillNumber ?? "").Contains(text)
+                    || (b.CustomerName ?? "").Contains(text, StringComparison.OrdinalIgnoreCase)
+                    || (b.CashierName ?? "").Contains(text, StringComparison.OrdinalIgnoreCase)));
         }
         /// <summary>
         /// Week covers seven days including today. Month starts on the 1st of the current month.
@@ -288,13 +314,75 @@ namespace SyteLix.Wpf.ViewModel
             CurrentPage--;
             LoadReportAsync();
         }
-        private void ViewBill(SalesBillRowDto? bill)
+        private async void ViewBill(SalesBillRowDto? bill)
         {
+            // A null row, for example when nothing is selected, is ignored.
+            if (bill == null) return;
+            try { await SyteLix.Wpf.Helpers.BillAuditUi.OpenAsync(SyteLix.Data.Helpers.BillKind.Sale, bill.BillId); }
+            catch (Exception ex) { StatusMessage = $"خطأ: {ex.Message}"; }
         }
-        private void ExportPdf()
-        { System.Windows.MessageBox.Show("جار تصدير التقرير كـ PDF...", "تصدير", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information); }
+
+        /// <summary>The file the user picks to export to, or null when cancelled.</summary>
+        private static string? AskExportPath(string filter, string extension)
+        {
+            var dialog = new Microsoft.Win32.SaveFileDialog
+            {
+                Filter = filter,
+                DefaultExt = extension,
+                FileName = $"تقرير المبيعات {DateTime.Now:yyyy-MM-dd}{extension}"
+            };
+            return dialog.ShowDialog() == true ? dialog.FileName : null;
+        }
+
+        private async void ExportPdf()
+        {
+            var path = AskExportPath("PDF (*.pdf)|*.pdf", ".pdf");
+            if (path == null) return;
+            IsBusy = true;
+            try
+            {
+                var report = await BuildCashierReportAsync();
+                report.ExportToPdf(path);
+                StatusMessage = $"تم التصدير: {path}";
+            }
+            catch (Exception ex) { StatusMessage = $"خطأ: {ex.Message}"; }
+            finally { IsBusy = false; }
+        }
+
+        /// <summary>Writes the bills now shown, one row each, to an Excel sheet.</summary>
         private void ExportExcel()
-        { System.Windows.MessageBox.Show("جار تصدير التقرير كـ Excel...", "تصدير", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information); }
+        {
+            var path = AskExportPath("Excel (*.xlsx)|*.xlsx", ".xlsx");
+            if (path == null) return;
+            try
+            {
+                using var book = new ClosedXML.Excel.XLWorkbook();
+                var sheet = book.Worksheets.Add("المبيعات");
+                sheet.RightToLeft = true;
+                string[] headers = { "رقم الفاتورة", "التاريخ", "الكاشير", "العميل", "عدد الأصناف", "الإجمالي", "الضريبة", "الخصم", "طريقة الدفع", "الحالة" };
+                for (int c = 0; c < headers.Length; c++)
+                    sheet.Cell(1, c + 1).Value = headers[c];
+                int row = 2;
+                foreach (var b in Bills)
+                {
+                    sheet.Cell(row, 1).Value = b.BillNumber;
+                    sheet.Cell(row, 2).Value = b.BillDate;
+                    sheet.Cell(row, 3).Value = b.CashierName;
+                    sheet.Cell(row, 4).Value = b.CustomerName;
+                    sheet.Cell(row, 5).Value = b.ItemsCount;
+                    sheet.Cell(row, 6).Value = b.Total;
+                    sheet.Cell(row, 7).Value = b.Tax;
+                    sheet.Cell(row, 8).Value = b.Discount;
+                    sheet.Cell(row, 9).Value = b.PayMethodAr;
+                    sheet.Cell(row, 10).Value = b.StatusAr;
+                    row++;
+                }
+                sheet.Columns().AdjustToContents();
+                book.SaveAs(path);
+                StatusMessage = $"تم التصدير: {path}";
+            }
+            catch (Exception ex) { StatusMessage = $"خطأ: {ex.Message}"; }
+        }
 
         // ── Mock data ────────────────────────────────────────
         private SalesReportResultDto GetMockData(SalesReportFilterDto filter)

@@ -66,20 +66,20 @@ public class SettingsVM : ViewModelBase
   private static string PaymentIcon(PayMethods m) => m switch
   {
     PayMethods.Cash => "💵",
-    PayMethods.NetworkDynamic => "\uE8C7",
-    PayMethods.OnAccount => "\uE823",
-    PayMethods.CashAndNetwork => "💳",
-    PayMethods.ElectronicTransfer => "\uE825",
+    PayMethods.Mada => "\uE8C7",
+    PayMethods.Installments => "\uE823",
+    PayMethods.CashMada => "💳",
+    PayMethods.Transfer => "\uE825",
     _ => "\uE8C7"
   };
 
   private static string PaymentDescription(PayMethods m) => m switch
   {
     PayMethods.Cash => "الدفع كاش عند الاستلام",
-    PayMethods.NetworkDynamic => "مدى / فيزا / ماستركارد",
-    PayMethods.OnAccount => "يُسجّل على حساب العميل",
-    PayMethods.CashAndNetwork => "جزء شبكة والباقي نقدًا",
-    PayMethods.ElectronicTransfer => "تحويل على حساب المنشأة",
+    PayMethods.Mada => "مدى / فيزا / ماستركارد",
+    PayMethods.Installments => "يُسجّل على حساب العميل",
+    PayMethods.CashMada => "جزء شبكة والباقي نقدًا",
+    PayMethods.Transfer => "تحويل على حساب المنشأة",
     _ => ""
   };
 

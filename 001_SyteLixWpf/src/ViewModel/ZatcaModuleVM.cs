@@ -69,10 +69,10 @@ public class ZatcaModuleVM : ViewModelBase
     public List<ListOption<ZatcaInvoiceType>> Types { get; } = new()
     {
         new("كل الأنواع", ZatcaInvoiceType.All),
-        new("فاتورة مبسطة", ZatcaInvoiceType.SimplifiedInvoice),
-        new("فاتورة ضريبية", ZatcaInvoiceType.TaxInvoice),
+        new("فاتورة مبسطة", ZatcaInvoiceType.Simplified),
+        new("فاتورة ضريبية", ZatcaInvoiceType.Standard),
         new("مرتجع مبسط", ZatcaInvoiceType.SimplifiedReturn),
-        new("مرتجع ضريبي", ZatcaInvoiceType.TaxReturn),
+        new("مرتجع ضريبي", ZatcaInvoiceType.StandardReturn),
     };
 
     public List<ListOption<ZatcaStatus>> Statuses { get; } = new()
