@@ -11,7 +11,6 @@ using ClosedXML.Excel;
 using GalaSoft.MvvmLight.Messaging;
 using Microsoft.Win32;
 using SyteLix.Wpf.Helpers;
-using SyteLix.Wpf.ViewModels;
 using System;
 using System.Windows;
 using System.Windows.Controls;

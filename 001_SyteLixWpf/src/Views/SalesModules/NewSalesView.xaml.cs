@@ -24,7 +24,6 @@ using SyteLix.Wpf.Base;
 using SyteLix.Wpf.Helpers;
 using static SyteLix.Wpf.Helpers.PH;
 using SyteLix.Wpf.ViewModel;
-using SyteLix.Wpf.Windows;
 
 namespace SyteLix.Wpf.Views.SalesModules
 {

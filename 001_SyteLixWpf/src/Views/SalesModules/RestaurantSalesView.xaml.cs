@@ -13,7 +13,6 @@ using GalaSoft.MvvmLight.Messaging;
 using SyteLix.Data.Dto;
 using SyteLix.Data.Entities;
 using SyteLix.Data.Enums;
-using SyteLix.Data.Interfaces.Billing;
 using SyteLix.Wpf.Base;
 using SyteLix.Wpf.Helpers;
 using SyteLix.Wpf.ViewModel;

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using SyteLix.Wpf.Service;
 using SyteLix.Wpf.ViewModel;
 
 namespace SyteLix.Wpf.Views.SalesModules;

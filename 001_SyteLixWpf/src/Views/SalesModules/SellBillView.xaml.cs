@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using SyteLix.Wpf.Service.Core;
 using SyteLix.Wpf.ViewModel;
 
 namespace SyteLix.Wpf.Views.SalesModules;

@@ -199,7 +199,7 @@ namespace SyteLix.Wpf.Views.Setting
                 }
                 else
                 {
-                    string lang = s.Language == LabelLanguage.Auto
+                    string lang = s.Language == PrinterLanguage.Auto
                         ? $"تلقائي ({UniversalLabelPrinter.DetectLanguage(s.PrinterName)})"
                         : s.Language.ToString();
                     txtLabelPrinter.Text = s.PrinterName;
