@@ -12,8 +12,9 @@ namespace SyteLix.WPF.Helpers
         private static readonly string _connectionString;
 
         /// <summary>
-        /// Runs once on first use; a missing appsettings.json or Database keys throws
-        /// TypeInitializationException on every later access to the class.
+        /// Runs once on first use; a missing appsettings.json or database throws
+        /// TypeInitializationException on every later access to the class. The type and the
+        /// SQLite path are read as App reads them, so both open the same database file.
         /// </summary>
         static DbContextFactory()
         {
@@ -24,12 +25,12 @@ namespace SyteLix.WPF.Helpers
                 .Build();
 
             // ✅ تحديد نوع قاعدة البيانات
-            _dbType = Enum.Parse<DatabaseType>(_config["Database:Type"]!);
+            _dbType = Enum.Parse<DatabaseType>(_config["Database:Type"] ?? "Sqlite", true);
 
             // ✅ قراءة Connection String حسب النوع
             _connectionString = _dbType == DatabaseType.SqlServer
                 ? _config["Database:SqlServerConnection"]!
-                : _config["Database:SqliteConnection"]!;
+                : SyteLix.WPF.App.GetSqliteConnection(_config["Database:SqliteConnection"] ?? "");
         }
 
         /// <summary>
