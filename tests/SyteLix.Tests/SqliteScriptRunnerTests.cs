@@ -67,4 +67,25 @@ public class SqliteScriptRunnerTests
         Assert.False(HasColumn(t, "Branches", "Slogan"));
         File.Delete(file);
     }
+
+    [Fact]
+    public async Task Shipped_update_script_adds_the_stock_card_tables_to_an_older_database()
+    {
+        using var t = new TestDb();
+        using (var conn = new SqliteConnection(t.ConnectionString))
+        {
+            conn.Open();
+            using var drop = conn.CreateCommand();
+            drop.CommandText = "DROP TABLE StockMovements; DROP TABLE ItemAddition;";
+            drop.ExecuteNonQuery();
+        }
+        var script = Path.Combine(AppContext.BaseDirectory, "update.sql");
+
+        Assert.Equal(2, SqliteScriptRunner.RunFile(t.ConnectionString, script).Executed);
+        Assert.Equal(2, SqliteScriptRunner.RunFile(t.ConnectionString, script).Executed);
+        using var db = t.Open();
+        var extra = await SyteLix.Data.Helpers.ItemAdditionsStore.AddAsync(db, "بدون بصل", "1");
+        Assert.True(extra > 0);
+        Assert.True(HasColumn(t, "StockMovements", "BalanceAfter"));
+    }
 }
