@@ -1,4 +1,5 @@
 using GalaSoft.MvvmLight.Messaging;
+using SyteLix.Data.Dto;
 using SyteLix.Data.Repositories;
 using SyteLix.Wpf.Base;
 using SyteLix.Wpf.ViewModel;
@@ -38,6 +39,8 @@ namespace SyteLix.Wpf.Views.Stock
             {
                 if (RootGrid.DataContext is ItemsModuleVM vm)
                 {
+                    // Number boxes update on leaving, so the focused one is committed before saving.
+                    (Keyboard.FocusedElement as TextBox)?.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
                     if (vm.SaveItemCommand.CanExecute(null))
                     {
                         vm.SaveItemCommand.Execute(null);
@@ -45,6 +48,15 @@ namespace SyteLix.Wpf.Views.Stock
                     }
                 }
             }
+        }
+        /// <summary>
+        /// A row picked in the list (or double-clicked again after New) goes to the form; a cleared
+        /// selection leaves the form's item alone.
+        /// </summary>
+        private void ItemsGrid_PickRow(object sender, RoutedEventArgs e)
+        {
+            if (ItemsGrid.SelectedItem is LocalStockItemDto item && RootGrid.DataContext is ItemsModuleVM vm)
+                vm.SelectedItem = item;
         }
         private void TextBox_GotFocus(object sender, RoutedEventArgs e)
         {
