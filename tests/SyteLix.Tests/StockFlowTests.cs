@@ -187,14 +187,20 @@ public class StockFlowTests
             Assert.Equal("B2", Assert.Single(parsed.Issues).Code);
 
             using var db = t.Open();
-            var result = await new StockItemRepository(db).ReplaceAllItemsFromImportAsync(parsed.Items,
-                new ItemsImportOptions { IsSellTaxApplied = true, IsSellTaxIncluded = true, IsStockRequired = true, BranchId = 7 });
+            // The options ItemsModuleVM.ImportFromXml passes: every flag on, the branch's ids and names.
+            var branch = await new BranchRepository(db).GetBranchAsync();
+            var result = await new StockItemRepository(db).ReplaceAllItemsFromImportAsync(parsed.Items, new ItemsImportOptions
+            {
+                IsSellTaxApplied = true, IsSellTaxIncluded = true, IsBuyTaxApplied = true, IsBuyTaxIncluded = true, IsStockRequired = true,
+                BranchId = branch.Id, StoreId = branch.StoreId, Year = branch.CurrentYear, BranchName = branch.BranchName, StoreName = branch.StoreName
+            });
 
             Assert.Equal(2, result.Inserted);
             Assert.Empty(result.Failed);
             var items = await db.StockItems.AsNoTracking().OrderBy(x => x.ItemCode).ToListAsync();
             Assert.Equal(new[] { "A1", "D4" }, items.Select(x => x.ItemCode));
             Assert.Equal(("حبة", 5.75, 5.0), (items[0].PackageName, items[0].SellPriceWithTax, items[0].SellPriceNoTax));
+            Assert.Equal((3L, 2026, "المتجر", 4d, 3.4783), (items[0].StoreId, items[0].Year, items[0].StoreName, items[0].BuyPriceWithTax, items[0].BuyPriceNoTax));
         }
         finally { File.Delete(file); }
     }
