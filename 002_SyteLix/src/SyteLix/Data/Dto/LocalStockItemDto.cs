@@ -86,7 +86,12 @@ namespace SyteLix.Data.Dto
         public long BranchId { get; set; }
         public string StoreName { get; set; }
         public string BranchName { get; set; }
-        public long MainCategoryId { get; set; }
+        private long _mainCategoryId;
+        public long MainCategoryId
+        {
+            get => _mainCategoryId;
+            set { if (_mainCategoryId == value) return; _mainCategoryId = value; RaisePropertyChanged(nameof(MainCategoryId)); }
+        }
         public long? SubCategoryId { get; set; }
 
         public string MainCategoryName
@@ -172,8 +177,18 @@ namespace SyteLix.Data.Dto
         public bool Localinserted { get; set; }
         public bool RemotInserted { get; set; }
         public bool IsUpdated { get; set; }
-        public bool IsBuyTaxApplied { get; set; }
-        public bool IsBuyTaxIncluded { get; set; }
+        private bool _isBuyTaxApplied;
+        public bool IsBuyTaxApplied
+        {
+            get => _isBuyTaxApplied;
+            set { if (_isBuyTaxApplied == value) return; _isBuyTaxApplied = value; RaisePropertyChanged(nameof(IsBuyTaxApplied)); }
+        }
+        private bool _isBuyTaxIncluded;
+        public bool IsBuyTaxIncluded
+        {
+            get => _isBuyTaxIncluded;
+            set { if (_isBuyTaxIncluded == value) return; _isBuyTaxIncluded = value; RaisePropertyChanged(nameof(IsBuyTaxIncluded)); }
+        }
 
         // ===== دالة مساعدة مشتركة =====
         private void RecalculateSellPrices()
