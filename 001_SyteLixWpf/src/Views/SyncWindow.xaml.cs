@@ -615,7 +615,7 @@ namespace SyteLix.WPF.Views
                         }
                     );
 
-                    txtCustomersCount.Text =
+                    txtSuppliersCount.Text =
                         total.ToString();
                 }
 
@@ -655,7 +655,7 @@ namespace SyteLix.WPF.Views
                         }
                     );
 
-                    txtCustomersCount.Text =
+                    txtBuyBillsCount.Text =
                         total.ToString();
                 }
                 UpdateProgress(
@@ -898,6 +898,8 @@ namespace SyteLix.WPF.Views
             txtEmployeesCount.Text = "0";
             txtBillsCount.Text = "0";
             txtReturnsCount.Text = "0";
+            txtSuppliersCount.Text = "0";
+            txtBuyBillsCount.Text = "0";
             txtFinalStatus.Text = "جاهز";
             txtFinalStatus.Foreground = Brushes.Green;
             lstLog.Items.Clear();
