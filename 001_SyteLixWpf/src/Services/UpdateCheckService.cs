@@ -50,7 +50,9 @@ public class UpdateCheckService
     {
         var versionUrl = $"{_updatesFolderUrl}/version.txt?t={DateTime.UtcNow.Ticks}";
         var remoteVersionString = (await _httpClient.GetStringAsync(versionUrl)).Trim();
-        var remoteVersion = Version.Parse(remoteVersionString);
+        // Compared on major.minor.build, as the installed version is.
+        var remote = Version.Parse(remoteVersionString);
+        var remoteVersion = new Version(remote.Major, remote.Minor, Math.Max(remote.Build, 0));
         var currentVersion = GetCurrentInstalledVersion();
         return remoteVersion > currentVersion ? remoteVersionString : null;
     }
