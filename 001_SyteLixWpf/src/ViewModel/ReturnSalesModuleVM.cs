@@ -154,7 +154,11 @@ namespace SyteLix.Wpf.ViewModel
 
             foreach (var d in originalBill.SellBillDetailDtos)
             {
-                returned.TryGetValue(d.ItemId, out double prev);
+                // Returns are kept per item: what was returned is shared out over the item's lines
+                // in order, so two lines of one item don't each count all of it.
+                returned.TryGetValue(d.ItemId, out double prevOfItem);
+                double prev = Math.Min(prevOfItem, d.Quantity);
+                returned[d.ItemId] = prevOfItem - prev;
                 var returnDetail = new ReturnSellBillDetailDto
                 {
                     ItemId = d.ItemId,
