@@ -765,6 +765,8 @@ namespace SyteLix.Wpf.ViewModel
             {
                 if (SelectedSupplierResult == null) return;
                 Bill.SupplierId = SelectedSupplierResult.Id;
+                // The bill's fields don't notify: the screen re-reads the bill to show its supplier.
+                RaisePropertyChanged(nameof(Bill));
                 win?.Close();
                 MessengerInstance.Send(true, "BuyBillDetailsEdit");
             }, _ => SelectedSupplierResult != null);
@@ -817,6 +819,7 @@ namespace SyteLix.Wpf.ViewModel
                     // Reload suppliers then fill Bill.SupplierId
                     await ReloadSuppliersAsync();
                     Bill.SupplierId = saved.Id;
+                    RaisePropertyChanged(nameof(Bill));
 
                     win?.Close();
                     MessengerInstance.Send(true, "BuyBillDetailsEdit");
