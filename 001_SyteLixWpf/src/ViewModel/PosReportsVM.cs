@@ -920,9 +920,9 @@ namespace SyteLix.Wpf.ViewModel
                 ReturnsTotalBills = PeriodReturns.Count;
                 ReturnsTotalSales = PeriodReturns.Sum(x => (double)x.Total);
                 SummaryReturnCount = PeriodReturns.Count;
-                // Net equals sales minus discount minus returns. For example, 10000 - 300 - 500
-                // gives 9200.
-                SummaryNetSales = SummaryTotalSales - SummaryTotalDiscount - ReturnsTotalSales;
+                // A bill's Total is already after its discount, so net is sales minus returns,
+                // as on the shift tab.
+                SummaryNetSales = SummaryTotalSales - ReturnsTotalSales;
                 SummaryAverageBill = SummaryBillCount > 0 ? SummaryTotalSales / SummaryBillCount : 0;
 
                 PaymentTotalBills = PeriodPayments.Sum(x => x.BillCount);
