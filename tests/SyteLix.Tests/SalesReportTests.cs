@@ -13,7 +13,7 @@ namespace SyteLix.Tests;
 /// </summary>
 public class SalesReportTests
 {
-    private static async Task<(TestDb Db, long ShiftId)> ShiftWithSalesAsync()
+    internal static async Task<(TestDb Db, long ShiftId)> ShiftWithSalesAsync()
     {
         var t = new TestDb();
         var item = t.AddItem("00001", 50);
