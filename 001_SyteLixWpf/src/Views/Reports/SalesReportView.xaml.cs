@@ -14,8 +14,8 @@ namespace SyteLix.WPF.Views.Reports
     {
         public SalesReportView()
         {
-            // Builds the visual tree declared in SalesReportView.xaml; the markup declares no
-            // child elements, so only the base view's content applies.
+            // Builds the visual tree declared in SalesReportView.xaml; its DataContext is a new
+            // SalesReportVM from the locator.
             InitializeComponent();
         }
     }
