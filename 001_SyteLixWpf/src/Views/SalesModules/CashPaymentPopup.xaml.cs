@@ -62,6 +62,10 @@ public partial class CashPaymentPopup : Window
         Close();
     }
 
+    private void PrintButton_Click(object sender, RoutedEventArgs e) => ExecutePrintAndClose();
+
+    private void SaveButton_Click(object sender, RoutedEventArgs e) => ExecuteSaveAndClose();
+
 private async void ExecuteSaveAndClose()
     {
         PrintButton.IsEnabled = false;
@@ -71,7 +75,7 @@ private async void ExecuteSaveAndClose()
             vm.IsValidBill = true;
             if (vm?.SaveBillCommand != null && vm.SaveBillCommand.CanExecute(4))
             {
-                await System.Threading.Tasks.Task.Run(() => vm.SaveBillCommand.Execute(4));
+                vm.SaveBillCommand.Execute(4);
             }
             // The popup waits half a second before closing so the status text stays visible.
             await System.Threading.Tasks.Task.Delay(500);
@@ -87,9 +91,9 @@ private async void ExecuteSaveAndClose()
         // button stays disabled.
         if (DataContext is not NewSalesModuleVM vm) return;
         vm.IsValidBill = true;
-        if (vm?.PrintBillCommand != null && vm.PrintBillCommand.CanExecute(4))
+        if (vm?.PrintBillCommand != null && vm.PrintBillCommand.CanExecute(1))
         {
-            await System.Threading.Tasks.Task.Run(() => vm.PrintBillCommand.Execute(4));
+            vm.PrintBillCommand.Execute(1);
         }
         await System.Threading.Tasks.Task.Delay(500);
         Close();

@@ -22,6 +22,11 @@ namespace SyteLix.Wpf.Views.SalesModules
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
+            // The bill is put in mixed mode before the amounts are typed: changing the payment
+            // type later clears them.
+            if (DataContext is ViewModel.NewSalesModuleVM vm && vm.Bill != null)
+                vm.Bill.PaymentTypeID = 4;
+
             PayedCashAmount.Focus();
 
             if (PayedCashAmount.Text == "0")
@@ -61,6 +66,10 @@ namespace SyteLix.Wpf.Views.SalesModules
             this.Close();
         }
 
+        private void PrintButton_Click(object sender, RoutedEventArgs e) => ExecutePrintAndClose();
+
+        private void SaveButton_Click(object sender, RoutedEventArgs e) => ExecuteSaveAndClose();
+
         private async void ExecuteSaveAndClose()
         {
             PrintButton.IsEnabled = false;
@@ -75,12 +84,10 @@ namespace SyteLix.Wpf.Views.SalesModules
 
                 if (vm?.SaveBillCommand != null && vm.SaveBillCommand.CanExecute(4))
                 {
-                    // Runs the command on a pool thread, so its Execute must not touch UI elements
-                    // directly.
-                    await Task.Run(() => vm.SaveBillCommand.Execute(4));
+                    vm.SaveBillCommand.Execute(4);
                 }
 
-                // Waits half a second after the command finishes before closing.
+                // Waits half a second before closing.
                 await Task.Delay(500);
 
                 this.Close();
@@ -97,7 +104,7 @@ namespace SyteLix.Wpf.Views.SalesModules
 
             if (vm?.PrintBillCommand != null && vm.PrintBillCommand.CanExecute(4))
             {
-                await Task.Run(() => vm.PrintBillCommand.Execute(4));
+                vm.PrintBillCommand.Execute(4);
             }
 
             await Task.Delay(500);

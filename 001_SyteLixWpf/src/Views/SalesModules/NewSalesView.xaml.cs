@@ -962,6 +962,14 @@ private void Search_Click(object sender, RoutedEventArgs e)
             syncWindow.ShowDialog();
         }
 
+        /// <summary>
+        /// The manual sync button's menu: the same sync, without the window.
+        /// </summary>
+        private void BackgroundSync_Click(object sender, RoutedEventArgs e)
+        {
+            SyteLix.WPF.Views.SyncWindow.StartInBackground(Window.GetWindow(this));
+        }
+
 
 
         private async void PrintOutBillDev(PrintBillPayload p, string File)
@@ -1143,7 +1151,7 @@ private void Search_Click(object sender, RoutedEventArgs e)
         private void ItemSearchCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (ItemSearchCombo.SelectedItem != null)
-                (base.DataContext as NewSalesModuleVM).AddItemTobillEnter = ItemSearchCombo.SelectedItem as ItemDto;
+                (MainGrd.DataContext as NewSalesModuleVM).AddItemTobillEnter = ItemSearchCombo.SelectedItem as ItemDto;
 
         }
         /// <summary>
