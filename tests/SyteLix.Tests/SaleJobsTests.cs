@@ -1,0 +1,125 @@
+using Microsoft.EntityFrameworkCore;
+using SyteLix.Data.Helpers;
+using SyteLix.Data.Repositories;
+using SyteLix.Wpf.ViewModel;
+using Xunit;
+
+namespace SyteLix.Tests;
+
+/// <summary>
+/// The sale screen's jobs. NewSalesModuleVM can't be built off WPF, so each test makes the
+/// repository calls the view model makes for the job, in its order, with the fields it sets.
+/// </summary>
+public class SaleJobsTests
+{
+    [Fact]
+    public async Task Suspended_bills_are_listed_deleted_and_restored_into_a_numbered_sale()
+    {
+        using var t = new TestDb();
+        var item = t.AddItem("00001", 10);
+        using var db = t.Open();
+        ISellBillRepository repo = new SellBillRepository(db);
+
+        // SusbendCommand → SaveBill(false, true), with the branch's last number (0 here).
+        foreach (var qty in new[] { 3d, 1d })
+            await repo.SaveNewBillAsync(TestDb.Sale(item.Id, qty, suspended: true));
+        Assert.Empty(await repo.GetSellbillNumbersAsync());
+
+        // LoadSuspendedBillsCommand, then DeleteSuspendedBillCommand on the newest.
+        var suspended = await repo.GetSuspendedBillsAsync();
+        Assert.Equal(2, suspended.Count);
+        Assert.True(await repo.DeleteSuspendedBillAsync(suspended[0].Id, 1));
+
+        // RestoreSuspendedBill, then paying it saves the same row as a sale.
+        var kept = Assert.Single(await repo.GetSuspendedBillsAsync());
+        var bill = await repo.GetByBillIdAsync(kept.Id);
+        bill!.IsSusbend = false;
+        Assert.Equal(kept.Id, await repo.SaveNewBillAsync(bill));
+
+        Assert.Empty(await repo.GetSuspendedBillsAsync());
+        Assert.Equal(1, Assert.Single(await repo.GetSellbillNumbersAsync()).BillNumber);
+        Assert.Equal(7, (await db.StockItems.AsNoTracking().SingleAsync()).CurrentQuantity);
+        Assert.Equal(StockMoveType.Sale, (await db.StockMovements.AsNoTracking().SingleAsync()).MoveType);
+    }
+
+    [Fact]
+    public async Task Searched_bill_reopens_with_its_lines_and_an_edit_rebooks_its_stock()
+    {
+        using var t = new TestDb();
+        var item = t.AddItem("00001", 10);
+        using var db = t.Open();
+        ISellBillRepository repo = new SellBillRepository(db);
+        var other = TestDb.Sale(item.Id, 1);
+        await repo.SaveNewBillAsync(other);
+        var sale = TestDb.Sale(item.Id, 2);
+        sale.CustomerName = "سالم";
+        sale.CustomerPhone = "0501234567";
+        await repo.SaveNewBillAsync(sale);
+
+        // SearchBillsCommand, then SelectSearchedBillCommand → SearchSelectedBill(number).
+        var found = Assert.Single(await repo.SearchBillsAsync("12345"));
+        var bill = await repo.GetByBillNumberAsync(found.BillNumber);
+        Assert.Equal((sale.Id, 2L, "سالم", 23d), (bill.Id, bill.BillNumber, bill.CustomerName, bill.Total));
+        var line = Assert.Single(bill.SellBillDetailDtos);
+        Assert.Equal(("00001", 2d), (line.Barcode, line.Quantity));
+
+        // Saving the reopened bill edits it in place.
+        line.Quantity = 1;
+        bill.Total = 11.5;
+        await repo.SaveNewBillAsync(bill);
+        Assert.Equal(8, (await db.StockItems.AsNoTracking().SingleAsync()).CurrentQuantity);
+        Assert.Equal(1, Assert.Single((await repo.GetByBillNumberAsync(2)).SellBillDetailDtos).Quantity);
+        Assert.Equal(1, await db.StockMovements.CountAsync(m => m.MoveType == StockMoveType.SaleEditReverse));
+    }
+
+    [Fact]
+    public async Task Delivery_collects_the_remainder_of_a_part_paid_bill()
+    {
+        using var t = new TestDb();
+        var item = t.AddItem("00001", 10);
+        using var db = t.Open();
+        ISellBillRepository repo = new SellBillRepository(db);
+
+        // TryApplyInstallmentToBill: 10 paid in cash of 23, 13 left.
+        var sale = TestDb.Sale(item.Id, 2);
+        sale.CashPaid_AmountStr = "10";
+        sale.PayedAmount = 10;
+        sale.RemainAmount = 13;
+        sale.IsPartialPayment = true;
+        await repo.SaveNewBillAsync(sale);
+
+        // The bill reopened, DeliverBillCommand offers its remainder, ConfirmDeliveryCommand.
+        var bill = await repo.GetByBillNumberAsync(sale.BillNumber);
+        Assert.Equal((10d, 13d), (bill.PayedAmount, bill.RemainAmount));
+        bill.DeliveryReceivedAmountStr = bill.RemainAmount.ToString();
+        Assert.True(await repo.DeliverBillAsync(bill.Id, bill.DeliveryReceivedAmount, bill.DeliveryRemainAmount));
+
+        var saved = await db.SellBills.AsNoTracking().SingleAsync();
+        Assert.Equal((23d, 0d, 0d, "تم التسليم"), (saved.PayedAmount, saved.RemainAmount, saved.Deliveryremainamount, saved.BillStateName));
+        Assert.NotNull(saved.DeliveryDate);
+    }
+
+    [Fact]
+    public async Task Bill_discount_comes_off_the_tax_inclusive_total_and_is_kept_on_the_bill()
+    {
+        using var t = new TestDb();
+        var item = t.AddItem("00001", 10);
+        using var db = t.Open();
+        ISellBillRepository repo = new SellBillRepository(db);
+
+        // DiscountValueInput = "3" → FixBill on a gross of 23.00.
+        var sale = TestDb.Sale(item.Id, 2);
+        var calc = NewSalesModuleVM.CalculateInclusiveDiscount(20m, 23m, 20m, 0.15m);
+        sale.Discount = (double)calc.AppliedDiscount;
+        sale.Tax = (double)calc.VatAmount;
+        sale.Total = (double)calc.TotalAfterVat;
+        await repo.SaveNewBillAsync(sale);
+
+        var saved = await db.SellBills.AsNoTracking().SingleAsync();
+        Assert.Equal((20d, 3d, 20d, 20d), (saved.Total, saved.Discount, saved.PayedAmount, saved.TotalBeforTax));
+        Assert.Equal(2.609, saved.Tax, 3);
+        // A reopened bill shows the discount again: GrossTotal = Total + Discount.
+        var bill = await repo.GetByBillNumberAsync(1);
+        Assert.Equal(23, bill.Total + bill.Discount, 2);
+    }
+}
