@@ -725,7 +725,13 @@ namespace SyteLix.WPF
         /// </summary>
         private void OpenSetupWindow(string title)
         {
-            var view = new SyteLix.Wpf.Views.Setting.SettingsView();
+            // Adding an employee and permissions are on the employees page; anything else opens the branch page.
+            bool employeesPage = title == SyteLix.WPF.Services.LocalizationManager.T("Setup_Title_AddEmployee")
+                                 || title == SyteLix.WPF.Services.LocalizationManager.T("Setup_Title_Permissions");
+            var view = new SyteLix.Wpf.Views.Setting.SettingsView
+            {
+                InitialMenu = employeesPage ? SyteLix.Wpf.ViewModel.SettingsMenu.Employees : SyteLix.Wpf.ViewModel.SettingsMenu.Branch
+            };
 
             var userControl = new Window
             {

@@ -47,6 +47,9 @@ namespace SyteLix.Wpf.Views.Setting
             // Set before LoadDataAsync so the requested section shows at once; the labels panel is
             // filled directly because it reads LabelSettings, not the VM.
             vm.SelectedMenu = InitialMenu;
+            // «جديد» changes the selected employee without the grid: keep the password box in step.
+            vm.PropertyChanged -= Vm_PropertyChanged;
+            vm.PropertyChanged += Vm_PropertyChanged;
             if (InitialMenu == SettingsMenu.Labels)
             {
                 RefreshLabelsPanel();
@@ -131,6 +134,12 @@ namespace SyteLix.Wpf.Views.Setting
             // PasswordChanged, which writes back the same value.
             if (VM?.SelectedEmployee != null)
                 PasswordInput.Password = VM.SelectedEmployee.Password ?? string.Empty;
+        }
+
+        private void Vm_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == nameof(SettingsVM.SelectedEmployee))
+                PasswordInput.Password = VM?.SelectedEmployee?.Password ?? string.Empty;
         }
 
         // ==============================
