@@ -135,6 +135,8 @@ namespace SyteLix.Data.Repositories.Local
         {
             _context.FixNullValues();
             await _context.SaveChangesAsync();
+            // The lists are read untracked: forget the saved rows so a reloaded row can be updated.
+            _context.ChangeTracker.Clear();
         }
     }
 }
