@@ -103,9 +103,9 @@ namespace SyteLix.Wpf.ViewModel
             {
                 // رأس الفاتورة المعروض: العملية الحالية أو آخر فاتورة (الاسترجاع/التصفح)
                 long billNumber = System.Convert.ToInt64(Bill.Id);
-                // The bill header is fetched by bill number; the null-conditional accesses below
-                // leave the fields empty or blank if no header comes back.
-                var header = await ConvertTosellBill(billNumber); // رقم/تاريخ/إجماليات/العميل
+                // The bill header is fetched by bill number; a bill not saved yet (Id 0) has none,
+                // and the null-conditional accesses below leave its fields blank.
+                var header = billNumber > 0 ? await ConvertTosellBill(billNumber) : null; // رقم/تاريخ/إجماليات/العميل
 
                 var labels = new List<Dictionary<string, string>>();
                 foreach (var d in Bill.SellBillDetailDtos)
