@@ -30,18 +30,9 @@ public static class SupervisorApproval
 
         async Task<ApproverCheckResult> Verify(string password)
         {
-            var all = await employees.GetAllAsync() ?? new List<Employees>();
-            var matches = all.Where(e => e.Id != currentId && !string.IsNullOrEmpty(e.Password) && e.Password == password).ToList();
-            if (matches.Count == 0) return ApproverCheckResult.Fail("كلمة السر غير صحيحة");
-            foreach (var emp in matches)
-            {
-                if (IsAdmin(emp.UserName) || (await permissions.GetAllowedPermissionKeysAsync(emp.Id) ?? new HashSet<string>()).Contains(SupervisorKey))
-                {
-                    approver = emp;
-                    return ApproverCheckResult.Ok(emp.Id, string.IsNullOrWhiteSpace(emp.EmpName) ? emp.UserName : emp.EmpName);
-                }
-            }
-            return ApproverCheckResult.Fail("كلمة السر لا تخص مشرفًا");
+            var (result, emp) = await VerifyApproverAsync(password, currentId, employees, permissions);
+            if (result.Success) approver = emp;
+            return result;
         }
 
         var win = new ManagerApprovalWindow(request, Verify)
@@ -49,6 +40,27 @@ public static class SupervisorApproval
             Owner = Application.Current?.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive)
         };
         return win.ShowDialog() == true ? approver : null;
+    }
+
+    /// <summary>
+    /// Finds the supervisor whose password this is: another employee who is admin or holds
+    /// Supervisor. A permission lookup that fails counts as no permission.
+    /// </summary>
+    public static async Task<(ApproverCheckResult Result, Employees Approver)> VerifyApproverAsync(
+        string password, long currentUserId, IEmployeeRepository employees, IPermissionRepository permissions)
+    {
+        var all = await employees.GetAllAsync() ?? new List<Employees>();
+        var matches = all.Where(e => e.Id != currentUserId && !string.IsNullOrEmpty(e.Password) && e.Password == password).ToList();
+        if (matches.Count == 0) return (ApproverCheckResult.Fail("كلمة السر غير صحيحة"), null);
+        foreach (var emp in matches)
+        {
+            HashSet<string> keys;
+            try { keys = await permissions.GetAllowedPermissionKeysAsync(emp.Id) ?? new HashSet<string>(); }
+            catch { keys = new HashSet<string>(); }
+            if (IsAdmin(emp.UserName) || keys.Contains(SupervisorKey))
+                return (ApproverCheckResult.Ok(emp.Id, string.IsNullOrWhiteSpace(emp.EmpName) ? emp.UserName : emp.EmpName), emp);
+        }
+        return (ApproverCheckResult.Fail("كلمة السر لا تخص مشرفًا"), null);
     }
 
     private static bool IsAdmin(string userName) =>
