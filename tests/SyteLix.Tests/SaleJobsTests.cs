@@ -122,4 +122,44 @@ public class SaleJobsTests
         var bill = await repo.GetByBillNumberAsync(1);
         Assert.Equal(23, bill.Total + bill.Discount, 2);
     }
+
+    [Fact]
+    public async Task A_cash_bill_paid_through_the_pay_window_is_stored_with_no_card_amount()
+    {
+        using var t = new TestDb();
+        var item = t.AddItem("00001", 10);
+        using var db = t.Open();
+        ISellBillRepository repo = new SellBillRepository(db);
+
+        // OpenPayWindow → InitMixedPayment on the screen's view model (made without its
+        // constructor, which needs WPF), then the cash save.
+        var sale = TestDb.Sale(item.Id, 2);
+        var vm = (NewSalesModuleVM)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(NewSalesModuleVM));
+        vm.Bill = sale;
+        vm.InitMixedPayment();
+        await repo.SaveNewBillAsync(sale);
+
+        var saved = await db.SellBills.AsNoTracking().SingleAsync();
+        Assert.Equal((23d, 0d), (saved.CashPayed, saved.Madapayed));
+    }
+
+    [Fact]
+    public async Task A_part_paid_mixed_bill_stores_the_paid_cash_beside_its_card_part()
+    {
+        using var t = new TestDb();
+        var item = t.AddItem("00001", 10);
+        using var db = t.Open();
+        ISellBillRepository repo = new SellBillRepository(db);
+
+        // TryApplyInstallmentToBill, mixed: 30 paid of 46, 10 of it on card.
+        var sale = TestDb.Sale(item.Id, 4, payType: 4);
+        sale.PayedMada_AmountStr = "10";
+        sale.PayedAmount = 30;
+        sale.RemainAmount = 16;
+        sale.IsPartialPayment = true;
+        await repo.SaveNewBillAsync(sale);
+
+        var saved = await db.SellBills.AsNoTracking().SingleAsync();
+        Assert.Equal((20d, 10d, 30d, 16d), (saved.CashPayed, saved.Madapayed, saved.PayedAmount, saved.RemainAmount));
+    }
 }

@@ -285,7 +285,8 @@ namespace SyteLix.Wpf.ViewModel
         private void ApplyMixedCash()
         {
             if (Bill == null) return;
-            Bill.PayedMada_AmountStr = MixedCardAuto.ToString();
+            // Only a mixed bill (4) takes its card part here; other types keep their own amounts.
+            if (Bill.PaymentTypeID == 4) Bill.PayedMada_AmountStr = MixedCardAuto.ToString();
             RaisePropertyChanged(nameof(MixedCash));
             RaisePropertyChanged(nameof(MixedCardAuto));
             RaisePropertyChanged(nameof(MixedCashChange));

@@ -447,11 +447,13 @@ namespace SyteLix.Wpf.ViewModel
             var all = await _sellBillRepository.GetSellbillNumbersAsync() ?? new List<SyteLix.Data.Dto.SellBillDto>();
             // Non-cashiers see every bill number. A cashier with no active shift sees none, rather
             // than all of them.
-            if (!IsCashierMode) { sellBills = all; return; }
+            // Row 0 is a placeholder (number 0), as Clients has: the bill navigation skips it.
+            var placeholder = new SyteLix.Data.Dto.SellBillDto();
+            if (!IsCashierMode) { sellBills = all.Prepend(placeholder).ToList(); return; }
             var shiftId = await GetCurrentShiftIdAsync();
             sellBills = shiftId == null
-                ? new List<SyteLix.Data.Dto.SellBillDto>()
-                : all.Where(b => b.ShiftSessionId == shiftId).ToList();
+                ? new List<SyteLix.Data.Dto.SellBillDto> { placeholder }
+                : all.Where(b => b.ShiftSessionId == shiftId).Prepend(placeholder).ToList();
         }
 
         /// <summary>الكاشير ما يغيّر الموظف.</summary>

@@ -854,8 +854,9 @@ private void CustomerCombo_PreviewTextInput(object sender, TextCompositionEventA
     if (cb != null)
     {
         var vm = MainGrd.DataContext as NewSalesModuleVM;
+        // The typed character is added after this event: read the text once it is in.
         if (vm?.Bill != null)
-            vm.Bill.CustomerName = cb.Text;
+            Dispatcher.BeginInvoke(new Action(() => vm.Bill.CustomerName = cb.Text), System.Windows.Threading.DispatcherPriority.Input);
     }
 }
 

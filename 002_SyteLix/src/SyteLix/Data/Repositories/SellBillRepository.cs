@@ -124,6 +124,9 @@ namespace SyteLix.Data.Repositories
                 bool isPartialApply = bill.IsPartialPayment && partialPaid > 0
                     && partialRemain > 0.009
                     && Math.Abs(partialPaid + partialRemain - Math.Round(bill.Total, 2)) < 0.01;
+                // A part-paid mixed bill: cash is what was paid less the card part (the bill's
+                // type-4 setters would make it the total less the card).
+                double? partialMixedCash = null;
 
                 if (isPartialApply)
                 {
@@ -139,6 +142,8 @@ namespace SyteLix.Data.Repositories
                         bill.PayedMadaAmount = partialPaid;
                         bill.PayedCashAmount = 0;
                     }
+                    else if (payMethodEnum == PayMethods.CashMada)
+                        partialMixedCash = Math.Round(partialPaid - bill.PayedMadaAmount, 2);
                 }
                 else switch (payMethodEnum)
                 {
@@ -304,7 +309,7 @@ namespace SyteLix.Data.Repositories
                 newBill.CustomerVatNo = bill.CustomerVatNo ?? "";
 
                 // كاش+مدى: الفصل تُحسب في الحقول ثم تُحفظ — كل بند له حقله
-                newBill.CashPayed = bill.PayedCashAmount;
+                newBill.CashPayed = partialMixedCash ?? bill.PayedCashAmount;
                 newBill.Madapayed = bill.PayedMadaAmount;
                 newBill.MealPositon = NormalizeMealPosition(bill.MealPosition);
                 // Delivery app fields are kept only for delivery bills and cleared for every other
