@@ -81,4 +81,29 @@ public class ItemsScreenTests
         var day2 = await repo.GetItemHistoryAsync(item.Id, new DateTime(2026, 1, 2), new DateTime(2026, 1, 3));
         Assert.Equal(2d, Assert.Single(day2).QtyIn);
     }
+
+    [Fact]
+    public async Task Excel_row_updating_an_item_keeps_its_branch_store_and_year()
+    {
+        using var t = new TestDb();
+        t.AddItem("00001", 0);
+        using var db = t.Open();
+        var stored = await db.StockItems.SingleAsync();
+        (stored.BranchId, stored.StoreId, stored.Year) = (7, 3, 2026);
+        await db.SaveChangesAsync();
+
+        using var book = new ClosedXML.Excel.XLWorkbook();
+        var sheet = book.AddWorksheet("items");
+        sheet.Cell(1, 1).Value = "code";
+        sheet.Cell(2, 1).Value = "00001";
+        sheet.Cell(2, 2).Value = "شاي";
+        sheet.Cell(2, 3).Value = "4";
+        sheet.Cell(2, 4).Value = "1٬250٫50"; // #,##0.00 under Arabic regional settings
+        var rows = SyteLix.Wpf.Views.Stock.ItemsExcelImport.ReadRows(sheet);
+        Assert.True(await SyteLix.Wpf.Views.Stock.ItemsExcelImport.ImportAsync(new StockItemRepository(db), await db.Branches.SingleAsync(),
+            rows, new Progress<SyteLix.Wpf.Views.Stock.ImportStep>()));
+
+        var item = await db.StockItems.AsNoTracking().SingleAsync();
+        Assert.Equal((7L, 3L, 2026, "شاي", 1250.5), (item.BranchId, item.StoreId, item.Year, item.ItemName, item.DisplaySellPrice));
+    }
 }

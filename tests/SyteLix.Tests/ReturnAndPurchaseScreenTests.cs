@@ -89,4 +89,28 @@ public class ReturnAndPurchaseScreenTests
         var audit = await BillInspector.GetPurchaseBillAsync(db, reopened.Id);
         Assert.Equal(("مورد الخضار", 46d), (audit!.PartyName, audit.Total));
     }
+
+    [Fact]
+    public async Task A_saved_return_reopened_shows_its_own_sale()
+    {
+        using var t = new TestDb();
+        var item = t.AddItem("00001", 10);
+        using var db = t.Open();
+        var sales = new SellBillRepository(db);
+        await sales.SaveNewBillAsync(TestDb.Sale(item.Id, 1), 1);
+        var sale = TestDb.Sale(item.Id, 3);
+        await sales.SaveNewBillAsync(sale, 1);
+        var returns = new ReturnSellBillRepository(db);
+        var ret = new ReturnSellBillDto
+        {
+            SellBillId = sale.Id, BillNumber = sale.BillNumber, EmpId = 1, PayMethodId = "Cash", Total = 11.5,
+            Details = { new ReturnSellBillDetailDto { ItemId = item.Id, ItemName = "صنف", Quantity = 3, ReturnQuantity = 1, ItemDisplayPrice = 11.5 } }
+        };
+        await returns.SaveReturnSellBillAsync(ret, 1);
+
+        // OpenSavedReturnBillAsync: the return, then the sale by the number it shows.
+        var saved = await returns.GetReturnBillByIdAsync(ret.Id);
+        var original = await returns.GetSellBillForReturnAsync(saved!.BillNumber);
+        Assert.Equal((2L, 34.5), (saved.BillNumber, original!.Total));
+    }
 }

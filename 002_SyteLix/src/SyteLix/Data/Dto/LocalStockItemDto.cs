@@ -57,9 +57,9 @@ namespace SyteLix.Data.Dto
             }
         }
         /// <summary>
-        /// True while the item has no cloud identity, whatever Issync says.
+        /// True while the item waits for sync (its Issync flag is off).
         /// </summary>
-        public bool IsLocalOnly => !CloudId.HasValue;
+        public bool IsLocalOnly => !Issync;
         public string SyncStatus => Issync ? "✓ متزامن" : "⏳ في الانتظار";
         public string ItemCode
         {

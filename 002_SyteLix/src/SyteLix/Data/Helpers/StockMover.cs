@@ -51,12 +51,16 @@ public static class StockMover
 
         foreach (var g in groups)
         {
-            // Checks tracked entities first so an item already changed in this context is reused
-            // instead of queried again.
+            // Checks tracked entities first so an item already tracked in this context is reused.
             var item = context.StockItems.Local.FirstOrDefault(i => i.Id == g.ItemId)
                        ?? context.StockItems.FirstOrDefault(i => i.Id == g.ItemId);
             // Service items keep no stock, so their quantities are never moved.
             if (item is { IsStockRequired: false }) continue;
+            // Other screens move stock through their own contexts: the quantity checked and moved
+            // is the database's, not this context's earlier copy.
+            if (item != null)
+                item.CurrentQuantity = context.StockItems.AsNoTracking().Where(i => i.Id == g.ItemId)
+                    .Select(i => (double?)i.CurrentQuantity).FirstOrDefault() ?? item.CurrentQuantity;
 
             // The movement carries the grouped quantity and its average unit price.
             var movement = new StockHistoryEntry

@@ -497,11 +497,17 @@ namespace SyteLix.Data.Repositories
                     .Select(x => new { ItemId = x.Key, Qty = x.Sum(d => d.Quantity) })
                     .ToDictionaryAsync(x => x.ItemId, x => x.Qty);
             }
+            // BillNumber shows the number of the sale the return is linked to (the stored one is
+            // the return's own counter).
+            var saleNumber = bill.SellBillId > 0
+                ? await _context.SellBills.AsNoTracking().Where(x => x.Id == bill.SellBillId)
+                    .Select(x => x.BillNumber).FirstOrDefaultAsync()
+                : 0;
             return new ReturnSellBillDto
             {
                 Id = bill.Id,
                 SellBillId = bill.SellBillId,
-                BillNumber = bill.BillNumber,
+                BillNumber = saleNumber,
                 ReturnBillNumber = bill.ReturnBillNumber,
                 BillDate = bill.BillDate,
                 CustomerId = bill.CustomerId ?? 0,

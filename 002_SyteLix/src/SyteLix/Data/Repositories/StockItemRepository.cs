@@ -1092,6 +1092,7 @@ WHERE c.TABLE_NAME = @t AND c.TABLE_SCHEMA = COALESCE(@s, SCHEMA_NAME())";
                 ItemCode = x.ItemCode,
                 ItemName = x.ItemName,
                 MainCategoryId = x.MainCategoryId,
+                SubCategoryId = x.SubCategoryId,
 
                 DisplaySellPrice = x.DisplaySellPrice,
                 SellPriceWithTax = x.SellPriceWithTax,
@@ -1203,6 +1204,8 @@ WHERE c.TABLE_NAME = @t AND c.TABLE_SCHEMA = COALESCE(@s, SCHEMA_NAME())";
                     PackageId = x.PackageId,
                     PackageName = x.PackageName,
                     MainCategoryId = x.MainCategoryId,
+                    SubCategoryId = x.SubCategoryId,
+                    SubCategryName = x.SubCategryName,
                     Hasoffer = x.Hasoffer,
                     OfferDisplaySellPrice = x.OfferDisplaySellPrice,
                     OfferQuantity = x.OfferQuantity,
@@ -1416,6 +1419,7 @@ WHERE c.TABLE_NAME = @t AND c.TABLE_SCHEMA = COALESCE(@s, SCHEMA_NAME())";
             entity.ItemName = dto.ItemName;
             entity.ItemCode = dto.ItemCode;
             entity.MainCategoryId = dto.MainCategoryId;
+            entity.SubCategoryId = dto.SubCategoryId ?? 0;
             entity.DisplaySellPrice = dto.DisplaySellPrice;
             entity.SellPriceWithTax = dto.SellPriceWithTax;
             entity.SellPriceNoTax = dto.SellPriceNoTax;
