@@ -2,7 +2,7 @@
 // one can't be had. It answers only the endpoints the program calls, keeps in memory what is
 // uploaded and serves what it holds. What it holds at its start comes from a JSON data file with
 // these lists (each one optional): Branches, Employees, MainCategories, Items, Customers,
-// Suppliers, SellBills, ReturnSellBills, BuyBills.
+// Suppliers, SellBills, ReturnSellBills, BuyBills. Each uploaded bill moves its items' stock.
 //   dotnet run --project stubs/SyncServer -- --urls http://127.0.0.1:5080 --data data.json
 using System.Text;
 using System.Text.Json;
@@ -103,16 +103,40 @@ public sealed class HeadOfficeServer : IAsyncDisposable
             {
                 var localId = Num(bill, "Id");
                 var ok = Gid(bill) != Guid.Empty;
-                if (ok) Keep("BuyBills", [bill]);
+                if (ok) Keep("BuyBills", [MoveStock("BuyBills", bill, "Details", +1)]);
                 return new { Success = ok, GId = Gid(bill), LocalId = localId, Error = ok ? "" : "الفاتورة بدون GId" };
             }).ToList()));
         app.MapGet("api/BuyBillApi/GetLastBuyBillNumber", (long branchId) =>
             Json(Held("BuyBills").Where(b => Num(b, "BranchId") == branchId).Select(b => Num(b, "BillNumber")).DefaultIfEmpty().Max()));
 
         app.MapPost("api/SellBillApi/UploadSellBill", async (HttpRequest r) =>
-            Json(Num(Keep("SellBills", [await ReadAsync<JsonObject>(r)])[0], "Id")));
+            Json(Num(Keep("SellBills", [MoveStock("SellBills", await ReadAsync<JsonObject>(r), "SellBillDetails", -1)])[0], "Id")));
         app.MapPost("api/SellBillApi/UploadReturnSellBill", async (HttpRequest r) =>
-            Json(Num(Keep("ReturnSellBills", [await ReadAsync<JsonObject>(r)])[0], "Id")));
+            Json(Num(Keep("ReturnSellBills", [MoveStock("ReturnSellBills", await ReadAsync<JsonObject>(r), "Details", +1)])[0], "Id")));
+    }
+
+    /// <summary>
+    /// The head office keeps the stock: each line of an uploaded bill moves its item (by the line's
+    /// GItemId) by its quantity, out for a sale (-1), in for a return or a purchase (+1). A bill
+    /// sent again first takes back what its held copy moved; a held (suspended) bill moves nothing.
+    /// </summary>
+    private JsonObject MoveStock(string list, JsonObject bill, string lines, int sign)
+    {
+        lock (_data)
+        {
+            if (Gid(bill) != Guid.Empty && _data[list].FirstOrDefault(h => Gid(h) == Gid(bill)) is { } old)
+                Move(old, lines, -sign);
+            Move(bill, lines, sign);
+        }
+        return bill;
+    }
+
+    private void Move(JsonObject bill, string lines, int sign)
+    {
+        if (bill["IsSusbend"] is JsonValue held && held.TryGetValue<bool>(out var isHeld) && isHeld) return;
+        foreach (var line in (bill[lines] as JsonArray ?? []).OfType<JsonObject>())
+            if (Guid.TryParse(Text(line, "GItemId"), out var gid) && _data["Items"].FirstOrDefault(i => Gid(i) == gid) is { } item)
+                item["CurrentQuantity"] = Dbl(item, "CurrentQuantity") + sign * Dbl(line, "Quantity");
     }
 
     /// <summary>
@@ -167,6 +191,9 @@ public sealed class HeadOfficeServer : IAsyncDisposable
 
     private static long Num(JsonObject o, string name) =>
         o[name] is JsonValue v && v.TryGetValue<long>(out var n) ? n : 0;
+
+    private static double Dbl(JsonObject o, string name) =>
+        o[name] is JsonValue v && v.TryGetValue<double>(out var d) ? d : 0;
 
     private static string? Text(JsonObject o, string name) =>
         o[name] is JsonValue v && v.TryGetValue<string>(out var s) ? s : null;

@@ -35,7 +35,7 @@ public class SyncJobTests : IAsyncLifetime
             MainCategories = new[] { new { Id = 2, CategryName = "مشروبات", DisplayOrder = 1 } },
             Customers = new[] { new { Id = 9, CustomerName = "عميل الفرع", Phone = "0501111111", BranchId } },
             Suppliers = new[] { new { Id = 6, SupplierName = "مورد الفرع", Phone = "0112222222", BranchId, GId = Guid.NewGuid() } },
-            Items = new[] { new { Id = 30, GId = TeaGId, ItemCode = "A1", ItemName = "شاي", DisplaySellPrice = 5.75, PackageName = "حبة", BranchId } },
+            Items = new[] { new { Id = 30, GId = TeaGId, ItemCode = "A1", ItemName = "شاي", DisplaySellPrice = 5.75, PackageName = "حبة", CurrentQuantity = 100.0, IsStockRequired = true, BranchId } },
         }));
         try { _server = HeadOfficeServer.Start("http://127.0.0.1:0", file); }
         finally { File.Delete(file); }
@@ -250,6 +250,36 @@ public class SyncJobTests : IAsyncLifetime
         Assert.True((await db.BuyBill.AsNoTracking().SingleAsync()).IsSync);
         Assert.Equal("مورد الفرع", (await db.Suppliers.AsNoTracking().SingleAsync()).SupplierName);
         Assert.Equal(bill.BillNumber, await proxy.GetLastBuyBillNumberAsync(Url, BranchId));
+    }
+
+    [Fact]
+    public async Task Bills_uploaded_to_the_head_office_keep_their_stock_after_the_next_item_download()
+    {
+        using var t = new TestDb();
+        using var db = t.Open();
+        var proxy = ProxyOf(db);
+        var items = new ItemSyncService(new StockItemRepository(db), proxy, db);
+        await items.SyncAsync(Url, BranchId);
+        var tea = await db.StockItems.AsNoTracking().SingleAsync();
+
+        // Sell 2, return 1, buy 10 (100 - 2 + 1 + 10), upload each, then download the items.
+        var sale = await SellAsync(db, tea.Id);
+        await new ReturnSellBillRepository(db).SaveReturnSellBillAsync(new ReturnSellBillDto
+        {
+            SellBillId = sale.Id, BillNumber = sale.BillNumber, EmpId = 1, PayMethodId = "Cash", Total = 11.5,
+            Details = { new ReturnSellBillDetailDto { ItemId = tea.Id, ItemName = "شاي", Quantity = 2, ReturnQuantity = 1, ItemDisplayPrice = 11.5 } }
+        }, 1);
+        await new BuyBillRepository(db).SaveNewBillAsync(new BuyBillDto
+        {
+            EmpId = 1,
+            BuyBillDetailDtos = { new BuyBillDetailDto { ItemId = tea.Id, ItemName = "شاي", Quantity = 10, PriceNoTax = 4, SubTotal = 40 } }
+        }, 0, null);
+        await new SellBillsService(new SellBillRepository(db), proxy, new StockItemRepository(db)).SyncAsync(Url, BranchId);
+        await new ReturnSellBillsService(new ReturnSellBillRepository(db), proxy, new StockItemRepository(db)).SyncAsync(Url, BranchId);
+        await new BuyBillSyncService(new BuyBillRepository(db), new SupplierSyncService(new SupplierRepository(db), proxy), proxy).SyncAsync(Url, BranchId);
+        await items.SyncAsync(Url, BranchId);
+
+        Assert.Equal(109, (await db.StockItems.AsNoTracking().SingleAsync()).CurrentQuantity);
     }
 
     // ---------- the server is down ----------

@@ -52,4 +52,35 @@ public class ZatcaSendTests
         Assert.False(ZatcaService.IsConnectionError(result));
         Assert.Equal(ZatcaStatus.Failed, Assert.Single(await zatca.GetBillsAsync(DateTime.Today, DateTime.Today, ZatcaInvoiceType.All, ZatcaStatus.NotSent, null)).Status);
     }
+
+    [Fact]
+    public async Task With_the_proxy_unreachable_the_send_stops_after_five_connection_errors()
+    {
+        using var t = new TestDb();
+        var item = t.AddItem("00001", 20);
+        using var db = t.Open();
+        for (int i = 0; i < 6; i++)
+            await new SellBillRepository(db).SaveNewBillAsync(TestDb.Sale(item.Id, 1), 1);
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var downUrl = $"http://127.0.0.1:{((System.Net.IPEndPoint)probe.LocalEndpoint).Port}/";
+        probe.Stop();
+        var service = new ZatcaService();
+        service.Settings.ZatcaUrl = downUrl;
+        var zatca = new ZatcaRepository(db);
+
+        // ZatcaModuleVM.SendBillsAsync's loop (its commands need WPF's CommandManager to run):
+        // send, store the result, stop at the fifth connection error in a row.
+        int connectionErrors = 0;
+        foreach (var row in await zatca.GetBillsAsync(DateTime.Today, DateTime.Today, ZatcaInvoiceType.All, ZatcaStatus.NotSent, null))
+        {
+            var result = await service.SendAsync(await zatca.GetInvoiceAsync(row.Id, row.InvoiceType));
+            await zatca.UpdateZatcaResultAsync(row.Id, row.Kind, result, "admin");
+            Assert.StartsWith("تعذر الاتصال بخادم الربط", result.Error);
+            if (ZatcaService.IsConnectionError(result) && ++connectionErrors >= 5) break;
+        }
+
+        var bills = await zatca.GetBillsAsync(DateTime.Today, DateTime.Today, ZatcaInvoiceType.All, ZatcaStatus.All, null);
+        Assert.Equal(5, bills.Count(b => b.Status == ZatcaStatus.Failed));
+    }
 }

@@ -109,6 +109,13 @@ public class ZatcaService
             // The HttpClient timeout shows up here as TaskCanceledException.
             return Fail(billNumber, "انتهت مهلة الاتصال بخادم الربط", isConnection: true);
         }
+        catch (Refit.ApiRequestException ex)
+        {
+            // Refit wraps both of the above (no answer came back): a connection error too.
+            return ex.InnerException is TaskCanceledException
+                ? Fail(billNumber, "انتهت مهلة الاتصال بخادم الربط", isConnection: true)
+                : Fail(billNumber, "تعذر الاتصال بخادم الربط: " + (ex.InnerException ?? ex).Message, isConnection: true);
+        }
         catch (Exception ex)
         {
             return Fail(billNumber, ex.Message);

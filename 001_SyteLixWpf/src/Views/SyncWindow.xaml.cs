@@ -189,7 +189,7 @@ namespace SyteLix.WPF.Views
                 var connection =
                     dbType == SyteLix.Data.Database.DatabaseType.SqlServer
                         ? config["Database:SqlServerConnection"]
-                        : config["Database:SqliteConnection"];
+                        : SyteLix.WPF.App.GetSqliteConnection(config["Database:SqliteConnection"] ?? "");
 
                 string remoteUrl =
                     config["Sync:RemoteUrl"];
