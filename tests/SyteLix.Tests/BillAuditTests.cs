@@ -50,4 +50,29 @@ public class BillAuditTests
         var stock = (await BillInspector.GetInventoryAsync(db)).Single(r => r.Id == item.Id);
         Assert.Equal((6d, 6d, 1, 4d), (stock.LastBuyPrice, stock.MidBuyPrice, stock.PurchaseBills, stock.PurchasedQty));
     }
+
+    [Fact]
+    public async Task Sales_list_shows_a_synced_bill_as_posted_and_a_held_sale_as_no_stock_mismatch()
+    {
+        using var t = new TestDb();
+        var item = t.AddItem("00001", 10);
+        using var db = t.Open();
+        db.StockMovements.Add(new StockHistoryEntry { ItemId = item.Id, ItemCode = "", ItemName = "", MoveType = StockMoveType.ItemCreated,
+            QtyIn = 10, MoveDate = DateTime.Now.AddDays(-1), RefType = "StockItem", Notes = "", CreatedBy = "" });
+        await db.SaveChangesAsync();
+        var sales = new SellBillRepository(db);
+        var synced = TestDb.Sale(item.Id, 2, payType: 2);
+        await sales.SaveNewBillAsync(synced, 1);
+        await db.SellBills.Where(b => b.Id == synced.Id).ExecuteUpdateAsync(s => s.SetProperty(b => b.IsSync, true));
+        var held = TestDb.Sale(item.Id, 1, suspended: true);
+        await sales.SaveNewBillAsync(held, 1);
+
+        // ApplyFilterAsync on the sales tab, then the held bill opened.
+        var rows = await BillInspector.GetSalesListAsync(db, DateTime.Today, DateTime.Today, null);
+        var posted = rows.Single(r => r.Id == synced.Id);
+        var suspended = rows.Single(r => r.Id == held.Id);
+        Assert.Equal(("مرحّلة", AuditLevel.Ok, "آجل"), (posted.SyncText, posted.StockStatus, posted.PayMethod));
+        Assert.Equal(("غير مرحّلة", AuditLevel.Ok, "معلّقة"), (suspended.SyncText, suspended.StockStatus, suspended.StockStatusText));
+        Assert.Equal(AuditLevel.Info, (await BillInspector.GetSalesBillAsync(db, held.Id))!.OverallLevel);
+    }
 }

@@ -114,7 +114,7 @@ ORDER BY b.BillDate DESC, b.Id DESC";
             var sql =
 @"
 SELECT b.Id, b.BillNumber, b.BillDate, b.CustomerName, b.EmpName, b.PayMethod,
-       b.TotalBeforTax, b.Tax, b.Discount, b.Total,
+       b.TotalBeforTax, b.Tax, b.Discount, b.Total, b.IsSync, b.IsSusbend,
        (SELECT COUNT(*) FROM SellBillDetails d WHERE d.SellBillId = b.Id AND d.IsDeleted = 0) AS ItemsCount,
        (SELECT COALESCE(SUM(d.Quantity), 0) FROM SellBillDetails d WHERE d.SellBillId = b.Id AND d.IsDeleted = 0) AS TotalQty
 FROM SellBills b WHERE " + string.Join(" AND ", where) + @"
@@ -127,7 +127,7 @@ ORDER BY b.BillDate DESC, b.Id DESC";
                 Id = L(r["Id"]), BillNumber = L(r["BillNumber"]), BillDate = Dt(r["BillDate"]),
                 PartyName = S(r["CustomerName"]), EmpName = S(r["EmpName"]), PayMethod = PayMethodName(S(r["PayMethod"])),
                 TotalBeforTax = D(r["TotalBeforTax"]), Tax = D(r["Tax"]), Discount = D(r["Discount"]),
-                Total = D(r["Total"]),
+                Total = D(r["Total"]), IsSync = B(r["IsSync"]), IsSuspended = B(r["IsSusbend"]),
                 ItemsCount = (int)L(r["ItemsCount"]), TotalQuantity = D(r["TotalQty"]),
             }).ToList();
 
@@ -318,7 +318,7 @@ WHERE d.BuyBillId = @id ORDER BY d.Id", ("@id", billId));
 
             var head = (await db.QueryAsync(@"
 SELECT Id, BillNumber, BillDate, CustomerName, CustomerPhone, EmpName, PayMethod,
-       TotalBeforTax, Tax, Discount, Total, PayedAmount, remainamount
+       TotalBeforTax, Tax, Discount, Total, PayedAmount, remainamount, IsSync, IsSusbend
 FROM SellBills WHERE Id = @id", ("@id", billId))).FirstOrDefault();
             // Returns null when the bill id does not exist.
             if (head is null) return null;
@@ -329,7 +329,8 @@ FROM SellBills WHERE Id = @id", ("@id", billId))).FirstOrDefault();
                 PartyName = S(head["CustomerName"]), PartyPhone = S(head["CustomerPhone"]), EmpName = S(head["EmpName"]),
                 PayMethod = PayMethodName(S(head["PayMethod"])),
                 TotalBeforTax = D(head["TotalBeforTax"]), Tax = D(head["Tax"]), Discount = D(head["Discount"]),
-                Total = D(head["Total"]), Paid = D(head["PayedAmount"]), Remain = D(head["remainamount"])
+                Total = D(head["Total"]), Paid = D(head["PayedAmount"]), Remain = D(head["remainamount"]),
+                IsSync = B(head["IsSync"]), IsSuspended = B(head["IsSusbend"])
             };
 
             var rawLines = await db.QueryAsync(@"
@@ -916,8 +917,9 @@ GROUP BY d.ItemId"))
         private static string PayMethodName(string pm) => pm.Trim() switch
         {
             "Cash" or "1" => "نقدي",
-            "Credit" or "2" => "آجل",
+            "Credit" or "Installments" or "2" => "آجل",
             "Mada" or "3" => "شبكة",
+            "CashMada" or "4" => "مختلط",
             "" => "",
             _ => pm
         };

@@ -61,6 +61,7 @@ public class SalesBillRowDto : ViewModelBase
         "Cash" => "نقدي",
         "Mada" => "شبكة",
         "CashMada" => "مختلط",
+        "Installments" => "آجل",
         _ => PayMethod
     };
 
