@@ -30,8 +30,11 @@ namespace DevExpress.XtraReports.UI
         /// <summary>The stand-in lays out no pages.</summary>
         public IReadOnlyList<object> Pages { get; } = Array.Empty<object>();
 
-        /// <summary>The stand-in cannot read a layout file: it gives an empty report.</summary>
-        public static XtraReport FromFile(string path, bool loadState) => new();
+        /// <summary>
+        /// The stand-in does not read the layout: it gives an empty report, for a file that exists.
+        /// </summary>
+        public static XtraReport FromFile(string path, bool loadState) =>
+            File.Exists(path) ? new() : throw new FileNotFoundException("Report layout not found.", path);
 
         public void CreateDocument() { }
         public void Print(string printerName = "") { }

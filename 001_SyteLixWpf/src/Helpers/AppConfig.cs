@@ -19,6 +19,9 @@ public static class AppConfig
 
     public static string KitchenPrintCheckCount { get; } = Setting["KitchenPrintCheckCount"] ?? "";
 
+    /// <summary>The web folder the update check reads (version.txt, updates.zip).</summary>
+    public static string UpdateUrl { get; } = Setting["UpdateUrl"] ?? "https://updates.example/desktopupdates";
+
     public static IReadOnlyDictionary<string, List<int>> KitchenPrinters { get; } =
         Setting.GetSection("KitchenPrinters").Get<Dictionary<string, List<int>>>()
         ?? new Dictionary<string, List<int>>();

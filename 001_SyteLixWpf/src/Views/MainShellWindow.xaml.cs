@@ -113,9 +113,8 @@ namespace SyteLix.Wpf.Views
             btnCheckUpdate.IsEnabled = false;
             try
             {
-                // عنوان الباك أند: الرابط الكامل API لفحص النسخ
-                var updateService = new UpdateCheckService(
-                    "https://updates.example/desktopupdates");
+                // عنوان الباك أند: الرابط الكامل API لفحص النسخ (Setting:UpdateUrl)
+                var updateService = new UpdateCheckService(AppConfig.UpdateUrl);
 
                 var info = await updateService.CheckForUpdateAsync();
                 // A null result means no newer version was found.
