@@ -645,7 +645,7 @@ namespace SyteLix.Wpf.ViewModel
         }
 
         // يحسب سعر الشراء بدون ومع الضريبة حسب شرط الشراء (خاضع/شامل)
-        private static void ApplyBuyPriceTax(LocalStockItemDto item)
+        internal static void ApplyBuyPriceTax(LocalStockItemDto item)
         {
             if (!item.IsBuyTaxApplied)
                 item.IsBuyTaxIncluded = false;

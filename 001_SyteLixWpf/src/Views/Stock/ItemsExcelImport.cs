@@ -14,8 +14,6 @@ namespace SyteLix.Wpf.Views.Stock;
 /// </summary>
 internal static class ItemsExcelImport
 {
-    private const double VatRate = 0.15;
-
     /// <summary>
     /// Rows after the header row: code, name, buy price, sell price, opening quantity, minimum
     /// stock. Empty rows are skipped; a code seen earlier in the sheet is a duplicate.
@@ -90,7 +88,7 @@ internal static class ItemsExcelImport
                 item.Year = branch?.CurrentYear ?? DateTime.Now.Year;
                 item.ItemName = row.ItemName;
                 item.DisplayBuyPrice = row.BuyPrice;
-                ApplyBuyPriceTax(item);
+                SyteLix.Wpf.ViewModel.ItemsModuleVM.ApplyBuyPriceTax(item);
                 item.DisplaySellPrice = row.SellPrice;
                 item.OpeningQuantity = row.OpeningQuantity;
                 item.MinStock = row.MinStock;
@@ -129,12 +127,4 @@ internal static class ItemsExcelImport
         CurrentQuantity = row.OpeningQuantity,
         CreatedAt = DateTime.Now
     };
-
-    /// <summary>The buy price with and without tax, by the item's buy-tax flags.</summary>
-    private static void ApplyBuyPriceTax(LocalStockItemDto item)
-    {
-        double price = item.DisplayBuyPrice;
-        item.BuyPriceNoTax = !item.IsBuyTaxApplied || !item.IsBuyTaxIncluded ? price : Math.Round(price / (1 + VatRate), 4);
-        item.BuyPriceWithTax = item.IsBuyTaxApplied && !item.IsBuyTaxIncluded ? Math.Round(price * (1 + VatRate), 4) : price;
-    }
 }
