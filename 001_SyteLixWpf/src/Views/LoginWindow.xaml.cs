@@ -71,7 +71,7 @@ namespace SyteLix.Wpf.Views
 
         private void BtnManageConnection_Click(object sender, RoutedEventArgs e)
         {
-
+            new ConnectionSettingsWindow { Owner = this }.ShowDialog();
         }
 
         /// <summary>
