@@ -1,5 +1,3 @@
-using Microsoft.EntityFrameworkCore;
-using SyteLix.Data.Dto;
 using SyteLix.Data.Entities;
 using SyteLix.Data.Repositories;
 using SyteLix.Data.Repositories.Local;
@@ -8,8 +6,7 @@ using Xunit;
 namespace SyteLix.Tests;
 
 /// <summary>
-/// Vouchers and statements, employees with their permissions and login, and the setup screens'
-/// saves.
+/// Vouchers and statements, and the setup screens' saves.
 /// </summary>
 public class AccountsAndSetupTests
 {
@@ -47,33 +44,6 @@ public class AccountsAndSetupTests
         Assert.Equal(15, statement[^1].Balance, 2);
         var balance = Assert.Single(await acc.GetCustomerBalancesAsync());
         Assert.Equal((customer.Id, 15d), (balance.PartyId, Math.Round(balance.Balance, 2)));
-    }
-
-    [Fact]
-    public async Task Employee_saved_with_permissions_logs_in_only_with_its_password()
-    {
-        using var t = new TestDb();
-        using var db = t.Open();
-        var setup = new SetupRepository(db);
-        var emp = new Employees { EmpName = "سارة", UserName = "sara", Password = "1234", MaxDiscount = 10 };
-        await setup.AddEmployeeAsync(emp);
-        await setup.SaveAsync();
-
-        var perms = new PermissionRepository(db);
-        var list = await perms.GetPermissionsForEmployeeAsync(emp.Id);
-        Assert.Equal(17, list.Count);
-        list.Single(p => p.PermissionKey == "Sales").IsAllowed = true;
-        list.Single(p => p.PermissionKey == "ReturnWithApproval").IsAllowed = true;
-        await perms.SaveEmployeePermissionsAsync(emp.Id, list);
-        list.Single(p => p.PermissionKey == "Sales").IsAllowed = false;
-        await perms.SaveEmployeePermissionsAsync(emp.Id, list);
-
-        Assert.Equal(new[] { "ReturnWithApproval" }, await perms.GetAllowedPermissionKeysAsync(emp.Id));
-        Assert.Equal(17, await db.EmployeePermissions.CountAsync());
-
-        var login = new EmployeeRepository(db);
-        Assert.Equal("سارة", Assert.Single(await login.CheckEmployee(" sara ", "1234")).EmpName);
-        Assert.Empty(await login.CheckEmployee("sara", "4321"));
     }
 
     [Fact]

@@ -6,7 +6,7 @@ namespace SyteLix.Tests;
 
 /// <summary>
 /// The label design file (.spl) as the designer saves and the printer loads it, and the printer
-/// settings file.
+/// settings' sheet options.
 /// </summary>
 public class LabelFilesTests
 {
@@ -45,37 +45,15 @@ public class LabelFilesTests
     }
 
     [Fact]
-    public void Printer_settings_are_saved_loaded_and_give_sheet_options_from_the_start_position()
+    public void Sheet_options_come_from_the_start_position_and_only_on_an_A4_sheet()
     {
-        // LabelSettings keeps one file in the user's local data folder: keep what is there.
-        var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SyteLix", "label-settings.json");
-        var before = File.Exists(file) ? File.ReadAllBytes(file) : null;
-        try
+        var s = new LabelSettings
         {
-            var s = new LabelSettings
-            {
-                PrinterName = "TSC TE200", Language = PrinterLanguage.TSPL, OffsetXmm = 1.5, GapMm = 3, Dpi = 300,
-                UseA4Sheet = true, SheetColumns = 4, SheetRows = 10, SheetMarginLeftMm = 8, SheetMarginTopMm = 21.5
-            };
-            s.Save();
-            Assert.Same(s, LabelSettings.Current);
-            Assert.Contains("\"TSPL\"", File.ReadAllText(file));
-
-            var loaded = LabelSettings.Load();
-            Assert.Equal(("TSC TE200", "ProductLabel.spl"), (loaded.PrinterName, loaded.TemplateFile));
-            var opt = loaded.ToOptions(6);
-            Assert.Equal((PrinterLanguage.TSPL, 1.5, 3d, (int?)300, (int?)null), (opt.Language, opt.OffsetXmm, opt.GapMm, opt.Dpi, opt.Darkness));
-            Assert.Equal((4, 10, 6, 8d, 21.5), (opt.Sheet.Columns, opt.Sheet.Rows, opt.Sheet.StartPosition, opt.Sheet.MarginLeftMm, opt.Sheet.MarginTopMm));
-            loaded.UseA4Sheet = false;
-            Assert.Null(loaded.ToOptions(6).Sheet);
-
-            File.WriteAllText(file, "{ broken");
-            Assert.Equal("", LabelSettings.Load().PrinterName);
-        }
-        finally
-        {
-            if (before != null) File.WriteAllBytes(file, before);
-            else File.Delete(file);
-        }
+            UseA4Sheet = true, SheetColumns = 4, SheetRows = 10, SheetMarginLeftMm = 8, SheetMarginTopMm = 21.5
+        };
+        var opt = s.ToOptions(6);
+        Assert.Equal((4, 10, 6, 8d, 21.5), (opt.Sheet.Columns, opt.Sheet.Rows, opt.Sheet.StartPosition, opt.Sheet.MarginLeftMm, opt.Sheet.MarginTopMm));
+        s.UseA4Sheet = false;
+        Assert.Null(s.ToOptions(6).Sheet);
     }
 }

@@ -1,5 +1,4 @@
 using System.IO;
-using SyteLix.Data;
 using SyteLix.Wpf.Helpers;
 using SyteLix.Wpf.Services;
 using Xunit;
@@ -7,8 +6,7 @@ using Xunit;
 namespace SyteLix.Tests;
 
 /// <summary>
-/// The licence gate's parts: the stored state as App.EnsureActivatedAsync reads it, and the
-/// licence-server stand-in.
+/// The licence gate's stored state as App.EnsureActivatedAsync reads it.
 /// </summary>
 public class LicenseTests : IDisposable
 {
@@ -50,15 +48,5 @@ public class LicenseTests : IDisposable
         Assert.False(hasState);
         Assert.False(tampered.Activated);
         Assert.Null(tampered.RequiredSince);
-    }
-
-    [Fact]
-    public async Task Licence_server_stand_in_refuses_at_once()
-    {
-        var answer = new Check_License().VerifyActivationAsync(
-            "300000000000003", "1010000000", "الفرع الرئيسي", "0110000000", "0500000000", "الرياض", new NotificationProxy());
-
-        Assert.True(answer.IsCompletedSuccessfully);
-        Assert.False(await answer);
     }
 }

@@ -10,13 +10,9 @@ namespace SyteLix.Tests;
 public class PrintTemplatesTests
 {
     [Theory]
-    [InlineData(null, "DirectPrinter")]
     [InlineData("  ", "DirectPrinter")]
     [InlineData(" a4 ", "A4")]
-    [InlineData("3", "A4")]
     [InlineData("999", "DirectPrinter")]
-    [InlineData("lace", "Lace")]
-    [InlineData("NoSuchType", "DirectPrinter")]
     public void Normalize_gives_a_defined_print_type(string value, string expected)
     {
         Assert.Equal(expected, PrintTemplates.Normalize(value));

@@ -92,7 +92,9 @@ public class SettingsVMTests
         using var db = t.Open();
         var emp = Assert.Single(await new SetupRepository(db).GetAllEmployeesAsync());
         Assert.Equal(new[] { "Sales" }, await new PermissionRepository(db).GetAllowedPermissionKeysAsync(emp.Id));
-        Assert.Single(await new EmployeeRepository(db).CheckEmployee("sara", "1234"));
+        var login = new EmployeeRepository(db);
+        Assert.Equal("سارة", Assert.Single(await login.CheckEmployee(" sara ", "1234")).EmpName);
+        Assert.Empty(await login.CheckEmployee("sara", "4321"));
     }
 
     [Fact]

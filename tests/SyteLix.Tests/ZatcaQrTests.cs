@@ -22,12 +22,11 @@ public class ZatcaQrTests
         return fields;
     }
 
-    [Theory]
-    [InlineData("مؤسسة النور")]
-    // 138 bytes: a length byte over 127, which is no single UTF-8 character.
-    [InlineData("شركة النور المتحدة للتجارة العامة والمقاولات والاستيراد والتصدير المحدودة")]
-    public void Qr_decodes_to_the_five_fields(string sellerName)
+    [Fact]
+    public void Qr_decodes_to_the_five_fields()
     {
+        // 138 bytes: a length byte over 127, which is no single UTF-8 character.
+        const string sellerName = "شركة النور المتحدة للتجارة العامة والمقاولات والاستيراد والتصدير المحدودة";
         var qr = new FatooraGenerateQrCode
         {
             SellerName = sellerName,

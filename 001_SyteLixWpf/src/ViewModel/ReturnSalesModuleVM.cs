@@ -1024,8 +1024,31 @@ namespace SyteLix.Wpf.ViewModel
         }
 
         private async Task<SyteLix.Wpf.Views.Common.ApproverCheckResult> VerifyApproverAsync(string password)
-            => (await SyteLix.Wpf.Helpers.SupervisorApproval.VerifyApproverAsync(
-                password, CurrentUserId, _employeeRepository, _permissionRepository)).Result;
+        {
+            var all = await _employeeRepository.GetAllAsync() ?? new List<Employees>();
+            var matches = all
+                .Where(e => e.Id != CurrentUserId)
+                .Where(e => PasswordMatches(e, password))
+                .ToList();
+
+            if (matches.Count == 0)
+                return SyteLix.Wpf.Views.Common.ApproverCheckResult.Fail("كلمة السر غير صحيحة");
+
+            foreach (var emp in matches)
+            {
+                bool isSup = IsAdmin(emp.UserName) || (await GetKeysAsync(emp.Id)).Contains(SupervisorKey);
+                if (isSup)
+                    return SyteLix.Wpf.Views.Common.ApproverCheckResult.Ok(
+                        emp.Id,
+                        string.IsNullOrWhiteSpace(emp.EmpName) ? emp.UserName : emp.EmpName);
+            }
+            return SyteLix.Wpf.Views.Common.ApproverCheckResult.Fail("كلمة السر لا تخص مشرفًا");
+        }
+
+        private static bool PasswordMatches(Employees emp, string password)
+        {
+            return !string.IsNullOrEmpty(emp.Password) && emp.Password == password;
+        }
 
         private static bool IsAdmin(string userName)
         {

@@ -1,9 +1,10 @@
-// Repeats of SalesReportRepository members, kept out of the build. Each body was written
-// against names this data model lacks; the built member of the same name runs its twin
-// written for this model (GetCategorySalesReportAsync -> GetSalesByMainCategoryAsync,
-// GetCategorySalesByShiftAsync and GetPosSalesByCategoryAsync -> GetPosCategorySalesReportAsync,
-// GetPeriodReportAsync -> LoadAsync, GetOrderOutBillsShortAsync -> GetSummary,
-// GetCashierSalesReportAsync -> GetPosSalesByCashierAsync).
+// SalesReportRepository bodies kept out of the build: none compiles against this data model.
+// Twins of the built method their interface member hands to: GetCashierSalesReportAsync
+// (-> GetPosSalesByCashierAsync) and GetCategorySalesByShiftAsync (-> GetPosCategorySalesReportAsync).
+// Written for a data model that is not here: GetPeriodReportAsync built another report on classes
+// that exist nowhere (-> LoadAsync); GetOrderOutBillsShortAsync read an OrderOutBills table that
+// does not exist (-> GetSummary); GetCategorySalesReportAsync and GetPosSalesByCategoryAsync also
+// counted held bills (-> GetSalesByMainCategoryAsync, GetPosCategorySalesReportAsync).
 namespace SyteLix.Data.Repositories
 {
     public partial class SalesReportRepository
