@@ -209,20 +209,22 @@ public class StockFlowTests
     public async Task Screens_open_together_move_the_stock_the_database_holds()
     {
         using var t = new TestDb();
-        var item = t.AddItem("00001", 0);
+        var item = t.AddItem("00001", 5);
         // The purchases and sale screens, each with the context the locator gives it.
         using var purchases = t.Open();
         using var sales = t.Open();
         var buy = new BuyBillRepository(purchases);
         var sell = new SellBillRepository(sales);
 
-        await buy.SaveNewBillAsync(PurchaseOf(item.Id, 10, 5), 0, null);
-        await sell.SaveNewBillAsync(TestDb.Sale(item.Id, 10), 1);
         await buy.SaveNewBillAsync(PurchaseOf(item.Id, 5, 5), 0, null);
-        // A sale after the restock goes through.
-        await sell.SaveNewBillAsync(TestDb.Sale(item.Id, 1), 1);
+        await sell.SaveNewBillAsync(TestDb.Sale(item.Id, 5), 1);
+        // Back to the 10 the purchases screen last saw.
+        await buy.SaveNewBillAsync(PurchaseOf(item.Id, 5, 5), 0, null);
+        // A sale past the stock is refused; the same screen then saves one that fits.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => sell.SaveNewBillAsync(TestDb.Sale(item.Id, 11), 1));
+        await sell.SaveNewBillAsync(TestDb.Sale(item.Id, 9), 1);
 
         using var db = t.Open();
-        Assert.Equal(4, (await db.StockItems.AsNoTracking().SingleAsync()).CurrentQuantity);
+        Assert.Equal(1, (await db.StockItems.AsNoTracking().SingleAsync()).CurrentQuantity);
     }
 }

@@ -270,9 +270,10 @@ namespace SyteLix.Wpf.ViewModel
                         if (IsCashierMode && branchResults != null)
                         {
                             // In cashier mode, only bills that are also present in the cashier's
-                            // own loaded bills survive the search, matched by bill number.
+                            // own loaded bills survive the search, matched by bill number; the
+                            // list's placeholder row and held bills carry 0 and are left out.
                             var allowed = new HashSet<long>(
-                                (sellBills ?? new List<SellBillDto>()).Select(b => b.BillNumber));
+                                (sellBills ?? new List<SellBillDto>()).Select(b => b.BillNumber).Where(n => n != 0));
                             branchResults = branchResults
                                 .Where(r => allowed.Contains(r.BillNumber)).ToList();
                         }

@@ -90,7 +90,7 @@ namespace SyteLix.Wpf.Views.Stock
             }
         }
         /// <summary>
-        /// A code left by Tab or a click is checked as Enter checks it.
+        /// This handler is not attached in the XAML shown, so only Enter starts the code check.
         /// </summary>
         private async void TbItemCode_LostFocus(object sender, RoutedEventArgs e)
         {

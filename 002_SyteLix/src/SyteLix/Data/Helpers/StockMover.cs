@@ -54,13 +54,13 @@ public static class StockMover
             // Checks tracked entities first so an item already tracked in this context is reused.
             var item = context.StockItems.Local.FirstOrDefault(i => i.Id == g.ItemId)
                        ?? context.StockItems.FirstOrDefault(i => i.Id == g.ItemId);
+            // Other screens move stock through their own contexts: an item this save has not
+            // changed is read again from the database; one changed earlier in the same save (a bill
+            // edit reverses its old lines first) is kept as it is.
+            if (item != null && context.Entry(item).State == EntityState.Unchanged)
+                await context.Entry(item).ReloadAsync();
             // Service items keep no stock, so their quantities are never moved.
             if (item is { IsStockRequired: false }) continue;
-            // Other screens move stock through their own contexts: the quantity checked and moved
-            // is the database's, not this context's earlier copy.
-            if (item != null)
-                item.CurrentQuantity = context.StockItems.AsNoTracking().Where(i => i.Id == g.ItemId)
-                    .Select(i => (double?)i.CurrentQuantity).FirstOrDefault() ?? item.CurrentQuantity;
 
             // The movement carries the grouped quantity and its average unit price.
             var movement = new StockHistoryEntry

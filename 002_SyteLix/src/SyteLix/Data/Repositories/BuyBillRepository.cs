@@ -326,6 +326,7 @@ namespace SyteLix.Data.Repositories
                 // Any failure undoes every step, including the bill save above, and the exception
                 // is passed on unchanged.
                 await transaction.RollbackAsync();
+                _context.ChangeTracker.Clear();
                 throw;
             }
         }

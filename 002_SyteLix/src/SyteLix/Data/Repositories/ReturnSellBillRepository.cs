@@ -193,6 +193,7 @@ namespace SyteLix.Data.Repositories
             catch (Exception ex)
             {
                 await transaction.RollbackAsync();
+                _context.ChangeTracker.Clear();
                 // Rethrows the original exception with its stack trace intact after rolling back.
                 // This line never runs and only satisfies the compiler's need for a return value.
                 ExceptionDispatchInfo.Capture(ex).Throw();

@@ -449,6 +449,7 @@ namespace SyteLix.Data.Repositories
             catch (Exception)
             {
                 await transaction.RollbackAsync();
+                _context.ChangeTracker.Clear();
                 throw;
             }
         }

@@ -1420,6 +1420,7 @@ WHERE c.TABLE_NAME = @t AND c.TABLE_SCHEMA = COALESCE(@s, SCHEMA_NAME())";
             entity.ItemCode = dto.ItemCode;
             entity.MainCategoryId = dto.MainCategoryId;
             entity.SubCategoryId = dto.SubCategoryId ?? 0;
+            entity.SubCategryName = dto.SubCategoryName;
             entity.DisplaySellPrice = dto.DisplaySellPrice;
             entity.SellPriceWithTax = dto.SellPriceWithTax;
             entity.SellPriceNoTax = dto.SellPriceNoTax;
