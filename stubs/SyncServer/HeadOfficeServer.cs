@@ -93,6 +93,11 @@ public sealed class HeadOfficeServer : IAsyncDisposable
                     && Num(x, "BranchId") == Num(item, "BranchId"));
                 item["IsSyncError"] = taken;
                 item["SyncError"] = taken ? $"كود الصنف {code} مستخدم لصنف آخر" : "";
+                // The server keeps its own stock: a held item keeps its quantity, moved by the
+                // change of OpeningQuantity; a new item starts at its OpeningQuantity.
+                var held = Held("Items").FirstOrDefault(x => Gid(x) == Gid(item));
+                item["CurrentQuantity"] = held == null ? Dbl(item, "OpeningQuantity")
+                    : Dbl(held, "CurrentQuantity") + Dbl(item, "OpeningQuantity") - Dbl(held, "OpeningQuantity");
                 results.Add(taken ? item : Keep("Items", [item])[0]);
             }
             return Json(results);

@@ -269,17 +269,35 @@ public class SyncJobTests : IAsyncLifetime
             SellBillId = sale.Id, BillNumber = sale.BillNumber, EmpId = 1, PayMethodId = "Cash", Total = 11.5,
             Details = { new ReturnSellBillDetailDto { ItemId = tea.Id, ItemName = "شاي", Quantity = 2, ReturnQuantity = 1, ItemDisplayPrice = 11.5 } }
         }, 1);
-        await new BuyBillRepository(db).SaveNewBillAsync(new BuyBillDto
+        var buy = new BuyBillRepository(db);
+        BuyBillDto Purchase(double qty, bool held) => new()
         {
-            EmpId = 1,
-            BuyBillDetailDtos = { new BuyBillDetailDto { ItemId = tea.Id, ItemName = "شاي", Quantity = 10, PriceNoTax = 4, SubTotal = 40 } }
-        }, 0, null);
+            EmpId = 1, IsSusbend = held,
+            BuyBillDetailDtos = { new BuyBillDetailDto { ItemId = tea.Id, ItemName = "شاي", Quantity = qty, PriceNoTax = 4, SubTotal = 4 * qty } }
+        };
+        await buy.SaveNewBillAsync(Purchase(10, false), 0, null);
+        // A held purchase of 7 is uploaded too and moves nothing until it is saved final.
+        var held = Purchase(7, true);
+        await buy.SaveNewBillAsync(held, 0, null);
+        // The item's price changes after the sale, so the item goes up again before the bills.
+        var stockItems = new StockItemRepository(db);
+        var form = await stockItems.GetLocalItemByCodeAsync("A1");
+        form!.DisplaySellPrice = 6;
+        Assert.True(await stockItems.SaveLocalItemAsync(form));
+        await items.UploadItems(Url, BranchId, null);
+        await items.UpdateSyncRelation();
         await new SellBillsService(new SellBillRepository(db), proxy, new StockItemRepository(db)).SyncAsync(Url, BranchId);
         await new ReturnSellBillsService(new ReturnSellBillRepository(db), proxy, new StockItemRepository(db)).SyncAsync(Url, BranchId);
-        await new BuyBillSyncService(new BuyBillRepository(db), new SupplierSyncService(new SupplierRepository(db), proxy), proxy).SyncAsync(Url, BranchId);
+        var buySync = new BuyBillSyncService(new BuyBillRepository(db), new SupplierSyncService(new SupplierRepository(db), proxy), proxy);
+        await buySync.SyncAsync(Url, BranchId);
         await items.SyncAsync(Url, BranchId);
-
         Assert.Equal(109, (await db.StockItems.AsNoTracking().SingleAsync()).CurrentQuantity);
+
+        held.IsSusbend = false;
+        await buy.SaveNewBillAsync(held, held.Id, null);
+        await buySync.SyncAsync(Url, BranchId);
+        await items.SyncAsync(Url, BranchId);
+        Assert.Equal(116, (await db.StockItems.AsNoTracking().SingleAsync()).CurrentQuantity);
     }
 
     // ---------- the server is down ----------

@@ -143,6 +143,8 @@ namespace SyteLix.Data.Repositories
                 // Mapping
                 // =====================================================
                 MapToEntity(billDto, bill);
+                // Any save, including an edit or a held bill saved final, marks it for sync again.
+                bill.IsSync = false;
 
                 // Only fields that are missing are filled, and they come from the first branch row
                 // found. If there are no branches, they stay as they came.
