@@ -51,14 +51,16 @@ public static class StockMover
 
         foreach (var g in groups)
         {
+            // Other screens move stock through their own contexts: an item this context tracks and
+            // this save has not changed is read again from the database; one changed earlier in the
+            // same save (a bill edit reverses its old lines first) is kept as it is. An item not
+            // tracked yet is read fresh by the lookup below.
+            var tracked = context.StockItems.Local.FirstOrDefault(i => i.Id == g.ItemId);
+            if (tracked != null && context.Entry(tracked).State == EntityState.Unchanged)
+                await context.Entry(tracked).ReloadAsync();
             // Checks tracked entities first so an item already tracked in this context is reused.
             var item = context.StockItems.Local.FirstOrDefault(i => i.Id == g.ItemId)
                        ?? context.StockItems.FirstOrDefault(i => i.Id == g.ItemId);
-            // Other screens move stock through their own contexts: an item this save has not
-            // changed is read again from the database; one changed earlier in the same save (a bill
-            // edit reverses its old lines first) is kept as it is.
-            if (item != null && context.Entry(item).State == EntityState.Unchanged)
-                await context.Entry(item).ReloadAsync();
             // Service items keep no stock, so their quantities are never moved.
             if (item is { IsStockRequired: false }) continue;
 
