@@ -583,7 +583,10 @@ public class AccountingVM : ViewModelBase
 
         try
         {
-            var list = await _accountingRepository.GetCustomerStatementAsync(SelectedStatementCustomer.Id, StatementFromDate, StatementToDate) ?? new List<AccountStatementRowDto>();
+            var customer = SelectedStatementCustomer;
+            var list = await _accountingRepository.GetCustomerStatementAsync(customer.Id, StatementFromDate, StatementToDate) ?? new List<AccountStatementRowDto>();
+            // A customer chosen while this query ran owns the statement now.
+            if (!ReferenceEquals(customer, SelectedStatementCustomer)) return;
 
             CustomerStatement = new ObservableCollection<AccountStatementRowDto>(list);
 
@@ -619,7 +622,10 @@ public class AccountingVM : ViewModelBase
 
         try
         {
-            var list = await _accountingRepository.GetSupplierStatementAsync(SelectedStatementSupplier.Id, StatementFromDate, StatementToDate) ?? new List<AccountStatementRowDto>();
+            var supplier = SelectedStatementSupplier;
+            var list = await _accountingRepository.GetSupplierStatementAsync(supplier.Id, StatementFromDate, StatementToDate) ?? new List<AccountStatementRowDto>();
+            // A supplier chosen while this query ran owns the statement now.
+            if (!ReferenceEquals(supplier, SelectedStatementSupplier)) return;
 
             SupplierStatement = new ObservableCollection<AccountStatementRowDto>(list);
 
