@@ -121,7 +121,7 @@ namespace SyteLix.Wpf.ViewModel
         });
         /// <summary>
         /// This is an async void method because it is called from UI handlers. Exceptions from the
-        /// lookup are not caught here.
+        /// lookup are caught here and shown as a warning.
         /// </summary>
         public async void ReadItemByBarcode(string barcode)
         {
@@ -132,20 +132,27 @@ namespace SyteLix.Wpf.ViewModel
                 return;
             }
 
-            var itemDto = await _stockItemRepository.GetItemPackageByCodeAsync(barcode.Trim(), false);
-
-            if (itemDto == null)
+            try
             {
-                ShowMessageWarning("الصنف غير موجود");
-                SystemSounds.Hand.Play();
-                return;
+                var itemDto = await _stockItemRepository.GetItemPackageByCodeAsync(barcode.Trim(), false);
+
+                if (itemDto == null)
+                {
+                    ShowMessageWarning("الصنف غير موجود");
+                    SystemSounds.Hand.Play();
+                    return;
+                }
+
+                var newDetail = new BuyBillDetailDto();
+                FillDetailFromItem(newDetail, itemDto, barcode);
+
+                Bill.BuyBillDetailDtos.Add(newDetail);
+                FixBill();
             }
-
-            var newDetail = new BuyBillDetailDto();
-            FillDetailFromItem(newDetail, itemDto, barcode);
-
-            Bill.BuyBillDetailDtos.Add(newDetail);
-            FixBill();
+            catch (Exception ex)
+            {
+                ShowMessageWarning(ex.Message);
+            }
         }
 
         public void AddItemTobill()
@@ -570,6 +577,10 @@ namespace SyteLix.Wpf.ViewModel
 
         public RelayCommand SusbendCommand => _susbendCommand ??= new RelayCommand(async () =>
         {
+            if (_isSaving)
+                return;
+
+            _isSaving = true;
             try
             {
                 Bill.IsSusbend = true;
@@ -584,6 +595,10 @@ namespace SyteLix.Wpf.ViewModel
             catch (Exception ex)
             {
                 ShowMessageWarning(ex.Message);
+            }
+            finally
+            {
+                _isSaving = false;
             }
 
         }, () => IsValidBill);
