@@ -758,9 +758,9 @@ namespace SyteLix.Wpf.ViewModel
         {
             if (SelectedItem == null) return;
 
-            // An item that is not in the loaded list has never been saved, so the form is just
+            // An item without a stored Id has never been saved, so the form is just
             // cleared and nothing is deleted.
-            if (_allItems == null || !_allItems.Contains(SelectedItem))
+            if (SelectedItem.Id <= 0)
             {
                 await NewItemAsync();
                 return;
@@ -793,8 +793,8 @@ namespace SyteLix.Wpf.ViewModel
                     return;
                 }
 
-                var itemToRemove = SelectedItem;
-                _allItems.Remove(itemToRemove);
+                var itemToRemove = _allItems?.FirstOrDefault(i => SameId(i.Id, SelectedItem.Id)) ?? SelectedItem;
+                _allItems?.Remove(itemToRemove);
                 Items.Remove(itemToRemove);
                 await NewItemAsync();
 
