@@ -296,7 +296,9 @@ namespace SyteLix.Wpf.ViewModel
         public async void UpdateBillDetailItem(SellBillDetailDto dt)
         {
             if (string.IsNullOrEmpty(dt.Barcode)) { FixBill(true); return; }
-            var itemDto = await _stockItemRepository.GetItemPackageByCodeAsync(dt.Barcode.Trim(), WeightItems, WeightBarcodeType);
+            ItemDto? itemDto;
+            try { itemDto = await _stockItemRepository.GetItemPackageByCodeAsync(dt.Barcode.Trim(), WeightItems, WeightBarcodeType); }
+            catch (Exception ex) { ShowMessage(ex.Message); return; }
             if (itemDto != null)
             {
                 FillDetailFromItem(dt, itemDto, dt.Barcode);
@@ -338,7 +340,7 @@ namespace SyteLix.Wpf.ViewModel
                     Bill.SellBillDetailDtos.Remove(dt);
                     MessengerInstance.Send(message: true, token: "NewItemNotFound");
                 }
-            });
+            }, TaskScheduler.FromCurrentSynchronizationContext());
 
         }
 
