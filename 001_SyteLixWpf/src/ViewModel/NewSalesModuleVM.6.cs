@@ -490,7 +490,7 @@ namespace SyteLix.Wpf.ViewModel
                 RequiresSalesApproval = _permissionRepository != null &&
                     await Helpers.SupervisorApproval.RequiresApprovalAsync(_permissionRepository, SalesWithApprovalKey);
             }
-            catch { RequiresSalesApproval = false; /* يفتح العمل اليومي بدل تعطيله بسبب خطأ قراءة الصلاحية */ }
+            catch { RequiresSalesApproval = true; /* عند تعذر قراءة الصلاحية تُطلب موافقة المشرف احتياطاً */ }
         }
 
         /// <summary>هل توجد بنود في فاتورة جديدة لم تُحفظ بعد؟</summary>
