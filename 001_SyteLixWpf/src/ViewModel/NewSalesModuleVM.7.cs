@@ -281,6 +281,14 @@ namespace SyteLix.Wpf.ViewModel
         Row("الكمية", Num(line.Quantity))
     });
 
+        private Task<bool> ApprovePriceEditAsync(SellBillDetailDto line, double newPrice)
+        => ApproveSalesActionAsync("تعديل سعر صنف", new[] {
+        Row("الصنف", LineName(line)),
+        Row("السعر الحالي", line.ItemDisplayPrice.ToString("N2")),
+        Row("السعر الجديد", newPrice.ToString("N2")),
+        Row("الكمية", Num(line.Quantity))
+    });
+
         public RelayCommand<SellBillDetailDto?> EditItemPriceCommand => _editItemPriceCommand ??=
                 new RelayCommand<SellBillDetailDto?>(async line => await EditItemPriceAsync(line));
 
@@ -317,7 +325,7 @@ namespace SyteLix.Wpf.ViewModel
                 }
 
                 // بعد الموافقة يُستعمل السعر الذي أدخله الموظف قبل طلب الاعتماد
-                bool approved = await ApprovePriceEditAsync(line);
+                bool approved = await ApprovePriceEditAsync(line, newPrice.Value);
                 if (!approved) return;
                 // The bill or line may have been replaced or removed while approval was awaited.
                 // Writing the price to a line that is no longer in the bill would change nothing
