@@ -268,10 +268,10 @@ namespace SyteLix.Wpf.ViewModel
             finally
             {
                 SetBillBusy(false);
-                // After a print, IsValidBill is left false here, so the new bill stays disabled
-                // until something else sets it again. A save without printing re-enables it at
-                // once.
-                if (!print)
+                // After a saved bill is printed, IsValidBill is left false here, so the new bill
+                // stays disabled until something else sets it again. A save without printing, or
+                // one that did not store the bill, re-enables it at once.
+                if (!print || savedBillId <= 0)
                     IsValidBill = true;
             }
         }
