@@ -325,7 +325,13 @@ namespace SyteLix.Wpf.ViewModel
                 // selected again after a refresh.
                 _selectedShift = null; // لتتفعّل المراسلة بالتالي
                 SelectedShift = target;
-                if (target == null) ClearShiftDetails();
+                if (target == null)
+                {
+                    CancelOpeningCashEdit();
+                    CurrentActiveShift = null;
+                    ++_detailsRequest;
+                    ClearShiftDetails();
+                }
             }
             catch (Exception ex)
             {
