@@ -315,14 +315,16 @@ namespace SyteLix.Wpf.ViewModel
         public async void ReadItemByBarcode(string barcode)
         {
             if (string.IsNullOrWhiteSpace(barcode)) return;
-            await AddItemByBarcodeAsync(barcode.Trim());
+            try { await AddItemByBarcodeAsync(barcode.Trim()); }
+            catch (Exception ex) { ShowMessageWarning(ex.Message); }
             Barcode = "";
         }
 
         private RelayCommand _addItemCommand;
         public RelayCommand AddItemCommand => _addItemCommand ?? (_addItemCommand = new RelayCommand(async () =>
         {
-            await AddItemByBarcodeAsync(Barcode?.Trim());
+            try { await AddItemByBarcodeAsync(Barcode?.Trim()); }
+            catch (Exception ex) { ShowMessageWarning(ex.Message); }
             Barcode = "";
         }));
 
@@ -979,7 +981,9 @@ namespace SyteLix.Wpf.ViewModel
         private async Task LoadReturnPermissionsAsync()
         {
             if (IsAdmin(SessionService.CurrentUser?.UserName)) { RequiresSupervisorApproval = false; return; }
-            var keys = await GetKeysAsync(CurrentUserId);
+            HashSet<string> keys;
+            try { keys = CurrentUserId > 0 ? await _permissionRepository.GetAllowedPermissionKeysAsync(CurrentUserId) ?? new HashSet<string>() : new HashSet<string>(); }
+            catch { RequiresSupervisorApproval = true; return; }
             RequiresSupervisorApproval = keys.Contains(ReturnWithApprovalKey) && !keys.Contains(SupervisorKey);
         }
 
