@@ -374,7 +374,11 @@ public class SettingsVM : ViewModelBase
     catch (Exception ex)
     {
       // لو حصل بينما اتبدّل الموظف، مفيش لازمة نعرض رسالة
-      if (version == _permLoadVersion) ShowMessage(GetErrorMessage(ex));
+      if (version == _permLoadVersion)
+      {
+        EmployeePermissions = new ObservableCollection<PermissionCheckboxDto>();
+        ShowMessage(GetErrorMessage(ex));
+      }
     }
   }
 
