@@ -211,6 +211,11 @@ public class ZatcaModuleVM : ViewModelBase
             // today, then replaces the grid with that list.
             all = await _zatcaRepository.GetBillsAsync(ZatcaStartDate, DateTime.Today, ZatcaInvoiceType.All, ZatcaStatus.NotSent, null);
         }
+        catch (Exception ex)
+        {
+            ShowMessageError(ex.Message);
+            return;
+        }
         finally
         {
             IsBusy = false;
