@@ -200,6 +200,10 @@ namespace SyteLix.Wpf.Views
             }
             catch
             {
+                // A failed lookup leaves the user with no module access and no price editing.
+                System.Windows.Application.Current.Properties["CanEditPrice"] = false;
+                foreach (var button in new Button[] { btnSales, btnReturnSales, btnInventory, btnCustomers, btnDailyReport, btnReports, Accountant, btnSettingsTop })
+                    button.Visibility = Visibility.Collapsed;
             }
             finally
             {
