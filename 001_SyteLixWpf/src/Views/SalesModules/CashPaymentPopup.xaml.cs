@@ -52,6 +52,7 @@ public partial class CashPaymentPopup : Window
     private void Window_KeyDown(object sender, KeyEventArgs e)
     {
         if (e.Key == Key.Escape) Close();
+        if (!PrintButton.IsEnabled) return;
         if (e.Key == Key.F2) ExecuteSaveAndClose();
         // Enter prints, the same as F9.
         if (e.Key == Key.F9 || e.Key == Key.Enter) ExecutePrintAndClose();
