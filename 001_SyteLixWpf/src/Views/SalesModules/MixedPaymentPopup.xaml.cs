@@ -15,6 +15,7 @@ namespace SyteLix.Wpf.Views.SalesModules
         /// referenced after the window closes.
         /// </summary>
         public static TextBox? ActiveTextBox = null;
+        private bool _isBusy;
         public MixedPaymentPopup()
         {
             InitializeComponent();                      
@@ -72,6 +73,8 @@ namespace SyteLix.Wpf.Views.SalesModules
 
         private async void ExecuteSaveAndClose()
         {
+            if (_isBusy) return;
+            _isBusy = true;
             PrintButton.IsEnabled = false;
             PrintStatusText.Text = "جارٍ الطباعة...";
 
@@ -96,6 +99,8 @@ namespace SyteLix.Wpf.Views.SalesModules
 
         private async void ExecutePrintAndClose()
         {
+            if (_isBusy) return;
+            _isBusy = true;
             PrintButton.IsEnabled = false;
             PrintStatusText.Text = "جارٍ الطباعة...";
 
