@@ -471,10 +471,12 @@ namespace SyteLix.Wpf.Views.SalesModules
             SystemSounds.Hand.Play();
             Messages_Methods.ShowMessage(" تحذير ! كمية الصنف غير متاحه هل تريد متابعة الفاتورة?.", Enumerations.MessageType.Question);
             MessageBox.Show("الصنف غير موجود");
-            var index = 1;
-            this.gv_Products.SelectedItem = this.gv_Products.Items[index];
-            gv_Products.ScrollIntoView(gv_Products.Items[index]);
-            ((DataGridRow)gv_Products.ItemContainerGenerator.ContainerFromItem(gv_Products.Items[index])).MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));
+            var line = gv_Products.Items.OfType<SellBillDetailDto>()
+                .LastOrDefault(x => !string.IsNullOrEmpty(x.Barcode));
+            if (line == null) return;
+            this.gv_Products.SelectedItem = line;
+            gv_Products.ScrollIntoView(line);
+            (gv_Products.ItemContainerGenerator.ContainerFromItem(line) as DataGridRow)?.MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));
         }
 
         private void ItemNotFound(bool obj)
@@ -990,11 +992,12 @@ private void Search_Click(object sender, RoutedEventArgs e)
                     customersInfo = await GetCustomersInfoToReport(p.Bill.CustomerId)
                 };
 
-                // A4 (B2C/B2B) always uses its own template. Otherwise the view
+                // A4 uses the template the caller names (the A4 bill or the maintenance
+                // voucher). Otherwise the view
                 // model's selected print type decides which POS template to use -
                 // falling back to the branch's default printer type when none is
                 // selected.
-                var templateId = p.IsPrintA4 ? "sellbilla4b2b" : File.Trim();
+                var templateId = File.Trim();
                 var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Reports", templateId + ".repx");
                 bool landscape = p.IsPrintA4;
 
