@@ -120,6 +120,8 @@ namespace SyteLix.Wpf.Views.SalesModules
             }
             else
             {
+                vm.Bill.NetworkPaymentConfirmed = false;
+                vm.Bill.PayedMada_AmountStr = string.Empty;
                 NetworkConnectingPanel.Visibility = Visibility.Visible;
                 NetworkConnectedPanel.Visibility = Visibility.Collapsed;
             }
@@ -132,8 +134,7 @@ namespace SyteLix.Wpf.Views.SalesModules
             
             if (ratio >= 1)
             {
-                CompleteNetworkSimulation();
-                return;
+                ratio = 1;
             }
 
             NetworkProgressFill.Width = ProgressBarWidth * ratio;
