@@ -71,6 +71,9 @@ namespace SyteLix.Wpf.Views.SalesModules
         public RestaurantSalesView()
         {
             InitializeComponent();
+            // The print handler registered on load is removed on unload, so a view whose window
+            // has closed no longer prints the next bill.
+            Unloaded += (_, _) => Messenger.Default.Unregister<PrintBillPayload>(this, "PrintResturantBill");
         }
         private async void RestaurantSalesView_OnLoaded(object sender, RoutedEventArgs e)
         {
