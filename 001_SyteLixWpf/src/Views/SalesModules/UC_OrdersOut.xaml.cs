@@ -142,9 +142,13 @@ public partial class UC_OrdersOut : UserControl
     }
     string ReturnHjriDate(DateTime? nullable)
     {
-        // A null argument converts to DateTime.MinValue, so a missing date prints as the first day
-        // of the year 1 in this culture's calendar.
-        return Convert.ToDateTime(nullable).ToString("yyyy/MM/dd", arSA);
+        // A null argument converts to DateTime.MinValue. Dates outside this culture's calendar
+        // range print in the Gregorian calendar, so a missing date prints as 0001/01/01.
+        var date = Convert.ToDateTime(nullable);
+        var cal = arSA.DateTimeFormat.Calendar;
+        if (date < cal.MinSupportedDateTime || date > cal.MaxSupportedDateTime)
+            return date.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture);
+        return date.ToString("yyyy/MM/dd", arSA);
     }
     public void LoadUserControl(SelectionChangedEventArgs e)
     {
