@@ -63,9 +63,19 @@ public partial class OpenShiftWindow : Window
             OpeningCash = openingCash
         };
 
-        // An exception from OpenShiftAsync is not caught here, so it leaves this async void
-        // handler with the window still open.
-        long newId = await _shiftRepository.OpenShiftAsync(shift);
+        // An exception from OpenShiftAsync is caught here and shown in ErrorText, leaving the
+        // window open.
+        long newId;
+        try
+        {
+            newId = await _shiftRepository.OpenShiftAsync(shift);
+        }
+        catch (System.Exception ex)
+        {
+            ErrorText.Text = ex.Message;
+            ErrorText.Visibility = Visibility.Visible;
+            return;
+        }
         // The id assigned by the repository is copied back so the caller can close this exact
         // shift later through NewShift.
         shift.Id = newId;
