@@ -162,4 +162,22 @@ public class SaleJobsTests
         var saved = await db.SellBills.AsNoTracking().SingleAsync();
         Assert.Equal((20d, 10d, 30d, 16d), (saved.CashPayed, saved.Madapayed, saved.PayedAmount, saved.RemainAmount));
     }
+
+    [Fact]
+    public async Task A_mixed_bill_whose_total_drops_below_its_cash_keeps_no_negative_card_part()
+    {
+        using var t = new TestDb();
+        var item = t.AddItem("00001", 10);
+        using var db = t.Open();
+
+        // 30 cash and 16 card on 46, then a line removed: the total falls to 23.
+        var sale = TestDb.Sale(item.Id, 4, payType: 4);
+        sale.Payed_AmountStr = "30";
+        sale.Total = 23;
+        ISellBillRepository repo = new SellBillRepository(db);
+        await repo.SaveNewBillAsync(sale);
+
+        Assert.Equal((0d, 7d), (sale.PayedMadaAmount, sale.MixedChangeDue));
+        Assert.Equal(0d, (await db.SellBills.AsNoTracking().SingleAsync()).Madapayed);
+    }
 }

@@ -183,6 +183,11 @@ namespace SyteLix.Data.Dto
                 // IsPaymentValid depends on Total but is computed, so it needs its own
                 // notification.
                 RaisePropertyChanged(nameof(IsPaymentValid));
+                RaisePropertyChanged(nameof(RemainAmount));
+                RaisePropertyChanged(nameof(CashRemainAmount));
+                RaisePropertyChanged(nameof(ChangeDue));
+                RaisePropertyChanged(nameof(IsOverpaid));
+                RaisePropertyChanged(nameof(IsNotOverpaid));
                 // The split is redone after the new Total is stored so the counterpart amount
                 // tracks it. For example, with cash 30 and Total going from 100 to 120, the card
                 // amount becomes 90.
@@ -295,12 +300,16 @@ namespace SyteLix.Data.Dto
                     RaisePropertyChanged(nameof(CashTotalPaid));
                     // CashRemainAmount, ChangeDue and IsOverpaid are computed from CashPaidAmount,
                     // not from CashTotalPaid. They are only notified again here. The Mixed*
-                    // properties are never notified.
+                    // properties are notified here as well.
                     RaisePropertyChanged(nameof(CashRemainAmount));
                     RaisePropertyChanged(nameof(ChangeDue));
                     RaisePropertyChanged(nameof(IsOverpaid));
                     RaisePropertyChanged(nameof(IsNotOverpaid));
                     RaisePropertyChanged(nameof(IsPaymentValid));
+                    RaisePropertyChanged(nameof(MixedRemainAmount));
+                    RaisePropertyChanged(nameof(MixedChangeDue));
+                    RaisePropertyChanged(nameof(IsMixedOverpaid));
+                    RaisePropertyChanged(nameof(IsMixedNotOverpaid));
                     return;
                 }
 
@@ -352,6 +361,7 @@ namespace SyteLix.Data.Dto
                 RaisePropertyChanged(nameof(ChangeDue));
                 RaisePropertyChanged(nameof(IsOverpaid));
                 RaisePropertyChanged(nameof(IsNotOverpaid));
+                RaisePropertyChanged(nameof(IsPaymentValid));
             }
         }
 
@@ -470,20 +480,22 @@ namespace SyteLix.Data.Dto
             if (_isSyncingPayment) return;
             _isSyncingPayment = true;
             // Cash takes priority. If both amounts are positive, card is recomputed and cash is
-            // kept. Unlike the setters, this applies to any payment type and is not clamped, so
-            // the result can be negative when the fixed side is above Total.
+            // kept. Unlike the setters, this applies to any payment type; the result is clamped
+            // at zero when the fixed side is above Total.
             if (_payedCashAmount > 0)
             {
                 // The backing fields are written directly so the setters' own sync and buffer
-                // clearing do not run. The edit buffers are not cleared here, and the amount
-                // fields are notified by hand.
-                _payedMadaAmount = Math.Round(Total - _payedCashAmount, 2);
+                // clearing do not run. The recomputed field's edit buffer is cleared here, and the
+                // amount fields are notified by hand.
+                _payedMadaAmount = Math.Max(0, Math.Round(Total - _payedCashAmount, 2));
+                _payedMadaAmountEditBuffer = null;
                 RaisePropertyChanged(nameof(PayedMadaAmount));
                 RaisePropertyChanged(nameof(PayedMada_AmountStr));
             }
             else if (_payedMadaAmount > 0)
             {
-                _payedCashAmount = Math.Round(Total - _payedMadaAmount, 2);
+                _payedCashAmount = Math.Max(0, Math.Round(Total - _payedMadaAmount, 2));
+                _payedAmountEditBuffer = null;
                 RaisePropertyChanged(nameof(PayedCashAmount));
                 RaisePropertyChanged(nameof(Payed_AmountStr));
             }
