@@ -12,9 +12,9 @@ namespace SyteLix.Data
 
         public async Task<string> sendMoramessage(string username, string password, string mobile, string message, string sendername, string unicodetpe)
         {
-            // The mobile number and message are joined into the query string as given, and the
-            // method arguments are not used in the URL.
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://www.mora-sa.com/api/v1/sendsms?" + "api_key=YOUR_API_KEY&username=SYTELIX&message=" + message + "&sender=SYTELIX&numbers=" + mobile + "&response=text");
+            // The mobile number and message are URL-encoded and joined into the query string, and
+            // the other method arguments are not used in the URL.
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://www.mora-sa.com/api/v1/sendsms?" + "api_key=YOUR_API_KEY&username=SYTELIX&message=" + WebUtility.UrlEncode(message) + "&sender=SYTELIX&numbers=" + WebUtility.UrlEncode(mobile) + "&response=text");
             request.Method = "GET";
             request.ContentType = "application/x-www-form-urlencoded";
 
