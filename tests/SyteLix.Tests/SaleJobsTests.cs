@@ -40,6 +40,14 @@ public class SaleJobsTests
         Assert.Equal(1, Assert.Single(await repo.GetSellbillNumbersAsync()).BillNumber);
         Assert.Equal(7, (await db.StockItems.AsNoTracking().SingleAsync()).CurrentQuantity);
         Assert.Equal(StockMoveType.Sale, (await db.StockMovements.AsNoTracking().SingleAsync()).MoveType);
+
+        // A bill held now takes the branch's last number, 1; paid, it is numbered 2.
+        var next = TestDb.Sale(item.Id, 1, suspended: true);
+        next.LastBillNumber = 1;
+        bill = await repo.GetByBillIdAsync(await repo.SaveNewBillAsync(next));
+        bill!.IsSusbend = false;
+        await repo.SaveNewBillAsync(bill);
+        Assert.Equal(new long[] { 2, 1 }, (await repo.GetSellbillNumbersAsync()).Select(b => b.BillNumber));
     }
 
     [Fact]

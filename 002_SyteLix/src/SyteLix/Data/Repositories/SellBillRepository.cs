@@ -236,9 +236,9 @@ namespace SyteLix.Data.Repositories
                 // bill was held. That state decides whether its old lines had stock moved.
                 bool isUnpaidWaitingInvoice = isEdit && newBill.IsSusbend;
 
-                // Numbers are assigned only for new bills or for bills that have none yet. An
-                // edited bill keeps its number.
-                if (bill.Id == 0 || bill.BillNumber == 0)
+                // Numbers are assigned only for new bills, for bills that have none yet, or for a
+                // held bill now saved as a real one. Any other edited bill keeps its number.
+                if (bill.Id == 0 || bill.BillNumber == 0 || (isUnpaidWaitingInvoice && !bill.IsSusbend))
                 {
                     var today = DateTime.Today;
                     // Deleted and held bills are left out, so held bills never push the numbering
