@@ -58,6 +58,7 @@ public class ItemsScreenTests
 
         Assert.Null(await repo.GetLocalItemByCodeAsync("00002"));
         Assert.Equal("00001", Assert.Single(await repo.GetAllActiveAsync()).Barcode);
+        Assert.Equal("00001", Assert.Single(await repo.GetItemsByCategoryAsync(0)).Barcode);
         Assert.Equal((int)StockMoveType.ItemDeleted, Assert.Single(await repo.GetItemHistoryAsync(unused.Id)).MoveType);
     }
 

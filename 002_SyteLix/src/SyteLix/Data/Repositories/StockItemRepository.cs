@@ -1576,13 +1576,24 @@ WHERE c.TABLE_NAME = @t AND c.TABLE_SCHEMA = COALESCE(@s, SCHEMA_NAME())";
            // Only 5-character codes between "00000" and "99999" take part, compared as strings.
            // Longer codes, including weighed "99…" barcodes, do not affect the next code. With
            // zero-padded digits the string order equals numeric order.
-           string lastCode =  await _context.StockItems.AsNoTracking()
+           var codes = _context.StockItems.AsNoTracking()
                 .Where(x => x.ItemCode != null && x.ItemCode.Length == 5 && (string.Compare(x.ItemCode,"00000") >= 0 && string.Compare(x.ItemCode,"99999") <= 0        //عدم استخدام الباركود الموزون   '00000' – '99999'
                 )
                 )
                 .OrderByDescending(x => x.ItemCode)
                 .Select(x => x.ItemCode)
-                .FirstOrDefaultAsync();
+                .AsAsyncEnumerable();
+
+            // Codes inside the range that contain non-digit characters are skipped.
+            string lastCode = null;
+            await foreach (var c in codes)
+            {
+                if (c.All(ch => ch >= '0' && ch <= '9'))
+                {
+                    lastCode = c;
+                    break;
+                }
+            }
 
 
             // With no such code yet, numbering starts at "00001".
@@ -1619,7 +1630,7 @@ WHERE c.TABLE_NAME = @t AND c.TABLE_SCHEMA = COALESCE(@s, SCHEMA_NAME())";
            
             var x = await _context.StockItems
                 .AsNoTracking()
-                .Where(x => !x.IsDeleted && x.ItemCode == itemCode)
+                .Where(x => !x.IsDeleted && x.ItemCode == itemCode && x.GId != currentGId)
                 .FirstOrDefaultAsync();
 
             return x == null ? null : ToLocalDto(x);
@@ -1773,7 +1784,7 @@ WHERE c.TABLE_NAME = @t AND c.TABLE_SCHEMA = COALESCE(@s, SCHEMA_NAME())";
         {
             return await _context.StockItems
                 .AsNoTracking()
-                .Where(x => x.MainCategoryId == categoryId)
+                .Where(x => !x.IsDeleted && x.MainCategoryId == categoryId)
                 .OrderBy(x => x.ItemName)
                 .Select(x => new ItemDto
                 {
