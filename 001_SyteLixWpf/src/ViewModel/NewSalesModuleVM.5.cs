@@ -944,7 +944,9 @@ namespace SyteLix.Wpf.ViewModel
             bool weightItems = WeightItems;
             int mizanType = WeightBarcodeType;
 
-            var itemPack = await _stockItemRepository.GetItemPackageByCodeAsync(barcode.Trim(), weightItems, mizanType);
+            ItemDto? itemPack;
+            try { itemPack = await _stockItemRepository.GetItemPackageByCodeAsync(barcode.Trim(), weightItems, mizanType); }
+            catch (Exception ex) { ShowMessage(ex.Message); return; }
             if (itemPack == null)
             {
                 SyteLix.Wpf.Helpers.SalesSounds.PlayWarning();
