@@ -347,7 +347,7 @@ namespace SyteLix.Wpf.ViewModel
                 .Where(i => !IsEmptyId(i.MainCategoryId) && !IsEmptyId(i.SubCategoryId))
                 .GroupBy(i => new { Main = (object)i.MainCategoryId, Sub = (object)i.SubCategoryId })
                 .OrderBy(g => g.First().SubCategoryName)
-                .Select(g => Tuple.Create((object)g.Key.Main, new LookupItem { Id = g.Key.Sub, Name = string.IsNullOrWhiteSpace(g.First().SubCategoryName) ? $"فرعي {g.Key.Sub}" : g.First().SubCategoryName }))
+                .Select(g => Tuple.Create(g.Key.Main, new LookupItem { Id = g.Key.Sub, Name = string.IsNullOrWhiteSpace(g.First().SubCategoryName) ? $"فرعي {g.Key.Sub}" : g.First().SubCategoryName }))
                 .ToList();
 
             foreach (var p in _allItems.Where(i => !IsEmptyId(i.PackageId))

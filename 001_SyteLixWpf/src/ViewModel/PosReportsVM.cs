@@ -885,7 +885,7 @@ namespace SyteLix.Wpf.ViewModel
 
                 // Employee Id 0 is the "all employees" entry and is sent as null, meaning no
                 // filter.
-                long? empId = SelectedEmployee?.Id > 0 ? SelectedEmployee.Id : (long?)null;
+                long? empId = SelectedEmployee?.Id > 0 ? SelectedEmployee.Id : null;
                 // The chosen shift is remembered before the shift options are rebuilt. If it is no
                 // longer in the period, the selection falls back to "all shifts".
                 long keepShiftId = SelectedPeriodShift?.Id ?? 0;

@@ -321,7 +321,7 @@ namespace SyteLix.Wpf.Views
             OpenModuleWindow(
                 "Sales",
                 "المبيعات",
-                () => AppConfig.BillType == "2" ? new Views.SalesModules.RestaurantSalesView() : (UIElement)_salesView);
+                () => AppConfig.BillType == "2" ? new Views.SalesModules.RestaurantSalesView() : _salesView);
         }
 
         private void btnInventory_Click(object sender, RoutedEventArgs e)

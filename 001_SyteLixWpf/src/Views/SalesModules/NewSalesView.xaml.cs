@@ -443,11 +443,11 @@ namespace SyteLix.Wpf.Views.SalesModules
         private void SetBillDetailsCnclEdit(bool obj)
         {
 
-            Application.Current.Dispatcher.Invoke((Action)(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 gv_Products.CancelEdit();
                 Barcode.Focus();
-            }));
+            });
 
         }
 
@@ -558,7 +558,7 @@ namespace SyteLix.Wpf.Views.SalesModules
 
         public IEnumerable<DataGridRow> GetDataGridRows(DataGrid grid)
         {
-            var itemsSource = grid.ItemsSource as IEnumerable;
+            var itemsSource = grid.ItemsSource;
             // With no items source the sequence yields one null element rather than being empty.
             if (null == itemsSource)
             {

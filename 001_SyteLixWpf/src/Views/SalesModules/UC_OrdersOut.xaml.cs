@@ -111,7 +111,7 @@ public partial class UC_OrdersOut : UserControl
 
             if (columns == null)
             {
-                columns = ((Type)Record.GetType()).GetProperties();
+                columns = Record.GetType().GetProperties();
                 foreach (PropertyInfo GetProperty in columns)
                 {
                     Type colType = GetProperty.PropertyType;

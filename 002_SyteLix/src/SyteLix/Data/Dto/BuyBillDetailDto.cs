@@ -54,7 +54,7 @@ namespace SyteLix.Data.Dto
                     _quantity = value;
                     RaisePropertyChanged(nameof(Quantity));
                     // Notify listeners (e.g., BuyBill recalculations) to update totals only when quantity truly changes
-                    MessengerInstance.Send(true, (object)"FixBuyBillDetails");
+                    MessengerInstance.Send(true, "FixBuyBillDetails");
                 }
             }
         }
@@ -100,7 +100,7 @@ namespace SyteLix.Data.Dto
                     _itemDisplayPrice = value;
                     RaisePropertyChanged(nameof(ItemDisplayPrice));
                     // Notify to fix/recalculate bill details when unit price changes
-                    MessengerInstance.Send(true, (object)"FixBuyBillDetails");
+                    MessengerInstance.Send(true, "FixBuyBillDetails");
                 }
             }
         }
@@ -222,7 +222,7 @@ namespace SyteLix.Data.Dto
                     _discount = value;
                     RaisePropertyChanged(nameof(Discount));
                     // Notify to fix/recalculate bill details when discount changes
-                    MessengerInstance.Send(true, (object)"FixBuyBillDetails");
+                    MessengerInstance.Send(true, "FixBuyBillDetails");
                 }
             }
         }

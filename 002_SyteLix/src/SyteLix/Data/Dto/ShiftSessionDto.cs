@@ -47,7 +47,7 @@ namespace SyteLix.Data.Dto
         /// Unparseable or empty text clears the actual closing cash to null, which shows the label
         /// as not yet closed.
         /// </summary>
-        public string ActualClosingCashStr { get => ActualClosingCash?.ToString() ?? ""; set { ActualClosingCash = double.TryParse(value, out var d) ? d : (double?)null; } }
+        public string ActualClosingCashStr { get => ActualClosingCash?.ToString() ?? ""; set { ActualClosingCash = double.TryParse(value, out var d) ? d : null; } }
         /// <summary>
         /// A missing actual count is taken as 0, so an unset value shows a shortage of the full
         /// expected amount.

@@ -214,7 +214,7 @@ namespace SyteLix.Data.Repositories
                   .Take(100)
                   .Select(x => new ReturnSellBillDto
                   {
-                      Id = (long)x.Id,
+                      Id = x.Id,
                       BillNumber = x.BillNumber,
                       BillDate = x.BillDate,
                       Total = x.Total,
@@ -238,7 +238,7 @@ namespace SyteLix.Data.Repositories
                 .Take(100)
                 .Select(x => new ReturnSellBillDto
                 {
-                    Id = (long)x.Id,
+                    Id = x.Id,
                     BillNumber = x.BillNumber,
                     BillDate = x.BillDate,
                     Total = x.Total,
