@@ -767,8 +767,7 @@ public static class ElementPrinter
         {
             // When the transform fails, the visual offset is used as a fallback that still places
             // the viewbox correctly for a simple parent.
-            var rect = element.TransformToVisual(parent).TransformBounds(new Rect(0, 0, width, height));
-            return rect;
+            return element.TransformToVisual(parent).TransformBounds(new Rect(0, 0, width, height));
         }
         catch (InvalidOperationException)
         {

@@ -15,8 +15,7 @@ namespace SyteLix.Data.Configurations
             var httpClientHandler = new HttpClientHandler();
             // Every call builds a new handler and client, so each request passes through the
             // logging handler.
-            var httpClient = new HttpClient(new LoggingHandler(httpClientHandler));
-            return httpClient;
+            return new HttpClient(new LoggingHandler(httpClientHandler));
         }  
     }
 
