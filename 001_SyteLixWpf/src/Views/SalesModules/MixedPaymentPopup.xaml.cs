@@ -15,7 +15,6 @@ namespace SyteLix.Wpf.Views.SalesModules
         /// referenced after the window closes.
         /// </summary>
         public static TextBox? ActiveTextBox = null;
-        private bool _isBusy;
         public MixedPaymentPopup()
         {
             InitializeComponent();                      
@@ -73,8 +72,7 @@ namespace SyteLix.Wpf.Views.SalesModules
 
         private async void ExecuteSaveAndClose()
         {
-            if (_isBusy) return;
-            _isBusy = true;
+            if (!PrintButton.IsEnabled) return;
             PrintButton.IsEnabled = false;
             PrintStatusText.Text = "جارٍ الطباعة...";
 
@@ -99,8 +97,7 @@ namespace SyteLix.Wpf.Views.SalesModules
 
         private async void ExecutePrintAndClose()
         {
-            if (_isBusy) return;
-            _isBusy = true;
+            if (!PrintButton.IsEnabled) return;
             PrintButton.IsEnabled = false;
             PrintStatusText.Text = "جارٍ الطباعة...";
 
