@@ -329,8 +329,7 @@ namespace SyteLix.Wpf.ViewModel
                 {
                     CancelOpeningCashEdit();
                     CurrentActiveShift = null;
-                    ++_detailsRequest;
-                    ClearShiftDetails();
+                    _ = LoadShiftDetailsAsync(null);
                 }
             }
             catch (Exception ex)
