@@ -188,4 +188,27 @@ public class SaleJobsTests
         Assert.Equal((0d, 7d), (sale.PayedMadaAmount, sale.MixedChangeDue));
         Assert.Equal(0d, (await db.SellBills.AsNoTracking().SingleAsync()).Madapayed);
     }
+
+    [Fact]
+    public void An_offer_price_holds_only_at_the_offer_quantity()
+    {
+        // A scanned item (FillDetailFromItem) with 3 for 10.00, then FixBill's HandleItemChange
+        // as the quantity is typed.
+        var vm = (NewSalesModuleVM)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(NewSalesModuleVM));
+        var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+        var line = new SyteLix.Data.Dto.SellBillDetailDto { Quantity = 1 };
+        typeof(NewSalesModuleVM).GetMethod("FillDetailFromItem", flags)!.Invoke(vm, new object[] { line, new SyteLix.Data.Dto.ItemDto
+        {
+            ItemId = 1, DisplaySellPrice = 4, IsSellTaxApplied = true, IsSellTaxIncluded = true,
+            Hasoffer = true, OfferQuantity = 3, OfferDisplaySellPrice = 10
+        }, "00001" });
+        var change = typeof(NewSalesModuleVM).GetMethod("HandleItemChange", flags)!;
+
+        line.Quantity = 3;
+        change.Invoke(vm, new object[] { line, true });
+        Assert.Equal((3.333, 10d), (line.ItemDisplayPrice, line.SubTotal));
+        line.Quantity = 4;
+        change.Invoke(vm, new object[] { line, true });
+        Assert.Equal((4d, 16d), (line.ItemDisplayPrice, line.SubTotal));
+    }
 }

@@ -549,9 +549,12 @@ namespace SyteLix.Wpf.ViewModel
                 // The offer price applies only when the line quantity equals the offer quantity
                 // exactly. The display price then becomes the unit price of the bundle, for
                 // example 3 units for 10.00 gives 3.333. The offer is applied only inside the
-                // taxed branch.
+                // taxed branch. At any other quantity a line still at that price goes back to the
+                // price it had before.
                 if (itm.Hasoffer && itm.OfferQuantity == itm.Quantity)
                     itm.ItemDisplayPrice = Math.Round(itm.OfferDisplaySellPrice / itm.OfferQuantity, 3);
+                else if (itm.Hasoffer && itm.ItemDisplayPrice == Math.Round(itm.OfferDisplaySellPrice / itm.OfferQuantity, 3))
+                    itm.ItemDisplayPrice = itm.PriceBeforeOffer;
 
                 if (itm.IsSellTaxIncluded)
                 {

@@ -478,6 +478,7 @@ namespace SyteLix.Wpf.ViewModel
                 dt.ItemDisplayPrice = manualPrice;
             else
                 dt.ItemDisplayPrice = item.DisplaySellPrice;
+            dt.PriceBeforeOffer = dt.ItemDisplayPrice;
 
             // باركود الوزن: الكمية المقروءة من الباركود تكون الأولوية على الافتراضي
             if (item.Quantity > 0)

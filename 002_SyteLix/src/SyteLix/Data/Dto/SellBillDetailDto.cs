@@ -200,6 +200,8 @@ namespace SyteLix.Data.Dto
         }
 
         public bool Hasoffer { get; set; }
+        // The line's price before an offer replaced it, restored when the quantity leaves the offer.
+        public double PriceBeforeOffer { get; set; }
 
         private double _itemDisplayPrice;
         public double ItemDisplayPrice
