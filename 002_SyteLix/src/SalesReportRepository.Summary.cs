@@ -29,14 +29,16 @@ public partial class SalesReportRepository : ISalesReportRepository
                 .AsNoTracking()
                 .Where(x => !x.IsDeleted);
 
-            // A null or 0 CashierId means all cashiers, and only returns are filtered by cashier;
-            // sales always cover every cashier.
+            // A null or 0 CashierId means all cashiers; sales and returns are filtered alike, by
+            // cashier and by the bill's branch when one is chosen.
             var cashierId = filter.CashierId ?? 0;
             var returns = _context.ReturnSellBills
                 .AsNoTracking()
                 .Where(x => !x.IsDeleted &&
                            (cashierId == 0 ||
                             x.EmpId == cashierId));
+            sales = sales.Where(x => (cashierId == 0 || x.EmpId == cashierId) && (filter.BranchId == null || x.BranchId == filter.BranchId));
+            returns = returns.Where(x => filter.BranchId == null || x.BranchId == filter.BranchId);
 
             // Despite its name, a true IsClosed keeps only bills whose IsClosed is false, applied
             // to sales and returns alike.

@@ -485,6 +485,7 @@ public partial class SalesReportRepository : ISalesReportRepository
             TotalRemaining = totalRemaining,
             TotalCount = allItems.Count,
             TotalByPayType = totalByPaymentType,
+            Items = allItems,
         };
 
         return result;

@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using SyteLix.Data.Dto;
 using SyteLix.Data.Dto.ReportsDto;
 using SyteLix.Data.Dto.SyteLix.Data.Dto.Reports;
+using SyteLix.Data.Dto.SyteLix.Data.Dto.ReportsDto;
 using SyteLix.Data.Repositories;
 using Xunit;
 
@@ -88,6 +89,10 @@ public class SalesReportTests
         var byCard = await reports.GetPeriodReportAsync(new PosPeriodFilterDto { From = DateTime.Today, To = DateTime.Today.AddDays(1), PayMethod = "شبكة" });
         Assert.Equal(11.5, Assert.Single(byCard.Sales).Total);
         Assert.Empty(byCard.Returns);
+
+        // The invoice history lists the sales and the return themselves, newest first.
+        var history = await reports.GetInvoiceHistoryAsync(new InvoiceHistoryFilterDto());
+        Assert.Equal((4, 1), (history.Items.Count, history.Items.Count(i => i.IsReturn)));
     }
 
     [Fact]
@@ -103,5 +108,18 @@ public class SalesReportTests
         Assert.Equal(23, rows.Single(r => r.Type == 1 && r.PayMethod == "Cash").Total, 2);
         Assert.Equal(0, rows.Single(r => r.Type == 2).Total, 2);
         Assert.Equal(11.5, rows.Single(r => r.Type == 3).Total, 2);
+
+        // Another cashier or branch chosen: neither the sales nor the return are counted.
+        Assert.Empty(await new SalesReportRepository(db).GetOrderOutBillsShortAsync(new SalesReportFilterDto { CashierId = 2 }));
+        Assert.Empty(await new SalesReportRepository(db).GetOrderOutBillsShortAsync(new SalesReportFilterDto { BranchId = 8 }));
+
+        // PrintCommand: the printed returns column holds the returned amount alone.
+        var vm = new SyteLix.Wpf.ViewModel.SalesReportVM(new SalesReportRepository(db), new BranchRepository(db));
+        await SalesReportVMTests.UntilAsync(() => !vm.IsBusy);
+        var build = typeof(SyteLix.Wpf.ViewModel.SalesReportVM).GetMethod("BuildCashierReportAsync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+        var report = await (Task<DevExpress.XtraReports.UI.XtraReport>)build.Invoke(vm, null)!;
+        var json = ((DevExpress.DataAccess.Json.CustomJsonSource)((DevExpress.DataAccess.Json.JsonDataSource)report.DataSource).JsonSource).Json;
+        var printed = System.Text.Json.JsonDocument.Parse(json).RootElement.GetProperty("list").EnumerateArray();
+        Assert.Equal(11.5, printed.Sum(r => r.GetProperty("TotalRet").GetDouble()), 2);
     }
 }

@@ -211,7 +211,8 @@ namespace SyteLix.Wpf.ViewModel
                         PayMethod = x.PayMethod,
                         PayMethodAr = x.PayMethodAr ?? "",
                         Total = x.Total,
-                        TotalRet = x.Total ,
+                        // Only the returns row (Type 3) carries a returned amount.
+                        TotalRet = x.Type == 3 ? x.Total : 0,
                         CashPayed = x.CashPayed,
                         MadaPayed = x.MadaPayed,
                         Type = x.Type

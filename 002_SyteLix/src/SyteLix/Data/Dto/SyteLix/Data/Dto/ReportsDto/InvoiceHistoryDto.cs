@@ -39,7 +39,7 @@ public class SalesInvoiceHistoryItemDto
 }
 
 /// <summary>
-/// إجماليات سجل الفواتير، مع عدد الفواتير لكل طريقة دفع.
+/// فواتير السجل وإجمالياتها، مع عدد الفواتير لكل طريقة دفع.
 /// </summary>
 public class SalesInvoiceHistoryDto
 {
@@ -50,6 +50,7 @@ public class SalesInvoiceHistoryDto
     public double TotalRemaining { get; set; }
     public int TotalCount { get; set; }
     public List<PaymentTypeCountDto> TotalByPayType { get; set; } = new();
+    public List<SalesInvoiceHistoryItemDto> Items { get; set; } = new();
 }
 
 public class PaymentTypeCountDto
