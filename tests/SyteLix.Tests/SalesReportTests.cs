@@ -90,7 +90,7 @@ public class SalesReportTests
         Assert.Equal(11.5, Assert.Single(byCard.Sales).Total);
         Assert.Empty(byCard.Returns);
 
-        // The invoice history lists the sales and the return themselves, newest first.
+        // The invoice history lists the sales and the return themselves.
         var history = await reports.GetInvoiceHistoryAsync(new InvoiceHistoryFilterDto());
         Assert.Equal((4, 1), (history.Items.Count, history.Items.Count(i => i.IsReturn)));
     }
@@ -102,7 +102,8 @@ public class SalesReportTests
         using var __ = t;
         using var db = t.Open();
 
-        var rows = await new SalesReportRepository(db).GetOrderOutBillsShortAsync(new SalesReportFilterDto());
+        var reports = new SalesReportRepository(db);
+        var rows = await reports.GetOrderOutBillsShortAsync(new SalesReportFilterDto());
 
         Assert.Equal(3, rows.Count(r => r.Type == 1));
         Assert.Equal(23, rows.Single(r => r.Type == 1 && r.PayMethod == "Cash").Total, 2);
@@ -110,11 +111,11 @@ public class SalesReportTests
         Assert.Equal(11.5, rows.Single(r => r.Type == 3).Total, 2);
 
         // Another cashier or branch chosen: neither the sales nor the return are counted.
-        Assert.Empty(await new SalesReportRepository(db).GetOrderOutBillsShortAsync(new SalesReportFilterDto { CashierId = 2 }));
-        Assert.Empty(await new SalesReportRepository(db).GetOrderOutBillsShortAsync(new SalesReportFilterDto { BranchId = 8 }));
+        Assert.Empty(await reports.GetOrderOutBillsShortAsync(new SalesReportFilterDto { CashierId = 2 }));
+        Assert.Empty(await reports.GetOrderOutBillsShortAsync(new SalesReportFilterDto { BranchId = 8 }));
 
         // PrintCommand: the printed returns column holds the returned amount alone.
-        var vm = new SyteLix.Wpf.ViewModel.SalesReportVM(new SalesReportRepository(db), new BranchRepository(db));
+        var vm = new SyteLix.Wpf.ViewModel.SalesReportVM(reports, new BranchRepository(db));
         await SalesReportVMTests.UntilAsync(() => !vm.IsBusy);
         var build = typeof(SyteLix.Wpf.ViewModel.SalesReportVM).GetMethod("BuildCashierReportAsync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
         var report = await (Task<DevExpress.XtraReports.UI.XtraReport>)build.Invoke(vm, null)!;
